@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
 using ALVARIO.UI3.OpcDa;
+using DormeLor;
 
 /// <summary>
 /// OPCGroup — Thread-safe implementation.

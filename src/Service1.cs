@@ -164,7 +164,7 @@ namespace DormeLor
                 _running = false;
                 _shouldStop = true;
                 ReleaseInstanceLock();
-                throw new TimeoutException(msg);
+                throw new System.TimeoutException(msg);
             }
 
             if (_startException != null)

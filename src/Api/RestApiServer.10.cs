@@ -13,14 +13,9 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
-using DormeLor.Communication.Interfaces;
 using DormeLor.Config;
-using DormeLor.Communication.Drivers;
-using DormeLor.Communication.Drivers.Logo;
 using DormeLor.Data;
 using DormeLor.Drivers.Gateway;
-using DormeLor.Models;
-using DormeLor.Models.Config;
 
 
 namespace DormeLor.Api

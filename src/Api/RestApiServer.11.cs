@@ -7,7 +7,6 @@ using DormeLor.Config;
 using DormeLor.Data;
 using DormeLor.Drivers.Gateway;
 using DormeLor.Drivers.Output.Push;
-using DormeLor.Runtime;
 
 namespace DormeLor.Api
 {

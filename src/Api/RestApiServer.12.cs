@@ -9,9 +9,7 @@ using System.Runtime.Versioning;
 using System.Security.Principal;
 using System.Text.Json.Nodes;
 using DormeLor.Config;
-using DormeLor.Config.Cloud;
 using DormeLor.Config.Licensing;
-using DormeLor.Config.Pdf;
 using DormeLor.Drivers;
 using DormeLor.Data;
 

@@ -393,7 +393,7 @@ namespace DormeLor.Api
 
             // Waits at most 3 s for requests in flight. Stop and dispose errors are swallowed.
             try { host.StopAsync(TimeSpan.FromSeconds(3)).GetAwaiter().GetResult(); } catch { }
-            try { host.Dispose(); } catch { }
+            try { ((IDisposable)host).Dispose(); } catch { }
             ConsoleLogger.Info("[Visu] Server Vizualizace zastaven.");
         }
 
@@ -447,7 +447,7 @@ namespace DormeLor.Api
             // A failed start disposes the host and rethrows. RestartVisu turns that into the
             // status text.
             try { host.StartAsync().GetAwaiter().GetResult(); }
-            catch { try { host.Dispose(); } catch { } throw; }
+            catch { try { ((IDisposable)host).Dispose(); } catch { } throw; }
             return host;
         }
 

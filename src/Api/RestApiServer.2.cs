@@ -10,7 +10,7 @@ using DormeLor.Config.Update;
 using DormeLor.Data;
 using DormeLor.Drivers;
 using DormeLor.Drivers.Input;
-using static DormeLor.Api.Sig;
+using static IndustryServer.Com.Sig;
 namespace DormeLor.Api
 {
     /// <summary>

@@ -10,9 +10,6 @@ using DormeLor.Config;
 using DormeLor.Data;
 using DormeLor.Drivers;
 using DormeLor.Drivers.Output;
-using DormeLor.Events;
-using DormeLor.Logs;
-using DormeLor.Models;
 using System.Runtime.InteropServices;
 
 namespace DormeLor.Api

@@ -1,12 +1,10 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Brirevan.S7;
 using DormeLor.Config;
 using DormeLor.Config.Licensing;
 using DormeLor.Data;
 using DormeLor.Drivers;
 using DormeLor.Drivers.Gateway;
-using DormeLor.Logging;
 
 namespace DormeLor.Api;
 

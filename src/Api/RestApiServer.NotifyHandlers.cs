@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using DormeLor.Config;
-using DormeLor.Core;
 using DormeLor.Data;
 using DormeLor.Drivers.Output;
 using DormeLor.Drivers.Processing;

@@ -239,7 +239,7 @@ namespace DormeLor.Data
                 if (setTransport)
                 {
                     var ts = DormeLor.Drivers.Input.ModbusTransportSettings.Parse(data["transport"]?.ToString());
-                    transport = ts.Mode == DormeLor.Drivers.Input.ModbusTransportMode.Tcp ? "" : ts.ToString();
+                    transport = ts.Mode == DormeLor.Drivers.Input.ModbusMode.Tcp ? "" : ts.ToString();
                 }
 
                 // Check for duplicate

@@ -86,7 +86,7 @@ namespace DormeLor.Data
             }
             // The row does not exist yet, so -1 is passed as excludeId.
             var conflict = SignalStore.AliasConflict(conn,
-                full, excludeId: -1);   // alias namespace (insert): check whole instance
+                full, excludeTagId: -1);   // alias namespace (insert): check whole instance
             // A null message means the alias is free. Otherwise the store's message becomes the
             // result text unchanged.
             return conflict == null
@@ -213,7 +213,7 @@ namespace DormeLor.Data
                     // instance, and its own id is passed as excludeId.
                     int dot0 = lookupKey.LastIndexOf('.');
                     string aliasCheck = (dot0 >= 0 ? lookupKey.Substring(0, dot0 + 1) : "") + newTagName;
-                    string c = SignalStore.AliasConflict(conn, aliasCheck, excludeId: id);
+                    string c = SignalStore.AliasConflict(conn, aliasCheck, excludeTagId: id);
                     if (c != null)
                         return new TagOperationResult { Success = false, Message = c,
                             ErrorCode = "DUPLICATE_TAG", TagName = newTagName };
@@ -660,7 +660,7 @@ namespace DormeLor.Data
                                     ", conn, transaction);
                                 // connection_string is empty for TCP and holds the settings' text
                                 // form for any other transport.
-                                createConnCmd.Parameters.AddWithValue("@Transport", transport.Mode == DormeLor.Drivers.Input.ModbusTransportMode.Tcp ? "" : transport.ToString());
+                                createConnCmd.Parameters.AddWithValue("@Transport", transport.Mode == DormeLor.Drivers.Input.ModbusMode.Tcp ? "" : transport.ToString());
                                 createConnCmd.Parameters.AddWithValue("@DriverId", driverId);
                                 createConnCmd.Parameters.AddWithValue("@InstanceName", instanceName);
                                 createConnCmd.Parameters.AddWithValue("@Host", config.Host ?? "");

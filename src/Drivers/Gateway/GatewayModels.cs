@@ -275,18 +275,18 @@ public sealed class GatewayConnection {
     }
 
     public static string Str(Dictionary<string, object> d, string k) { object v; return d != null && d.TryGetValue(k, out v) && v != null ? (v as string ?? Payload.ToText(v)) : null; }
-    public static int Int(Dictionary<string, object> d, string k, int def) {
+    public static int Int(Dictionary<string, object> d, string k, int def = 0) {
         object v; if (d == null || !d.TryGetValue(k, out v) || v == null) return def;
         // A double is truncated toward zero, so 2.9 gives 2.
         if (v is long l) return (int)l; if (v is double db) return (int)db;
         return int.TryParse(v.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : def;
     }
-    public static double Dbl(Dictionary<string, object> d, string k, double def) {
+    public static double Dbl(Dictionary<string, object> d, string k, double def = 0) {
         object v; if (d == null || !d.TryGetValue(k, out v) || v == null) return def;
         if (v is long l) return l; if (v is double db) return db;
         return ValueConverter.TryParseNumber(v.ToString(), out double x) ? x : def;
     }
-    public static bool Bool(Dictionary<string, object> d, string k, bool def) {
+    public static bool Bool(Dictionary<string, object> d, string k, bool def = false) {
         object v; if (d == null || !d.TryGetValue(k, out v) || v == null) return def;
         if (v is bool b) return b;
         // Words such as "yes", "ano" or numbers are accepted. Any other text returns the default.

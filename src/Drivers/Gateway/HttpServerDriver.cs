@@ -101,7 +101,7 @@ public sealed class HttpServerDriver : GatewayDriverBase
             // Errors are swallowed so one listener failing to stop does not keep the others
             // running.
             try { host.StopAsync(TimeSpan.FromSeconds(2)).GetAwaiter().GetResult(); } catch { }
-            try { host.Dispose(); } catch { }
+            try { ((IDisposable)host).Dispose(); } catch { }
         }
         _hosts.Clear();
     }

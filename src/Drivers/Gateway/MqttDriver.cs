@@ -244,7 +244,7 @@ public sealed class MqttDriver : GatewayDriverBase
         {
             ApplyMessage(c, json, "application/json", t.TagFilter,
                 g => !string.IsNullOrEmpty(g.Topic) && MqttCodec.TopicMatches(g.Topic.Trim(), m.Topic),
-                fallbackName: t.IsNode ? t.Edge : t.Edge + "_" + t.Device);
+                autoPrefix: t.IsNode ? t.Edge : t.Edge + "_" + t.Device);
         }
         finally { _spTypes = null; }
     }
@@ -338,7 +338,7 @@ public sealed class MqttDriver : GatewayDriverBase
         Capture(c, m.Topic, c.Host, "", text);
         ApplyMessage(c, text, "", m.Topic,
             t => !string.IsNullOrEmpty(t.Topic) && MqttCodec.TopicMatches(t.Topic.Trim(), m.Topic),
-            fallbackName: m.Topic.Replace('/', '_'));
+            autoPrefix: m.Topic.Replace('/', '_'));
     }
 
     protected override string? WriteToDevice(GatewayConnection c, GatewayTag t, string value)

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.IO.Ports;
 using System.Net.Sockets;
 using System.Text;
-using DormeLor.Infrastructure;
 
 namespace DormeLor.Drivers.Input;
 

@@ -424,10 +424,10 @@ namespace DormeLor.Drivers.Output
                 {
                     TagId        = GetInt(cfg, "tagId"),
                     OpcItemId    = _addressSpace.ExternalName(itemId) + "_val",
-                    TimestampUtc = TimeSync.ServerClock.UtcNow,   // archivní čas ze serverových hodin
+                    TimestampUtc = Config.TimeSync.ServerClock.UtcNow,   // archivní čas ze serverových hodin
                     NumericValue = num,
                     TextValue    = text,
-                    Quality      = TimeSync.ServerClock.ArchiveQuality(tag.Quality),
+                    Quality      = Config.TimeSync.ServerClock.ArchiveQuality(tag.Quality),
                     DataType     = tag.DataType.ToString()
                 });
 
@@ -511,10 +511,10 @@ namespace DormeLor.Drivers.Output
             {
                 TagId        = tagId,
                 OpcItemId    = _addressSpace.ExternalName(itemId),
-                TimestampUtc = TimeSync.ServerClock.UtcNow,
+                TimestampUtc = Config.TimeSync.ServerClock.UtcNow,
                 NumericValue = num,
                 TextValue    = text,
-                Quality      = TimeSync.ServerClock.ArchiveQuality(tag.Quality),
+                Quality      = Config.TimeSync.ServerClock.ArchiveQuality(tag.Quality),
                 DataType     = tag.DataType.ToString()
             });
 

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Text.RegularExpressions;
 using DormeLor.Config;
 using DormeLor.Drivers.Core;
-using NSM = DormeLor.Config.NotificationSender;
+using NSM = DormeLor.Drivers.Output.NotificationSender;
 
 namespace DormeLor.Drivers.Output
 {

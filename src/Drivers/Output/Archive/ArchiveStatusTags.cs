@@ -2,9 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using DormeLor.Core;
 using DormeLor.Data.Sqlite;
-using DormeLor.Logging;
 
 namespace DormeLor.Drivers.Output.Archive
 {

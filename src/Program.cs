@@ -1,0 +1,10 @@
+namespace DormeLor;
+
+/// <summary>Program start.</summary>
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        return 0;
+    }
+}
