@@ -15,6 +15,57 @@ namespace DormeLor
 {
     public class Service1 : ServiceBase
     {
+        private readonly ServerHost _host = new ServerHost();
+
+        public Service1()
+        {
+            InitializeComponent();
+            this.ServiceName = "BrirevanIndustry";
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            _host.EventLog = EventLog;
+            _host.Start(this.ServiceName);
+        }
+
+        protected override void OnStop() => _host.Stop();
+
+        /// <summary>
+        ///  Clean up any resources being used.
+        /// </summary>
+        /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #region Component Designer generated code
+
+        /// <summary>
+        /// Required method for Designer support - do not modify
+        /// the contents of this method with the code editor.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            components = new System.ComponentModel.Container();
+            this.ServiceName = "BrirevanIndustry";
+        }
+
+        #endregion
+
+        private System.ComponentModel.IContainer components;
+    }
+
+    /// <summary>
+    /// The start sequence, shared by the Windows service (Service1) and Main on Linux or in a console.
+    /// </summary>
+    public class ServerHost
+    {
         private MyOpcDaServer _server;
         private DriverManager _driverManager;
         private Api.RestApiServer _apiServer;
@@ -64,13 +115,10 @@ namespace DormeLor
             catch { }
         }
 
-        public Service1()
-        {
-            InitializeComponent();
-            this.ServiceName = "BrirevanIndustry";
-        }
+        internal EventLog EventLog;   // the service's event log; none outside the service manager
+        public Api.RestApiServer ApiServer => _apiServer;
 
-        protected override void OnStart(string[] args)
+        public void Start(string serviceName)
         {
             // --- LOG: začátek spuštění služby ---
             FileLog("INFO", "=== SERVICE START ===");
@@ -91,6 +139,9 @@ namespace DormeLor
                 // The Global\ prefix puts the event in the namespace shared by all sessions, so a
                 // copy running in session 0 and one in a user session see the same object. Manual
                 // reset keeps it signalled until ReleaseInstanceLock resets it.
+                // Named events exist only on Windows; elsewhere the program runs without the lock.
+                if (!OperatingSystem.IsWindows()) { createdNew = true; _instanceEvent = new EventWaitHandle(false, EventResetMode.ManualReset); }
+                else
                 _instanceEvent = new EventWaitHandle(false, EventResetMode.ManualReset, GlobalEventName, out createdNew);
             }
             catch (Exception ex)
@@ -126,8 +177,8 @@ namespace DormeLor
                 ServerRegistration.EnsureRegistered();
                 // The service name is written as AppID\LocalService, so it must match the name the
                 // service is installed under.
-                ServerRegistration.EnableServiceMode(this.ServiceName);
-                FileLog("INFO", "DCOM přepnut do režimu SLUŽBA (AppID\\LocalService=" + this.ServiceName + ").");
+                ServerRegistration.EnableServiceMode(serviceName);
+                FileLog("INFO", "DCOM přepnut do režimu SLUŽBA (AppID\\LocalService=" + serviceName + ").");
             }
             catch (Exception regEx)
             {
@@ -148,7 +199,7 @@ namespace DormeLor
             };
             // The apartment state can only be set before Start. The COM server is created on this
             // thread, not on the service thread.
-            _staThread.SetApartmentState(ApartmentState.STA);
+            _staThread.TrySetApartmentState(ApartmentState.STA);   // STA exists only on Windows
             _staThread.Start();
 
             // Počkáme až se STA thread inicializuje (max 10s)
@@ -289,7 +340,7 @@ namespace DormeLor
             }
         }
 
-        protected override void OnStop()
+        public void Stop()
         {
             FileLog("INFO", "=== SERVICE STOP zahájen ===");
             FileLog("INFO", "========================================");
@@ -385,34 +436,5 @@ namespace DormeLor
                 }
             }
         }
-
-        /// <summary>
-        ///  Clean up any resources being used.
-        /// </summary>
-        /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && (components != null))
-            {
-                components.Dispose();
-            }
-            base.Dispose(disposing);
-        }
-
-        #region Component Designer generated code
-
-        /// <summary>
-        /// Required method for Designer support - do not modify
-        /// the contents of this method with the code editor.
-        /// </summary>
-        private void InitializeComponent()
-        {
-            components = new System.ComponentModel.Container();
-            this.ServiceName = "BrirevanIndustry";
-        }
-
-        #endregion
-
-        private System.ComponentModel.IContainer components;
     }
 }
