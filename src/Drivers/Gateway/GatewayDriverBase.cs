@@ -253,9 +253,9 @@ public abstract class GatewayDriverBase : IDriver
         int ok = 0, failed = 0;
         foreach (var tag in tags)
         {
-            // A tag whose format is Json takes the connection's format instead. For example, a
-            // Json tag on a Text connection is read through the Text parse.
-            var p = Get(tag.Format != PayloadFormat.Json ? tag.Format : c.Format);
+            // A tag whose format is Auto (every learned tag) takes the connection's format. For
+            // example, an Auto tag on a Text connection is read through the Text parse.
+            var p = Get(tag.Format != PayloadFormat.Auto ? tag.Format : c.Format);
             if (p == null)
             {
                 AddressSpace.SetQuality(tag.ItemId, 0);

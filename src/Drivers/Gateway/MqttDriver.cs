@@ -298,10 +298,12 @@ public sealed class MqttDriver : GatewayDriverBase
         var topic = "spBv1.0/" + parts[1] + "/" + (device ? "DCMD" : "NCMD") + "/" + parts[3] + (device ? "/" + parts[4] : "");
         // Remembered data type wins; otherwise the value text decides (true/false → boolean, whole number → long, else double).
         uint type = 0;
+        // A learned path ["Motor/Speed"] names the metric Motor/Speed (as in SuggestDataType).
+        var metric = t.Path is ['[', '"', .., '"', ']'] ? t.Path[2..^2] : t.Path;
         // The built topic has the same group and edge, so Node returns the state filled by that
         // node's births.
         var node = Node(c, Sparkplug.ParseTopic("spBv1.0/" + parts[1] + "/X/" + parts[3])!);
-        lock (node) node.Types.TryGetValue((device ? parts[4] : "") + "|" + t.Path, out type);
+        lock (node) node.Types.TryGetValue((device ? parts[4] : "") + "|" + metric, out type);
         var text = ValueConverter.ToDeviceText(value, t);
         // With no known type, "true" becomes a boolean but "1" becomes long 1; "12.0" becomes long
         // 12 and "12.5" stays double, while types 9 and 10 always keep double.
@@ -312,8 +314,8 @@ public sealed class MqttDriver : GatewayDriverBase
                 ? (type is 9 or 10 ? d
                     : Math.Floor(d) == d ? (object)(long)d : d)
             : text;
-        var err = w.Client!.Publish(topic, Sparkplug.EncodeCommand(t.Path, type, v), 0, false, Math.Max(2000, c.TimeoutMs));
-        if (err == null) Log($"{c.Name}: {topic} {t.Path} = {text}");
+        var err = w.Client!.Publish(topic, Sparkplug.EncodeCommand(metric, type, v), 0, false, Math.Max(2000, c.TimeoutMs));
+        if (err == null) Log($"{c.Name}: {topic} {metric} = {text}");
         return err;
     }
 
