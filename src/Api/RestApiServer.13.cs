@@ -430,6 +430,7 @@ namespace DormeLor.Api
                 k.ListenAnyIP(port, o => o.UseHttps(cert));
             });
             var host = builder.Build();
+            host.UseWebSockets();
             // Only a GET on /api/visu/stream, matched without regard to case, goes to the stream.
             // Everything else goes through the shared request handler.
             host.Run(async http =>
