@@ -78,7 +78,7 @@ namespace DormeLor.Api
                 // chronological only while all keys use one fixed-width timestamp format.
                 var ptsSel = rows
                     // Hodnoty s jakostí pod 0x40 se do grafu nepřebírají
-                    .Where(r => r["value"] is double && (!r.TryGetValue("quality", out object? qq) || qq is not int qi || qi >= 0x40))
+                    .Where(r => r["value"] is double && (!r.TryGetValue("quality", out object? qq) || qq is not int qi || (qi & 0xFF) >= 0x40))
                     .Select(r => new KeyValuePair<string, double>(Convert.ToString(r["ts"])!, (double)r["value"]!))
                     .OrderBy(p => p.Key, StringComparer.Ordinal)
                     .ToList();

@@ -232,6 +232,80 @@ internal static class Ua
     public const int BrowseInverse = 1;
     public const int BrowseBoth = 2;
 
+    // ------------------------------------------------------------------ Names used by UaNodeManager
+    public const uint NsRoot = NodeRoot;
+    public const uint NsObjects = NodeObjects;
+    public const uint NsTypes = NodeTypes;
+    public const uint NsViews = NodeViews;
+    public const uint NsServer = NodeServer;
+    public const uint NsServerStatus = NodeServerStatus;
+    public const uint NsServerStatus_StartTime = NodeServerStatusStartTime;
+    public const uint NsServerStatus_CurrentTime = NodeServerStatusCurrentTime;
+    public const uint NsServerStatus_State = NodeServerStatusState;
+    public const uint NsServerType = TypeServerType;
+    public const uint NsFolderType = TypeFolderType;
+    public const uint NsBaseDataVarType = TypeBaseDataVariableType;
+    public const uint NsReferences = RefReferences;
+    public const uint NsHierarchicalReferences = RefHierarchical;
+    public const uint NsHasChild = RefHasChild;
+    public const uint NsOrganizes = RefOrganizes;
+    public const uint NsAggregates = 44;
+    public const uint NsHasSubtype = 45;
+    public const uint NsHasProperty = RefHasProperty;
+    public const uint NsHasComponent = RefHasComponent;
+    public const uint NsAttr_NodeId = AttrNodeId;
+    public const uint NsAttr_NodeClass = AttrNodeClass;
+    public const uint NsAttr_BrowseName = AttrBrowseName;
+    public const uint NsAttr_DisplayName = AttrDisplayName;
+    public const uint NsAttr_Description = AttrDescription;
+    public const uint NsAttr_WriteMask = AttrWriteMask;
+    public const uint NsAttr_UserWriteMask = AttrUserWriteMask;
+    public const uint NsAttr_IsAbstract = AttrIsAbstract;
+    public const uint NsAttr_Value = AttrValue;
+    public const uint NsAttr_DataType = AttrDataType;
+    public const uint NsAttr_ValueRank = AttrValueRank;
+    public const uint NsAttr_ArrayDimensions = AttrArrayDimensions;
+    public const uint NsAttr_AccessLevel = AttrAccessLevel;
+    public const uint NsAttr_UserAccessLevel = AttrUserAccessLevel;
+    public const uint NsAttr_MinimumSamplingInterval = AttrMinimumSamplingInterval;
+    public const uint NsAttr_Historizing = AttrHistorizing;
+    public const int NsNodeClass_Object = NodeClassObject;
+    public const int NsNodeClass_Variable = NodeClassVariable;
+    public const int NsNodeClass_ObjectType = NodeClassObjectType;
+    public const int NsNodeClass_VariableType = NodeClassVariableType;
+    public const int NsNodeClass_ReferenceType = NodeClassReferenceType;
+    public const int NsNodeClass_DataType = NodeClassDataType;
+    public const int NsNodeClass_View = NodeClassView;
+    public const uint Good = StatusGood;
+    public const uint BadNodeIdUnknown = StatusBadNodeIdUnknown;
+    public const uint BadAttributeIdInvalid = StatusBadAttributeIdInvalid;
+    public const uint BadNotWritable = StatusBadNotWritable;
+    public const uint BadInternalError = StatusBadInternalError;
+    /// <summary>
+    /// DataValue encoding mask: value, status code and source timestamp follow, in that order
+    /// (as UaEncoder.DataValue writes them).
+    /// </summary>
+    public const byte DvValueMask = 0x01 | 0x02 | 0x04;
+
+    /// <summary>Built-in type ids (the Variant type byte and the ns=0 DataType NodeId).</summary>
+    public enum UaBuiltInType : byte
+    {
+        Boolean = 1,
+        SByte = 2,
+        Byte = 3,
+        Int16 = 4,
+        UInt16 = 5,
+        Int32 = 6,
+        UInt32 = 7,
+        Int64 = 8,
+        UInt64 = 9,
+        Float = 10,
+        Double = 11,
+        String = 12,
+        DateTime = 13,
+        ExtensionObject = 22,
+    }
+
     /// <summary>Convierte la calidad OPC DA (0..192) al StatusCode OPC UA.</summary>
     public static uint QualityToStatus(short daQuality)
     {
