@@ -1229,7 +1229,7 @@ namespace DormeLor.Drivers
         // ==================================================================
 
         /// <summary>Převede text na registrový typ (formát klienta)</summary>
-        private static ModbusRegisterType ParseRegisterType(string s)
+        internal static ModbusRegisterType ParseRegisterType(string s)
         {
             // Akceptuje UI text (HoldingRegister (FC3)) – odřízne poznámky od závorky dál
             string norm = (s ?? "").ToUpperInvariant();

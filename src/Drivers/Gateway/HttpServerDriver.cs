@@ -118,7 +118,7 @@ public sealed class HttpServerDriver : GatewayDriverBase
         });
         builder.Configuration.Sources.Clear();          // no appsettings.json: we read nothing from the CWD
         builder.Logging.ClearProviders();               // the listener's own logs do not go to the service console
-        builder.Services.AddSingleton<IHostLifetime, QuietLifetime>();  // no console "Now listening on…"
+        builder.Services.AddSingleton<IHostLifetime, NoConsoleLifetime>();  // no console "Now listening on…"
         builder.WebHost.ConfigureKestrel(k =>
         {
             k.AddServerHeader = false;
@@ -361,11 +361,4 @@ public sealed class HttpServerDriver : GatewayDriverBase
     // ------------------------------------------------------------------ write back
 
     protected override string? WriteToDevice(GatewayConnection c, GatewayTag t, string value) => null;
-
-    /// <summary>Lifetime that does nothing: the listener neither hooks the service's Ctrl+C nor announces its address.</summary>
-    sealed class QuietLifetime : IHostLifetime
-    {
-        public Task WaitForStartAsync(CancellationToken t) => Task.CompletedTask;
-        public Task StopAsync(CancellationToken t) => Task.CompletedTask;
-    }
 }

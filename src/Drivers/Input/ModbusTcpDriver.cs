@@ -666,7 +666,7 @@ namespace DormeLor.Drivers.Input
             return result;
         }
 
-        private void ApplyByteOrder(ushort[] regs, string order)
+        internal static void ApplyByteOrder(ushort[] regs, string order)
         {
             if (regs == null || regs.Length == 0 || string.IsNullOrEmpty(order)) return;
 
@@ -691,7 +691,7 @@ namespace DormeLor.Drivers.Input
             }
         }
 
-        private void SwapWords(ushort[] regs)
+        private static void SwapWords(ushort[] regs)
         {
             for (int i = 0; i + 1 < regs.Length; i += 2)
             {
@@ -701,7 +701,7 @@ namespace DormeLor.Drivers.Input
             }
         }
         
-        private void SwapBytes(ushort[] regs)
+        private static void SwapBytes(ushort[] regs)
         {
             for (int i = 0; i < regs.Length; i++)
             {
@@ -713,7 +713,7 @@ namespace DormeLor.Drivers.Input
         // ================================================================
         //  Helpers
         // ================================================================
-        private byte GetFunctionCode(ModbusRegisterType registerType) => registerType switch
+        internal static byte GetFunctionCode(ModbusRegisterType registerType) => registerType switch
         {
             ModbusRegisterType.Coil            => 0x01,
             ModbusRegisterType.DiscreteInput   => 0x02,
