@@ -135,7 +135,7 @@ public sealed class HttpServerDriver : GatewayDriverBase
 
         // On a startup error (port occupied) we get the exception synchronously, not via the task.
         try { app.StartAsync().GetAwaiter().GetResult(); }
-        catch { try { app.Dispose(); } catch { } throw; }
+        catch { try { ((IDisposable)app).Dispose(); } catch { } throw; }
         return app;
     }
 
