@@ -48,6 +48,17 @@ public class GmpTests
             Assert.Equal("application/pdf", pdf.ContentType);
             Assert.StartsWith("%PDF-", pdf.Body);
         }
+        // A PDF reader opens the document and finds its text (fonts subset and embedded).
+        var msg = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{_s.HttpPort}/api/audit/report?lang=en");
+        msg.Headers.Add("X-Api-Key", _s.AdminKey);
+        string file = Path.Combine(_s.DataDir, "report.pdf");
+        File.WriteAllBytes(file, _s.Http.Send(msg).Content.ReadAsByteArrayAsync().Result);
+        var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", file + " -") { RedirectStandardOutput = true });
+        string text = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        Assert.Equal(0, p.ExitCode);
+        Assert.Contains("Audit trail", text);
+
         var csv = _s.Call("GET", "/api/audit/export?lang=en");
         Assert.Equal(200, csv.Status);
         Assert.Contains("LOGIN", csv.Body);
@@ -122,6 +133,8 @@ public class GmpTests
             var ok = _s.Call("POST", $"/api/gmp/pending/{id}/approve", new { }, key: qa, headers: Sign(UserPassword, "ok"));
             Assert.True(ok.Status == 200, ok.Body);
             Assert.Contains("DualRole", _s.Call("GET", "/api/roles").Body);
+            // A decided request is not replayed a second time.
+            Assert.NotEqual(200, _s.Call("POST", $"/api/gmp/pending/{id}/approve", new { }, key: qa, headers: Sign(UserPassword, "again")).Status);
 
             var req2 = _s.Call("POST", "/api/roles", new { name = "RejectedRole" }, key: author, headers: Sign(UserPassword, "Dual test"));
             long id2 = req2.Json.GetProperty("id").GetInt64();
