@@ -42,6 +42,20 @@ public class RestGateTests
     }
 
     [Fact]
+    public void Five_failed_logins_lock_the_name_for_five_minutes_with_one_audit_entry()
+    {
+        var bad = new { username = "lock-probe", password = "wrong-password" };
+        for (int i = 0; i < 5; i++) Assert.Equal(401, _s.Call("POST", "/api/login", bad, key: null).Status);
+        var msg = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{_s.HttpPort}/api/login")
+        { Content = new StringContent("{\"username\":\"LOCK-probe\",\"password\":\"x\"}") };
+        using var locked = _s.Http.Send(msg);
+        Assert.Equal(429, (int)locked.StatusCode);
+        Assert.InRange(int.Parse(locked.Headers.GetValues("Retry-After").Single()), 290, 300);
+        string audit = _s.Call("GET", "/api/audit?limit=200").Body;
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(audit, "LOGIN_BLOCKED"));
+    }
+
+    [Fact]
     public void Plain_http_from_a_network_address_is_refused_while_https_from_it_is_served()
     {
         // A client bound to this machine's own network address and connecting to 127.0.0.1 is
