@@ -110,7 +110,7 @@ namespace DormeLor.Config
         /// </summary>
         public byte SlaveId { get; set; } = 1;
         public string TypeSpecific { get; set; } = "";
-        public int RegisterCount { get; set; } = 1;
+        public int RegisterCount { get; set; }
         /// <summary>
         /// "VT_R4" is the data type when the tag row gives none.
         /// </summary>

@@ -1,0 +1,148 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Text.Json;
+using DormeLor.Drivers;
+using DormeLor.Drivers.Input;
+using Xunit;
+
+namespace DormeLor.Tests;
+
+/// <summary>
+/// Modbus jobs through the running program against stubs/modbus-peer (Debian python3-pymodbus,
+/// started per test on its own loopback port; its register contents are listed at its top).
+/// </summary>
+[Collection("server")]
+public class ModbusTests : IDisposable
+{
+    readonly ServerFixture _f;
+    readonly int _port = ServerFixture.FreePort();
+    readonly List<Process> _procs = new();
+    public ModbusTests(ServerFixture f) => _f = f;
+
+    static readonly string PeerScript = FindPeer();
+    static string FindPeer()
+    {
+        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+        {
+            var p = Path.Combine(d.FullName, "stubs", "modbus-peer", "peer.py");
+            if (File.Exists(p)) return p;
+        }
+        throw new FileNotFoundException("stubs/modbus-peer/peer.py");
+    }
+
+    Process Start(string file, params string[] args)
+    {
+        var psi = new ProcessStartInfo(file) { RedirectStandardError = true, RedirectStandardOutput = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        var p = Process.Start(psi)!;
+        p.ErrorDataReceived += (_, _) => { }; p.OutputDataReceived += (_, _) => { };
+        p.BeginErrorReadLine(); p.BeginOutputReadLine();
+        _procs.Add(p);
+        return p;
+    }
+
+    Process StartPeer()
+    {
+        Assert.True(File.Exists("/usr/bin/python3"), "Debian python3 with python3-pymodbus is needed (.ci/setup-modbus.sh)");
+        var p = Start("/usr/bin/python3", PeerScript, _port.ToString());
+        ServerFixture.WaitFor(() =>
+        {
+            Assert.False(p.HasExited, "modbus peer exited (is python3-pymodbus installed?)");
+            try { using var c = new TcpClient("127.0.0.1", _port); return true; } catch { return false; }
+        }, 10000, "modbus peer");
+        return p;
+    }
+
+    public void Dispose()
+    {
+        foreach (var p in _procs) { try { p.Kill(true); p.WaitForExit(3000); } catch { } }
+    }
+
+    void AddTag(string name, string regType, int addr, string dataType, object extra = null, string host = "127.0.0.1",
+        string transport = null)
+    {
+        var body = new Dictionary<string, object>
+        {
+            ["OpcItemId"] = name, ["Host"] = host, ["Port"] = _port, ["SlaveId"] = 1, ["RegisterType"] = regType,
+            ["Address"] = addr, ["DataType"] = dataType, ["PollIntervalMs"] = 200, ["AccessRights"] = 3,
+        };
+        if (transport != null) body["Transport"] = transport;
+        if (extra != null)
+            foreach (var p in extra.GetType().GetProperties()) body[p.Name] = p.GetValue(extra);
+        var r = _f.Call("POST", "/api/drivers/modbus/tags", body);
+        Assert.True(r.Status == 201, r.Body);
+    }
+
+    /// <summary>The tag of GET /api/tags whose id ends with ".{name}".</summary>
+    JsonElement? Tag(string name)
+    {
+        foreach (var t in _f.Call("GET", "/api/tags").Json.EnumerateArray())
+            if (t.GetProperty("id").GetString().EndsWith("." + name, StringComparison.OrdinalIgnoreCase)) return t;
+        return null;
+    }
+
+    string Id(string name) => Tag(name)?.GetProperty("id").GetString();
+
+    bool GoodValue(string name, string expected)
+    {
+        var t = Tag(name);
+        return t != null && t.Value.GetProperty("quality").GetInt32() == 192
+            && Convert.ToString(t.Value.GetProperty("value"), System.Globalization.CultureInfo.InvariantCulture)
+               is var s && s == expected;
+    }
+
+    void WaitValue(string name, string expected, int ms = 15000)
+        => ServerFixture.WaitFor(() => GoodValue(name, expected), ms, $"{name} = {expected} (now {Tag(name)})");
+
+    /// <summary>Reads holding registers (fc 3) or coils (fc 1) straight from the peer, bypassing the program.</summary>
+    ushort[] PeerRead(byte fc, int addr, int count)
+    {
+        using var c = new TcpClient("127.0.0.1", _port);
+        var s = c.GetStream();
+        s.Write(new byte[] { 0, 9, 0, 0, 0, 6, 1, fc, (byte)(addr >> 8), (byte)addr, 0, (byte)count });
+        var buf = new byte[260];
+        int n = 0;
+        while (n < 9 || n < 9 + buf[8]) n += s.Read(buf, n, buf.Length - n);
+        if (fc == 1) return Enumerable.Range(0, count).Select(i => (ushort)((buf[9 + i / 8] >> (i % 8)) & 1)).ToArray();
+        return Enumerable.Range(0, count).Select(i => (ushort)(buf[9 + 2 * i] << 8 | buf[10 + 2 * i])).ToArray();
+    }
+
+    [Fact]
+    public void Polling_decodes_every_register_type_data_type_and_byte_order_then_goes_bad_and_recovers()
+    {
+        var peer = StartPeer();
+        AddTag("mbP_coil", "Coil", 0, "Bool");
+        AddTag("mbP_di", "DiscreteInput", 1, "Bool");
+        AddTag("mbP_i16", "InputRegister", 0, "Int16");
+        AddTag("mbP_u16", "InputRegister", 1, "UInt16");
+        AddTag("mbP_fABCD", "HoldingRegister", 0, "Float32", new { RegisterCount = 2, WordOrder = "ABCD", Scale = 2.0, Offset = 1.0 });
+        AddTag("mbP_fCDAB", "HoldingRegister", 2, "Float32", new { RegisterCount = 2, WordOrder = "CDAB" });
+        AddTag("mbP_fBADC", "HoldingRegister", 4, "Float32", new { RegisterCount = 2, WordOrder = "BADC" });
+        AddTag("mbP_fDCBA", "HoldingRegister", 6, "Float32", new { RegisterCount = 2, WordOrder = "DCBA" });
+        AddTag("mbP_i32", "HoldingRegister", 8, "Int32", new { RegisterCount = 2 });
+        AddTag("mbP_u32", "HoldingRegister", 10, "UInt32", new { RegisterCount = 2 });
+        AddTag("mbP_f64", "HoldingRegister", 12, "Float64", new { RegisterCount = 4 });
+        AddTag("mbP_str", "HoldingRegister", 16, "String", new { StringLength = 5 });
+
+        WaitValue("mbP_coil", "True");
+        WaitValue("mbP_di", "True");
+        WaitValue("mbP_i16", "-5");
+        WaitValue("mbP_u16", "1234");
+        WaitValue("mbP_fABCD", "4");
+        foreach (var o in new[] { "CDAB", "BADC", "DCBA" }) WaitValue("mbP_f" + o, "1.5");
+        WaitValue("mbP_i32", "-100000");
+        WaitValue("mbP_u32", "3000000000");
+        WaitValue("mbP_f64", "-2.25");
+        WaitValue("mbP_str", "HELLO");
+
+        bool Online() => _f.Call("GET", "/api/connections/all").Json.EnumerateArray()
+            .Any(c => c.GetProperty("port").ToString() == _port.ToString() && c.GetProperty("isOnline").GetBoolean());
+        Assert.True(Online());
+        peer.Kill(true); peer.WaitForExit();
+        ServerFixture.WaitFor(() => Tag("mbP_i16")?.GetProperty("quality").GetInt32() == 0 && !Online(), 15000, "Bad quality");
+        StartPeer();
+        WaitValue("mbP_i16", "-5");
+        WaitValue("mbP_str", "HELLO");
+        Assert.True(Online());
+    }
+}
