@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text.Json;
-using DormeLor.Drivers;
+using DormeLor.Api;
 using DormeLor.Drivers.Input;
 using Xunit;
 
@@ -144,5 +144,68 @@ public class ModbusTests : IDisposable
         WaitValue("mbP_i16", "-5");
         WaitValue("mbP_str", "HELLO");
         Assert.True(Online());
+    }
+
+    [Fact]
+    public void Rest_writes_reach_the_peer_as_fc05_fc06_and_fc16()
+    {
+        StartPeer();
+        AddTag("mbW_coil", "Coil", 5, "Bool");
+        AddTag("mbW_i16", "HoldingRegister", 20, "Int16");
+        AddTag("mbW_f32", "HoldingRegister", 22, "Float32", new { RegisterCount = 2, WordOrder = "CDAB" });
+        WaitValue("mbW_i16", "0");
+        foreach (var (name, value) in new[] { ("mbW_coil", "1"), ("mbW_i16", "-7"), ("mbW_f32", "2.5") })
+        {
+            var r = _f.Call("POST", "/api/drivers/write/" + Id(name), new { value });
+            Assert.True(r.Status == 200, name + ": " + r.Body);
+        }
+        Assert.Equal(new ushort[] { 1 }, PeerRead(1, 5, 1));
+        Assert.Equal(new ushort[] { 0xFFF9, 0, 0x0000, 0x4020 }, PeerRead(3, 20, 4));
+        WaitValue("mbW_f32", "2.5");
+        Assert.Equal(422, _f.Call("POST", "/api/drivers/write/" + Id("mbW_i16"), new { value = "x" }).Status);
+    }
+
+    [Fact]
+    public void Modbus_tag_rest_lists_updates_and_reloads_without_restart()
+    {
+        StartPeer();
+        AddTag("mbR_reg", "InputRegister", 0, "Int16");
+        WaitValue("mbR_reg", "-5");
+        var row = _f.Call("GET", "/api/drivers/modbus/tags").Json.EnumerateArray()
+            .Single(t => t.GetProperty("OpcItemId").GetString().EndsWith(".mbR_reg"));
+        var put = _f.Call("PUT", "/api/drivers/modbus/tags", new
+        {
+            OpcItemId = row.GetProperty("OpcItemId").GetString(), RegisterType = "InputRegister", Address = 1,
+            DataType = "UInt16", PollIntervalMs = 200,
+        });
+        Assert.True(put.Status == 200, put.Body);
+        WaitValue("mbR_reg", "1234");
+        Assert.Equal(409, _f.Call("POST", "/api/drivers/modbus/tags",
+            new { OpcItemId = "mbR_reg", Host = "127.0.0.1", Port = _port }).Status);
+    }
+
+    [Fact]
+    public void Live_test_reads_the_variables_and_stores_the_result()
+    {
+        StartPeer();
+        var r = _f.Call("POST", "/api/drivers/modbus/test", new
+        {
+            Host = "127.0.0.1", Port = _port, SlaveId = 1,
+            Variables = new object[]
+            {
+                new { Name = "f", StartRegister = 2, RegisterCount = 2, DataType = "Float", FunctionCode = 3, ByteOrder = "CDAB" },
+                new { Name = "u", StartRegister = 1, RegisterCount = 1, DataType = "UInt16", FunctionCode = 4 },
+            },
+        });
+        Assert.True(r.Status == 200 && r.Json.GetProperty("success").GetBoolean(), r.Body);
+        string key = ModbusTestResultStore.MakeConnectionKey("127.0.0.1", _port, 1);
+        var all = _f.Call("GET", "/api/drivers/modbus/test/results");
+        Assert.Contains(key, all.Body);
+        var one = _f.Call("GET", "/api/drivers/modbus/test/results/" + key);
+        Assert.True(one.Status == 200, one.Body);
+        Assert.Equal(2, one.Json.GetProperty("GoodCount").GetInt32());
+        Assert.Contains("1.5", one.Body);
+        Assert.Contains("1234", one.Body);
+        Assert.Equal(404, _f.Call("GET", "/api/drivers/modbus/test/results/nothing-here").Status);
     }
 }
