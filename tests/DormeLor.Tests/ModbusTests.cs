@@ -208,4 +208,19 @@ public class ModbusTests : IDisposable
         Assert.Contains("1234", one.Body);
         Assert.Equal(404, _f.Call("GET", "/api/drivers/modbus/test/results/nothing-here").Status);
     }
+
+    [Fact]
+    public void Rtu_over_a_pseudo_terminal_pair_polls_and_writes()
+    {
+        Assert.True(File.Exists("/usr/bin/socat"), "socat is needed (.ci/setup-modbus.sh)");
+        string dir = Directory.CreateTempSubdirectory("mbpty").FullName, a = dir + "/a", b = dir + "/b";
+        Start("/usr/bin/socat", $"pty,raw,echo=0,link={a}", $"pty,raw,echo=0,link={b}");
+        ServerFixture.WaitFor(() => File.Exists(a) && File.Exists(b), 5000, "pty pair");
+        Start("/usr/bin/python3", PeerScript, "rtu", b);
+        AddTag("mbS_u16", "InputRegister", 1, "UInt16", host: a, transport: "rtu:9600,8,N,1");
+        AddTag("mbS_i16", "HoldingRegister", 30, "Int16", host: a, transport: "rtu:9600,8,N,1");
+        WaitValue("mbS_u16", "1234", 20000);
+        Assert.Equal(200, _f.Call("POST", "/api/drivers/write/" + Id("mbS_i16"), new { value = "42" }).Status);
+        WaitValue("mbS_i16", "42");
+    }
 }
