@@ -115,6 +115,7 @@ public class ModbusTests : IDisposable
         AddTag("mbP_di", "DiscreteInput", 1, "Bool");
         AddTag("mbP_i16", "InputRegister", 0, "Int16");
         AddTag("mbP_u16", "InputRegister", 1, "UInt16");
+        AddTag("mbP_ba", "InputRegister", 1, "UInt16", new { ByteOrder = "BA" });
         AddTag("mbP_fABCD", "HoldingRegister", 0, "Float32", new { RegisterCount = 2, WordOrder = "ABCD", Scale = 2.0, Offset = 1.0 });
         AddTag("mbP_fCDAB", "HoldingRegister", 2, "Float32", new { RegisterCount = 2, WordOrder = "CDAB" });
         AddTag("mbP_fBADC", "HoldingRegister", 4, "Float32", new { RegisterCount = 2, WordOrder = "BADC" });
@@ -128,6 +129,7 @@ public class ModbusTests : IDisposable
         WaitValue("mbP_di", "True");
         WaitValue("mbP_i16", "-5");
         WaitValue("mbP_u16", "1234");
+        WaitValue("mbP_ba", "53764"); // 0x04D2 read byte-swapped
         WaitValue("mbP_fABCD", "4");
         foreach (var o in new[] { "CDAB", "BADC", "DCBA" }) WaitValue("mbP_f" + o, "1.5");
         WaitValue("mbP_i32", "-100000");
@@ -222,5 +224,15 @@ public class ModbusTests : IDisposable
         WaitValue("mbS_u16", "1234", 20000);
         Assert.Equal(200, _f.Call("POST", "/api/drivers/write/" + Id("mbS_i16"), new { value = "42" }).Status);
         WaitValue("mbS_i16", "42");
+    }
+
+    [Fact]
+    public void Register_count_follows_the_data_type_unless_given()
+    {
+        int Count(string type, int strLen = 0, int regs = 0)
+            => new DormeLor.Api.Models.ModbusTagConfig { DataType = type, StringLength = strLen, RegisterCount = regs }.GetEffectiveRegisterCount();
+        Assert.Equal(new[] { 1, 2, 2, 4, 3, 16, 1, 6 },
+            new[] { Count("int16"), Count("Float32"), Count("UInt32"), Count("Float64"), Count("String", 5), Count("String"),
+                    Count("unknown"), Count("Float32", regs: 6) });
     }
 }

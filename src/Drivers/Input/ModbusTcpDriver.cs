@@ -301,6 +301,7 @@ namespace DormeLor.Drivers.Input
             if (regs == null || string.IsNullOrEmpty(order)) return;
             switch (order.ToUpperInvariant())
             {
+                case "BA":
                 case "BADC":
                     for (int i = 0; i < regs.Length; i++)
                         regs[i] = (ushort)((regs[i] & 0xFF) << 8 | (regs[i] >> 8));
@@ -672,6 +673,7 @@ namespace DormeLor.Drivers.Input
 
             switch (order.ToUpperInvariant())
             {
+                case "BA":
                 case "BADC":
                     // Jen swap bytes per register
                     SwapBytes(regs);
