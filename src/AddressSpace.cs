@@ -458,11 +458,11 @@ namespace DormeLor
             // or number, so "VT_R8" or "5" also work.
             return normalized switch
             {
-                "float32" or "float" or "single" => VarEnum.VT_R4,
+                "float32" or "float" or "single" or "real" => VarEnum.VT_R4,
                 "float64" or "double" => VarEnum.VT_R8,
-                "integer" or "int32" or "int" or "long" => VarEnum.VT_I4,
+                "integer" or "int32" or "int" or "long" or "dint" => VarEnum.VT_I4,
                 "int16" or "short" => VarEnum.VT_I2,
-                "uint16" or "ushort" or "uint" => VarEnum.VT_UI2,
+                "uint16" or "ushort" or "uint" or "word" => VarEnum.VT_UI2,
                 "uint32" => VarEnum.VT_UI4,
                 "boolean" or "bool" => VarEnum.VT_BOOL,
                 "wstring" or "string" or "str" or "text" => VarEnum.VT_BSTR,

@@ -347,6 +347,8 @@ namespace DormeLor.Drivers
         /// Reload Siemens driveru bez restartu služby.
         /// Načte nově konfigurace z databáze a znovu sestaví spojení i s tagy.
         /// </summary>
+        private readonly object _siemensReloadLock = new object();
+
         public void ReloadSiemensDriver()
         {
             if (_db == null) { ConsoleLogger.Warn("[DriverManager] ReloadSiemensDriver: Database not initialized"); return; }
@@ -362,11 +364,14 @@ namespace DormeLor.Drivers
                     return;
                 }
 
-                // Načti spojení a tagy z databáze
-                var newConnections = BuildSiemensConnections();
-
-                // Reload bez restartu služby
-                siemensDriver.ReloadConnections(newConnections);
+                // Načti spojení a tagy z databáze a reload bez restartu služby. REST calls reload
+                // on background threads; one at a time, so an older read can't replace a newer one.
+                List<SiemensConnection> newConnections;
+                lock (_siemensReloadLock)
+                {
+                    newConnections = BuildSiemensConnections();
+                    siemensDriver.ReloadConnections(newConnections);
+                }
 
                 ConsoleLogger.Ok($"[DriverManager] Siemens driver reloaded: {newConnections.Count} connections, {newConnections.Sum(c => c.Tags.Count)} tags total");
             }
@@ -549,13 +554,11 @@ namespace DormeLor.Drivers
 
             // Adresy s prefixem %I/%Q/%M nebo I/Q/M
             if (upper.StartsWith("%I") || (upper.StartsWith("I") && upper.Length > 1 &&
-                (char.IsDigit(upper[1]) || upper[1] == 'W' || upper[1] == 'B' || upper[1] == 'X')))
+                (char.IsDigit(upper[1]) || upper[1] == 'W' || upper[1] == 'B' || upper[1] == 'X' || upper[1] == 'D')))
                 return SiemensArea.Input;
             if (upper.StartsWith("%Q") || (upper.StartsWith("Q") && upper.Length > 1 &&
-                (char.IsDigit(upper[1]) || upper[1] == 'W' || upper[1] == 'B' || upper[1] == 'X')))
+                (char.IsDigit(upper[1]) || upper[1] == 'W' || upper[1] == 'B' || upper[1] == 'X' || upper[1] == 'D')))
                 return SiemensArea.Output;
-            // A 'D' second letter is accepted only for M, so "MD20" gives Memory while "ID20"
-            // falls through to DB.
             if (upper.StartsWith("%M") || (upper.StartsWith("M") && upper.Length > 1 &&
                 (char.IsDigit(upper[1]) || upper[1] == 'W' || upper[1] == 'B' || upper[1] == 'X' || upper[1] == 'D')))
                 return SiemensArea.Memory;
