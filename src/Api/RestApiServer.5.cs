@@ -31,6 +31,9 @@ namespace DormeLor.Api
                 {
                     ConsoleLogger.Ok($"[RestAPI] Siemens connection {id} smazán");
                     _addressSpace?.ReloadFromDatabase();
+                    // The driver drops the deleted connection, in the background as on upsert.
+                    var dm = _driverManager;
+                    if (dm != null) Task.Run(() => dm.ReloadSiemensDriver());
                     SendJson(resp, 200, ToJson(new Dictionary<string, object> { { "success", true }, { "message", "Connection smazán" } }));
                 }
                 else
@@ -381,8 +384,9 @@ namespace DormeLor.Api
 
         private static string ProxyStatusByteToString(byte status)
         {
-            if ((status & 0x08) != 0 && (status & 0x40) == 0) return "Stop";
-            if ((status & 0x40) != 0) return "RUN";
+            // CPU mode byte of SZL 0x0424, as the driver reads it: 0x08 RUN, 0x04 STOP.
+            if (status == 0x04) return "Stop";
+            if (status == 0x08) return "RUN";
             return $"0x{status:X2}";
         }
     }
