@@ -150,12 +150,14 @@ public class CoreApiTests
         string machine = _s.Call("GET", "/api/machineid").Json.GetProperty("machineId").GetString();
         Assert.Contains(machine, _s.Call("GET", "/api/license/request").Body);
 
-        foreach (var forged in new[] { "garbage", "-----BEGIN INDUSTRY LICENSE-----\nid=X\ncustomer=Y\n-----END INDUSTRY LICENSE-----" })
-        {
-            var post = _s.Call("POST", "/api/license", forged);
-            Assert.Equal(400, post.Status);
-            Assert.False(post.Json.GetProperty("success").GetBoolean());
-        }
+        // An envelope whose signature is not the maker's is refused like plain garbage.
+        string forged = DormeLor.Config.Licensing.LicenseData.BuildEnvelope(
+            System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { LicenseId = "X", MachineId = machine, Customer = "Y" })),
+            System.Security.Cryptography.RandomNumberGenerator.GetBytes(64));
+        Assert.Equal(400, _s.Call("POST", "/api/license", "garbage").Status);
+        var post = _s.Call("POST", "/api/license", forged);
+        Assert.Equal(400, post.Status);
+        Assert.Contains("Neplatný podpis", post.Json.GetProperty("message").GetString());
         Assert.Equal(before.Json.GetProperty("status").GetString(), _s.Call("GET", "/api/license").Json.GetProperty("status").GetString());
         Assert.False(File.Exists(Path.Combine(_s.DataDir, "license.lic")));
         Assert.Equal(200, _s.Call("DELETE", "/api/license").Status);
