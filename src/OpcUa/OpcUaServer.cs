@@ -490,7 +490,7 @@ internal sealed class OpcUaServer
         e.NodeId(sessId);
         e.NodeId(authToken);
         e.Double(3_600_000);
-        e.ByteString(new byte[] { 0 });          // ServerNonce
+        e.ByteString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)); // ServerNonce
         e.ByteString(null);                      // ServerCertificate (anonymous, nepotřebujeme)
         // ServerEndpoints[1]
         e.Int32(1);
@@ -507,7 +507,7 @@ internal sealed class OpcUaServer
         var e = new UaEncoder();
         e.NodeId(UaNodeId.FromNumeric(0, 470)); // ActivateSessionResponse
         WriteResponseHeader(e, handle);
-        e.ByteString(new byte[] { 0 });        // ServerNonce
+        e.ByteString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)); // ServerNonce
         e.Int32(0);                            // Results count
         e.Int32(0);                            // DiagnosticInfos count
         SendMsg(conn, requestId, e.ToArray());
