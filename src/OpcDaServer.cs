@@ -190,8 +190,11 @@ namespace DormeLor
             // unknown handle still returns S_OK, with no log line.
             var groupName = _groups.ContainsKey(hServerGroup) ? _groups[hServerGroup].Name : "?";
             var clientName = _groups.ContainsKey(hServerGroup) ? _groups[hServerGroup].ClientName : "?";
-            if (_groups.Remove(hServerGroup))
+            if (_groups.Remove(hServerGroup, out var removed))
+            {
+                removed.Dispose();   // stops the group's timer, else it keeps calling OnDataChange
                 Log($"[OPC DA Wrapper] ▶ Disconnected: client='{clientName}' group='{groupName}'");
+            }
             return 0;
         }
 

@@ -117,6 +117,7 @@ namespace DormeLor
 
         internal EventLog EventLog;   // the service's event log; none outside the service manager
         public Api.RestApiServer ApiServer => _apiServer;
+        public MyOpcDaServer OpcDaServer => _server;
 
         public void Start(string serviceName)
         {
