@@ -803,6 +803,7 @@ internal sealed class OpcUaServer
 
     private void HandleCreateMonitoredItems(Conn conn, uint requestId, uint handle, UaDecoder d)
     {
+        _nodes.EnsureBuilt();
         uint subId = d.UInt32();
         d.Int32();                               // TimestampsToReturn
         int n = d.Int32(); if (n < 0) n = 0;
