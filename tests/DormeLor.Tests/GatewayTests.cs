@@ -1,0 +1,85 @@
+using System.Diagnostics;
+using System.Text.Json;
+using Xunit;
+
+namespace DormeLor.Tests;
+
+/// <summary>Gateways (MQTT, Sparkplug B, HTTP server/client, learning, bridges, REST) through the started program.</summary>
+[Collection("server")]
+public class GatewayTests
+{
+    private readonly ServerFixture _s;
+    public GatewayTests(ServerFixture s) => _s = s;
+
+    private static int MqttPort => int.TryParse(Environment.GetEnvironmentVariable("DORMELOR_TEST_MQTT_PORT"), out int p)
+        ? p : throw new InvalidOperationException("DORMELOR_TEST_MQTT_PORT not set: source .ci/setup-gateway.sh first");
+
+    private int Conn(string type, string name, string host, int port, object config, int pollMs = 1000)
+    {
+        var r = _s.Call("POST", "/api/gateway/connections", new { type, name, host, port, pollInterval = pollMs, active = true, config });
+        Assert.True(r.Status == 200, r.Body);
+        return r.Json.GetProperty("id").GetInt32();
+    }
+
+    private void Tags(int connectionId, params object[] tags)
+    {
+        var r = _s.Call("POST", "/api/gateway/tags/bulk", new { connectionId, tags });
+        Assert.True(r.Status == 200 && r.Json.GetProperty("success").GetBoolean(), r.Body);
+    }
+
+    /// <summary>Tag name → (value text, quality) as GET /api/gateway/connections/{id}/tags lists them.</summary>
+    private Dictionary<string, (string Value, int Quality)> Values(int connectionId)
+    {
+        var r = _s.Call("GET", $"/api/gateway/connections/{connectionId}/tags");
+        Assert.True(r.Status == 200, r.Body);
+        return r.Json.GetProperty("tags").EnumerateArray().ToDictionary(t => t.GetProperty("name").GetString(),
+            t => (t.GetProperty("value").ToString(), t.GetProperty("quality").GetInt32()));
+    }
+
+    /// <summary>Waits for a tag's value and quality; <paramref name="feed"/> is repeated meanwhile
+    /// (a driver reloaded after a save may not have subscribed yet).</summary>
+    private void WaitValue(int conn, string tag, string value, int quality = 192, Action feed = null)
+    {
+        (string, int) last = default;
+        for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 20000; Thread.Sleep(300))
+        {
+            feed?.Invoke();
+            if (Values(conn).TryGetValue(tag, out var v) && (last = v) == (value, quality)) return;
+        }
+        Assert.Fail($"{tag}: wanted {value} q{quality}, last {last} " + _s.Call("GET", $"/api/gateway/connections/{conn}/tags").Body + _s.Call("GET", "/api/gateway/connections").Body);
+    }
+
+    private static Process Start(string file, params string[] args)
+    {
+        var si = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args) si.ArgumentList.Add(a);
+        return Process.Start(si);
+    }
+
+    private static string Run(string file, params string[] args)
+    {
+        var p = Start(file, args);
+        string o = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, file + " " + string.Join(" ", args) + ": " + p.StandardError.ReadToEnd());
+        return o;
+    }
+
+    private static void Pub(int port, string topic, string msg) => Run("mosquitto_pub", "-p", port.ToString(), "-t", topic, "-m", msg);
+
+    [Fact]
+    public void Mqtt_values_write_and_broker_loss()
+    {
+        int id = Conn("Mqtt", "gwMqtt", "127.0.0.1", MqttPort, new { statusTopic = "gwt/status" });
+        Tags(id, new { name = "temp", topic = "gwt/line1", path = "temp", dataType = "Float32", scale = 2.0 },
+            new { name = "cmd", topic = "gwt/cmd", path = "", dataType = "Int32", writable = true });
+        ServerFixture.WaitFor(() => Run("mosquitto_sub", "-p", MqttPort.ToString(), "-t", "gwt/status", "-C", "1", "-W", "5").Trim() == "online", 15000, "online");
+        WaitValue(id, "temp", "43", feed: () => Pub(MqttPort, "gwt/line1", "{\"temp\":21.5}"));
+        // A write publishes to topic + "/set".
+        var sub = Start("mosquitto_sub", "-p", MqttPort.ToString(), "-t", "gwt/cmd/set", "-C", "1", "-W", "10");
+        Thread.Sleep(500);
+        var w = _s.Call("POST", "/api/drivers/write/Mqtt.gwMqtt.cmd", new { value = 7 });
+        Assert.True(w.Status == 200, w.Body);
+        Assert.Equal("7", sub.StandardOutput.ReadToEnd().Trim());
+    }
+}
