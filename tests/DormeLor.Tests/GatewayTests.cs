@@ -81,5 +81,54 @@ public class GatewayTests
         var w = _s.Call("POST", "/api/drivers/write/Mqtt.gwMqtt.cmd", new { value = 7 });
         Assert.True(w.Status == 200, w.Body);
         Assert.Equal("7", sub.StandardOutput.ReadToEnd().Trim());
+
+        // Broker gone → communication-failure quality; back → reconnect and values again.
+        int port = ServerFixture.FreePort();
+        string conf = Path.Combine(_s.DataDir, "mq.conf");
+        File.WriteAllText(conf, $"listener {port} 127.0.0.1\nallow_anonymous true\n");
+        string bin = Environment.GetEnvironmentVariable("DORMELOR_TEST_MOSQUITTO") ?? throw new InvalidOperationException("DORMELOR_TEST_MOSQUITTO not set");
+        var broker = Start(bin, "-c", conf);
+        try
+        {
+            int id2 = Conn("Mqtt", "gwMqttLoss", "127.0.0.1", port, new { });
+            Tags(id2, new { name = "t", topic = "gwt/loss", dataType = "Int32" });
+            WaitValue(id2, "t", "1", feed: () => Pub(port, "gwt/loss", "1"));
+            broker.Kill();
+            broker.WaitForExit();
+            WaitValue(id2, "t", "1", 24);
+            broker = Start(bin, "-c", conf);
+            WaitValue(id2, "t", "2", feed: () => { try { Pub(port, "gwt/loss", "2"); } catch { } });
+        }
+        finally { broker.Kill(); }
+    }
+
+    private ServerFixture.Reply Device(string method, int port, string path, string body, string contentType, string token)
+    {
+        var msg = new HttpRequestMessage(new HttpMethod(method), $"http://127.0.0.1:{port}{path}");
+        if (body != null) msg.Content = new StringContent(body, System.Text.Encoding.UTF8, contentType);
+        if (token != null) msg.Headers.Add("Authorization", "Bearer " + token);
+        using var r = _s.Http.Send(msg);
+        return new ServerFixture.Reply((int)r.StatusCode, r.Content.ReadAsStringAsync().Result, null);
+    }
+
+    [Fact]
+    public void HttpServer_takes_json_and_csv_with_token_and_serves_values()
+    {
+        int port = ServerFixture.FreePort();
+        int id = Conn("HttpServer", "gwHs", "/dev", port, new { path = "/dev", token = "s3cret", staleSec = 2 });
+        Tags(id, new { name = "temp", path = "temp", dataType = "Float64" },
+            new { name = "b", topic = "csv", path = "b", dataType = "Int32", format = "csv" });
+        ServerFixture.WaitFor(() => { try { return Device("POST", port, "/dev", "{}", "application/json", null).Status == 401; } catch { return false; } },
+            15000, "listener");
+        Assert.Equal(200, Device("POST", port, "/dev", "{\"temp\":21.5}", "application/json", "s3cret").Status);
+        Assert.Equal(200, Device("PUT", port, "/dev/csv", "a;b\n1;2\n3;4\n", "text/csv", "s3cret").Status);
+        var v = Values(id);
+        Assert.Equal(("21.5", 192), v["temp"]);
+        Assert.Equal(("4", 192), v["b"]);
+        var get = Device("GET", port, "/dev", null, null, "s3cret");
+        Assert.Equal(21.5, get.Json.GetProperty("temp").GetDouble());
+        Assert.Equal(4, get.Json.GetProperty("b").GetInt32());
+        // No data for staleSec: the value stays but loses Good quality.
+        ServerFixture.WaitFor(() => Values(id)["temp"].Quality != 192, 8000, "stale");
     }
 }
