@@ -131,4 +131,40 @@ public class GatewayTests
         // No data for staleSec: the value stays but loses Good quality.
         ServerFixture.WaitFor(() => Values(id)["temp"].Quality != 192, 8000, "stale");
     }
+
+    [Fact]
+    public void HttpClient_polls_writes_and_marks_unreachable()
+    {
+        int port = ServerFixture.FreePort();
+        var written = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        using var server = new System.Net.HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        _ = Task.Run(() =>
+        {
+            while (server.IsListening)
+            {
+                System.Net.HttpListenerContext ctx;
+                try { ctx = server.GetContext(); } catch { return; }
+                string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
+                if (ctx.Request.HttpMethod == "PUT") written.Enqueue(ctx.Request.Url.AbsolutePath + " " + body);
+                var reply = System.Text.Encoding.UTF8.GetBytes(ctx.Request.Url.AbsolutePath == "/api/data" ? "{\"m\":{\"x\":5}}" : "{}");
+                ctx.Response.ContentType = "application/json";
+                ctx.Response.OutputStream.Write(reply);
+                ctx.Response.Close();
+            }
+        });
+        int id = Conn("Http", "gwHc", "", 0, new { url = $"http://127.0.0.1:{port}/api" }, 200);
+        Tags(id, new { name = "x", topic = "data", path = "m.x", dataType = "Int32", writable = true,
+            writeMethod = "PUT", writeUrl = "set/{name}", writeBody = "{\"v\":{value}}" });
+        WaitValue(id, "x", "5");
+        var w = _s.Call("POST", "/api/drivers/write/Http.gwHc.x", new { value = 9 });
+        Assert.True(w.Status == 200, w.Body);
+        Assert.Contains("/api/set/x {\"v\":9}", written);
+
+        server.Stop();
+        WaitValue(id, "x", "5", 24);
+        Assert.Contains(_s.Call("GET", "/api/gateway/connections").Json.GetProperty("connections").EnumerateArray(),
+            c => c.GetProperty("id").GetInt32() == id && c.GetProperty("status").GetString() == "error");
+    }
 }
