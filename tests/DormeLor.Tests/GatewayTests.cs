@@ -167,4 +167,39 @@ public class GatewayTests
         Assert.Contains(_s.Call("GET", "/api/gateway/connections").Json.GetProperty("connections").EnumerateArray(),
             c => c.GetProperty("id").GetInt32() == id && c.GetProperty("status").GetString() == "error");
     }
+
+    [Fact]
+    public void Rest_lists_saves_previews_and_deletes_without_echoing_secrets()
+    {
+        int id = Conn("Http", "gwRest", "", 0, new { url = "http://127.0.0.1:1/api", token = "tok-secret" }, 60000);
+        JsonElement Listed() => _s.Call("GET", "/api/gateway/connections").Json.GetProperty("connections").EnumerateArray()
+            .FirstOrDefault(c => c.GetProperty("id").GetInt32() == id);
+        var listed = _s.Call("GET", "/api/gateway/connections");
+        Assert.DoesNotContain("tok-secret", listed.Body);
+        Assert.True(Listed().GetProperty("config").GetProperty("hasToken").GetBoolean());
+        // A save with the secret left empty keeps it.
+        var again = _s.Call("POST", "/api/gateway/connections", new { id, type = "Http", name = "gwRest", config = new { url = "http://127.0.0.1:1/api", token = "" } });
+        Assert.True(again.Status == 200, again.Body);
+        Assert.True(Listed().GetProperty("config").GetProperty("hasToken").GetBoolean());
+
+        var tag = _s.Call("POST", "/api/gateway/tags", new { connectionId = id, name = "lt", topic = "legacy/v", path = "v" });
+        Assert.True(tag.Status == 200, tag.Body);
+        int tagId = tag.Json.GetProperty("saved")[0].GetProperty("id").GetInt32();
+        var legacy = _s.Call("GET", "/api/drivers/http/tags");
+        Assert.Contains("Http.gwRest.lt", legacy.Body);
+        Assert.Contains("legacy/v", legacy.Body);
+
+        var prev = _s.Call("POST", "/api/gateway/preview", new { type = "Http", body = "{\"a\":{\"b\":[1,2.5]}}",
+            tests = new[] { new { name = "t", path = "a.b[-1]" } } });
+        Assert.True(prev.Status == 200, prev.Body);
+        Assert.Contains(prev.Json.GetProperty("entries").EnumerateArray(),
+            e => e.GetProperty("path").GetString() == "a.b[1]" && e.GetProperty("value").GetString() == "2.5");
+        Assert.Contains("2.5", prev.Json.GetProperty("tests").ToString());
+
+        Assert.Equal(200, _s.Call("DELETE", $"/api/gateway/tags/{tagId}").Status);
+        Assert.Empty(Values(id));
+        Assert.Equal(200, _s.Call("DELETE", $"/api/gateway/connections/{id}").Status);
+        Assert.Equal(JsonValueKind.Undefined, Listed().ValueKind);
+        Assert.Equal(404, _s.Call("GET", "/api/gateway/nothing").Status);
+    }
 }
