@@ -202,4 +202,63 @@ public class GatewayTests
         Assert.Equal(JsonValueKind.Undefined, Listed().ValueKind);
         Assert.Equal(404, _s.Call("GET", "/api/gateway/nothing").Status);
     }
+
+    /// <summary>A Sparkplug B payload (protobuf) as an edge node sends it: metrics of (name, alias, datatype, value).</summary>
+    private static byte[] SpPayload(ulong seq, params (string Name, ulong Alias, uint Type, object Value)[] metrics)
+    {
+        var o = new MemoryStream();
+        void Var(Stream s, ulong v) { for (; v >= 0x80; v >>= 7) s.WriteByte((byte)(v | 0x80)); s.WriteByte((byte)v); }
+        void Bytes(Stream s, int field, byte[] b) { Var(s, (ulong)(field << 3 | 2)); Var(s, (ulong)b.Length); s.Write(b); }
+        Var(o, 1 << 3); Var(o, 1700000000000);
+        foreach (var m in metrics)
+        {
+            var ms = new MemoryStream();
+            if (m.Name != null) Bytes(ms, 1, System.Text.Encoding.UTF8.GetBytes(m.Name));
+            Var(ms, 2 << 3); Var(ms, m.Alias);
+            Var(ms, 4 << 3); Var(ms, m.Type);
+            switch (m.Value)
+            {
+                case float f: Var(ms, 12 << 3 | 5); ms.Write(BitConverter.GetBytes(f)); break;
+                case double d: Var(ms, 13 << 3 | 1); ms.Write(BitConverter.GetBytes(d)); break;
+                case bool b: Var(ms, 14 << 3); Var(ms, b ? 1UL : 0); break;
+                case string t: Bytes(ms, 15, System.Text.Encoding.UTF8.GetBytes(t)); break;
+                case int i: Var(ms, 10 << 3); Var(ms, (uint)i); break;
+                default: Var(ms, 11 << 3); Var(ms, Convert.ToUInt64(m.Value)); break;
+            }
+            Bytes(o, 2, ms.ToArray());
+        }
+        Var(o, 3 << 3); Var(o, seq);
+        return o.ToArray();
+    }
+
+    private void PubBytes(string topic, byte[] payload)
+    {
+        string f = Path.Combine(_s.DataDir, Guid.NewGuid().ToString("N"));
+        File.WriteAllBytes(f, payload);
+        Run("mosquitto_pub", "-p", MqttPort.ToString(), "-t", topic, "-f", f);
+    }
+
+    [Fact]
+    public void Sparkplug_births_and_data_give_values_and_write_goes_out_as_dcmd()
+    {
+        int id = Conn("Mqtt", "gwSp", "127.0.0.1", MqttPort, new { format = "sparkplug" });
+        Tags(id, new { name = "temp", topic = "spBv1.0/G1/+/E1", path = "Temp", dataType = "Float64" },
+            new { name = "speed", topic = "spBv1.0/G1/+/E1/D1", path = "[\"Motor/Speed\"]", dataType = "Float32", writable = true });
+        WaitValue(id, "speed", "3.25", feed: () =>
+        {
+            PubBytes("spBv1.0/G1/NBIRTH/E1", SpPayload(0, ("bdSeq", 0, 8, 0UL), ("Temp", 1, 10, 20.5)));
+            PubBytes("spBv1.0/G1/DBIRTH/E1/D1", SpPayload(1, ("Motor/Speed", 2, 9, 1.5f)));
+            PubBytes("spBv1.0/G1/DDATA/E1/D1", SpPayload(2, (null, 2, 9, 3.25f)));
+        });
+        Assert.Equal(("20.5", 192), Values(id)["temp"]);
+
+        var sub = Start("mosquitto_sub", "-p", MqttPort.ToString(), "-t", "spBv1.0/G1/DCMD/E1/D1", "-C", "1", "-W", "10", "-F", "%x");
+        Thread.Sleep(500);
+        var w = _s.Call("POST", "/api/drivers/write/Mqtt.gwSp.speed", new { value = 9 });
+        Assert.True(w.Status == 200, w.Body);
+        var cmd = DormeLor.Drivers.Gateway.Sparkplug.Decode(Convert.FromHexString(sub.StandardOutput.ReadToEnd().Trim()), out _, out var err);
+        Assert.True(cmd != null, err);
+        Assert.Equal("Motor/Speed", cmd[0].Name);
+        Assert.Equal(9.0, Convert.ToDouble(cmd[0].Value));
+    }
 }
