@@ -260,5 +260,12 @@ public class GatewayTests
         Assert.True(cmd != null, err);
         Assert.Equal("Motor/Speed", cmd[0].Name);
         Assert.Equal(9.0, Convert.ToDouble(cmd[0].Value));
+
+        // An alias never born asks the node for a rebirth.
+        sub = Start("mosquitto_sub", "-p", MqttPort.ToString(), "-t", "spBv1.0/G1/NCMD/E1", "-C", "1", "-W", "10", "-F", "%x");
+        Thread.Sleep(500);
+        PubBytes("spBv1.0/G1/DDATA/E1/D1", SpPayload(3, (null, 99, 9, 1f)));
+        cmd = DormeLor.Drivers.Gateway.Sparkplug.Decode(Convert.FromHexString(sub.StandardOutput.ReadToEnd().Trim()), out _, out _);
+        Assert.Equal("Node Control/Rebirth", cmd[0].Name);
     }
 }
