@@ -268,4 +268,18 @@ public class GatewayTests
         cmd = DormeLor.Drivers.Gateway.Sparkplug.Decode(Convert.FromHexString(sub.StandardOutput.ReadToEnd().Trim()), out _, out _);
         Assert.Equal("Node Control/Rebirth", cmd[0].Name);
     }
+
+    [Fact]
+    public void Learning_creates_tags_up_to_the_limit_that_keep_reading_text()
+    {
+        int port = ServerFixture.FreePort();
+        int id = Conn("HttpServer", "gwLearn", "/learn", port, new { path = "/learn", autoTags = true, maxAutoTags = 2, format = "text" });
+        ServerFixture.WaitFor(() => { try { return Device("POST", port, "/learn", "temp: 21\nhum: 40\npress: 1000", "text/plain", null).Status == 200; } catch { return false; } },
+            15000, "listener");
+        ServerFixture.WaitFor(() => Values(id).Count == 2, 5000, "learned tags");
+        Assert.Equal(200, Device("POST", port, "/learn", "temp: 22\nhum: 41\npress: 1001", "text/plain", null).Status);
+        var v = Values(id);
+        Assert.Equal(2, v.Count);
+        Assert.Equal(new[] { ("22", 192), ("41", 192) }, v.Values.OrderBy(x => x.Value));
+    }
 }
