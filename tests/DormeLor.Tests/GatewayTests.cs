@@ -282,4 +282,27 @@ public class GatewayTests
         Assert.Equal(2, v.Count);
         Assert.Equal(new[] { ("22", 192), ("41", 192) }, v.Values.OrderBy(x => x.Value));
     }
+
+    [Fact]
+    public void Bridge_copies_a_scaled_source_to_a_device_owned_target()
+    {
+        int port = ServerFixture.FreePort();
+        int src = Conn("HttpServer", "gwBrSrc", "/br", port, new { path = "/br" });
+        Tags(src, new { name = "in", path = "v", dataType = "Float64" });
+        int dst = Conn("Mqtt", "gwBrDst", "127.0.0.1", MqttPort, new { });
+        Tags(dst, new { name = "out", topic = "gwt/bridge", dataType = "Float64", writable = true });
+        var items = _s.Call("GET", "/api/gateway/items");
+        Assert.Contains("Mqtt.gwBrDst.out", items.Body);
+        var b = _s.Call("POST", "/api/gateway/bridges", new { source = "HttpServer.gwBrSrc.in", target = "Mqtt.gwBrDst.out", scale = 2, offset = 1 });
+        Assert.True(b.Status == 200, b.Body);
+        Assert.Contains("HttpServer.gwBrSrc.in", _s.Call("GET", "/api/gateway/bridges").Body);
+
+        ServerFixture.WaitFor(() => _s.Call("GET", "/api/gateway/connections").Json.GetProperty("connections").EnumerateArray()
+            .Any(c => c.GetProperty("id").GetInt32() == dst && c.GetProperty("status").GetString() == "running"), 15000, "broker connection");
+        var sub = Start("mosquitto_sub", "-p", MqttPort.ToString(), "-t", "gwt/bridge/set", "-C", "1", "-W", "15");
+        Thread.Sleep(1000);
+        ServerFixture.WaitFor(() => { try { return Device("POST", port, "/br", "{\"v\":10}", "application/json", null).Status == 200; } catch { return false; } },
+            15000, "listener");
+        Assert.Equal("21", sub.StandardOutput.ReadToEnd().Trim());
+    }
 }
