@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
+using System.Runtime.InteropServices;
+using DormeLor.Drivers.Gateway;
 using Xunit;
 
 namespace DormeLor.Tests;
@@ -204,7 +206,7 @@ public class GatewayTests
     }
 
     /// <summary>A Sparkplug B payload (protobuf) as an edge node sends it: metrics of (name, alias, datatype, value).</summary>
-    private static byte[] SpPayload(ulong seq, params (string Name, ulong Alias, uint Type, object Value)[] metrics)
+    internal static byte[] SpPayload(ulong seq, params (string Name, ulong Alias, uint Type, object Value)[] metrics)
     {
         var o = new MemoryStream();
         void Var(Stream s, ulong v) { for (; v >= 0x80; v >>= 7) s.WriteByte((byte)(v | 0x80)); s.WriteByte((byte)v); }
@@ -256,7 +258,7 @@ public class GatewayTests
         Thread.Sleep(500);
         var w = _s.Call("POST", "/api/drivers/write/Mqtt.gwSp.speed", new { value = 9 });
         Assert.True(w.Status == 200, w.Body);
-        var cmd = DormeLor.Drivers.Gateway.Sparkplug.Decode(Convert.FromHexString(sub.StandardOutput.ReadToEnd().Trim()), out _, out var err);
+        var cmd = Sparkplug.Decode(Convert.FromHexString(sub.StandardOutput.ReadToEnd().Trim()), out _, out var err);
         Assert.True(cmd != null, err);
         Assert.Equal("Motor/Speed", cmd[0].Name);
         Assert.Equal(9.0, Convert.ToDouble(cmd[0].Value));
@@ -265,7 +267,7 @@ public class GatewayTests
         sub = Start("mosquitto_sub", "-p", MqttPort.ToString(), "-t", "spBv1.0/G1/NCMD/E1", "-C", "1", "-W", "10", "-F", "%x");
         Thread.Sleep(500);
         PubBytes("spBv1.0/G1/DDATA/E1/D1", SpPayload(3, (null, 99, 9, 1f)));
-        cmd = DormeLor.Drivers.Gateway.Sparkplug.Decode(Convert.FromHexString(sub.StandardOutput.ReadToEnd().Trim()), out _, out _);
+        cmd = Sparkplug.Decode(Convert.FromHexString(sub.StandardOutput.ReadToEnd().Trim()), out _, out _);
         Assert.Equal("Node Control/Rebirth", cmd[0].Name);
     }
 
@@ -304,5 +306,77 @@ public class GatewayTests
         ServerFixture.WaitFor(() => { try { return Device("POST", port, "/br", "{\"v\":10}", "application/json", null).Status == 200; } catch { return false; } },
             15000, "listener");
         Assert.Equal("21", sub.StandardOutput.ReadToEnd().Trim());
+    }
+}
+
+/// <summary>The payload rules the gateway jobs rest on: paths per format, value conversion, Sparkplug decoding.</summary>
+public class GatewayPayloadRuleTests
+{
+    [Theory]
+    [InlineData("auto", "{\"a\":{\"b\":[1,{\"v\":7}]}}", "a.b[-1].v", "7")]
+    [InlineData("json", "{\"items\":[{\"name\":\"x\",\"v\":3},{\"name\":\"y\",\"v\":4}]}", "items[@name=\"y\"].v", "4")]
+    [InlineData("auto", "<r xmlns=\"urn:x\"><s id=\"9\">5</s></r>", "s/@id", "9")]
+    [InlineData("auto", "<r><s>5</s></r>", "/r/s", "5")]
+    [InlineData("auto", "a=1&b=two%20words", "b", "two words")]
+    [InlineData("csv", "t;v\n1;2\n3;4", "v@1", "2")]
+    [InlineData("auto", "t;v\n1;2\n3;4", "#2", "4")]
+    [InlineData("csv", "k;x\nalpha;5\nbeta;6", "x@beta", "6")]
+    [InlineData("text", "T: 21.5 C\nstate RUN", "T:\\s*(?<v>[\\d.]+)", "21.5")]
+    [InlineData("text", "T: 21.5 C\nstate RUN", "line:-1", "state RUN")]
+    public void Payload_path_reads_the_value_per_format(string format, string body, string path, string expected)
+    {
+        var p = Payload.Parse(body, Payload.ParseFormat(format), "", out var err);
+        Assert.True(p != null, err);
+        Assert.True(p.TryGet(path, out var v, out err), err);
+        Assert.Equal(expected, Payload.ToText(v));
+    }
+
+    [Fact]
+    public void Payload_refuses_objects_and_missing_paths_and_flattens_odd_names()
+    {
+        var p = Payload.Parse("{\"a\":{\"b\":1},\"Motor/Speed\":2}", PayloadFormat.Auto, "", out _);
+        Assert.False(p.TryGet("a", out _, out _));
+        Assert.False(p.TryGet("zz", out _, out _));
+        Assert.Contains(p.Flatten(), kv => kv.Key == "[\"Motor/Speed\"]" && Payload.ToText(kv.Value) == "2");
+        Assert.Null(Payload.Parse("{bad", PayloadFormat.Json, "", out var err));
+        Assert.NotNull(err);
+    }
+
+    [Theory]
+    [InlineData("523", "Int16", 0.1, -40, null, "12")]
+    [InlineData("2,5 m/s", "Float64", 1, 0, null, "2.5")]
+    [InlineData("0x1F", "Int32", 1, 0, null, "31")]
+    [InlineData("-5", "UInt16", 1, 0, null, "0")]
+    [InlineData("on", "Int32", 10, 0, null, "10")]
+    [InlineData("RUN", "Bool", 1, 0, "RUN=1;*=0", "True")]
+    [InlineData("IDLE", "Bool", 1, 0, "RUN=1;*=0", "False")]
+    [InlineData("abc", "Int32", 1, 0, null, null)]
+    public void Value_conversion_maps_parses_scales_and_clamps(string raw, string type, double scale, double offset, string map, string expected)
+    {
+        var tag = new GatewayTag { Type = ValueConverter.ParseType(type), Scale = scale, Offset = offset, Map = ValueConverter.ParseMap(map) };
+        bool ok = ValueConverter.TryConvert(raw, tag, out var result, out var err);
+        Assert.Equal(expected != null, ok);
+        if (ok) Assert.Equal(expected, Convert.ToString(result, System.Globalization.CultureInfo.InvariantCulture));
+        else Assert.NotNull(err);
+    }
+
+    [Fact]
+    public void Device_text_undoes_the_scale()
+    {
+        Assert.Equal("523", ValueConverter.ToDeviceText(12.3, new GatewayTag { Type = VarEnum.VT_I2, Scale = 0.1, Offset = -40 }));
+        Assert.Equal("true", ValueConverter.ToDeviceText("on", new GatewayTag { Type = VarEnum.VT_BOOL }));
+    }
+
+    [Fact]
+    public void Sparkplug_decodes_a_birth_and_data_with_their_types()
+    {
+        var birth = Sparkplug.Decode(GatewayTests.SpPayload(0, ("bdSeq", 0, 8, 3UL), ("Neg", 1, 3, -5), ("Big", 2, 4, 1L << 40),
+            ("Flag", 3, 11, true), ("Name", 4, 12, "pump"), ("F", 5, 9, 1.5f), ("D", 6, 10, 2.25), ("At", 7, 13, 1700000000000UL)), out var seq, out var err);
+        Assert.True(birth != null, err);
+        Assert.Equal(0UL, seq);
+        Assert.Equal(new object[] { 3UL, -5L, 1L << 40, true, "pump", 1.5, 2.25, "2023-11-14T22:13:20.000Z" }, birth.Select(m => m.Value));
+        var data = Sparkplug.Decode(GatewayTests.SpPayload(7, (null, 2, 4, 42L)), out seq, out _);
+        Assert.Equal((7UL, (ulong?)2, (object)42L), (seq.Value, data[0].Alias, data[0].Value));
+        Assert.Null(Sparkplug.Decode(new byte[] { 0x12, 0x09, 0x01 }, out _, out err));
     }
 }
