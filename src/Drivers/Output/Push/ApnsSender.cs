@@ -19,6 +19,8 @@ namespace DormeLor.Drivers.Output.Push
         public const string ProductionHost = "https://api.push.apple.com";
         public const string SandboxHost    = "https://api.sandbox.push.apple.com";
 
+        // Null keeps the system's certificate check; only tests set it, to trust an APNs stand-in.
+        internal static System.Net.Security.RemoteCertificateValidationCallback ServerCertCheck;
         private readonly string _teamId;
         private readonly string _keyId;
         private readonly ECDsa  _key;
@@ -72,7 +74,8 @@ namespace DormeLor.Drivers.Output.Push
                 PooledConnectionLifetime     = TimeSpan.FromMinutes(30),
                 PooledConnectionIdleTimeout  = TimeSpan.FromMinutes(10),
                 EnableMultipleHttp2Connections = true,
-                ConnectTimeout               = TimeSpan.FromSeconds(10)
+                ConnectTimeout               = TimeSpan.FromSeconds(10),
+                SslOptions = { RemoteCertificateValidationCallback = ServerCertCheck }
             };
             // The 20 s timeout bounds the whole request, and ConnectTimeout bounds only the
             // connect phase. The client is owned here and released in Dispose.
@@ -134,7 +137,7 @@ namespace DormeLor.Drivers.Output.Push
         /// </summary>
         private PushResult SendOnce(PushMessage m, bool newJwt, System.Threading.CancellationToken ct)
         {
-            string host = string.Equals(m.Environment, "production", StringComparison.OrdinalIgnoreCase) ? ProductionHost : SandboxHost;
+            string host = System.Environment.GetEnvironmentVariable("DORMELOR_APNS_URL") ?? (string.Equals(m.Environment, "production", StringComparison.OrdinalIgnoreCase) ? ProductionHost : SandboxHost);
             try
             {
                 using (var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, host + "/3/device/" + m.Token))
