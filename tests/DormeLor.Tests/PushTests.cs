@@ -20,7 +20,9 @@ public class PushTests
     private readonly ServerFixture _s;
     public PushTests(ServerFixture s) => _s = s;
 
-    private static WebApplication StartApns(ECDsa key, int port)
+    private readonly System.Collections.Concurrent.ConcurrentQueue<string> _collapseIds = new();
+
+    private WebApplication StartApns(ECDsa key, int port)
     {
         using var ec = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var req = new CertificateRequest("CN=localhost", ec, HashAlgorithmName.SHA256);
@@ -36,6 +38,7 @@ public class PushTests
                 return Results.Json(new { reason = "InvalidProviderToken" }, statusCode: 403);
             if (token[0] == 'b') return Results.Json(new { reason = "BadDeviceToken" }, statusCode: 400);
             if (token[0] == '4') return Results.Json(new { reason = "Unregistered", timestamp = 1 }, statusCode: 410);
+            _collapseIds.Enqueue(c.Request.Headers["apns-collapse-id"].ToString());
             c.Response.Headers["apns-id"] = "apns-" + token[..8];
             return Results.Ok();
         });
@@ -100,6 +103,14 @@ public class PushTests
             long id = DeviceId(other);
             Assert.Equal(200, _s.Call("DELETE", "/api/settings/push/devices/" + id).Status);
             Assert.Equal(404, _s.Call("DELETE", "/api/settings/push/devices/" + id).Status);
+
+            // Alarm events: a SET below minLevel and an ACK with onAck off send nothing; SET at the level and CLEAR do.
+            Assert.Equal(200, _s.Call("PUT", "/api/settings/push", new { minLevel = 2, onAck = false, onClear = true }).Status);
+            string n = Guid.NewGuid().ToString("N")[..6];
+            foreach (var (kind, level) in new[] { ("SET", 1), ("ACK", 2), ("SET", 2), ("CLEAR", 2) })
+                PushService.Enqueue(new PushService.AlarmEvent { Kind = kind, Level = level, ItemId = n + kind + level, Name = "P", Value = 1 });
+            ServerFixture.WaitFor(() => _collapseIds.Contains(n + "CLEAR2"), 10000, "the CLEAR push");
+            Assert.Equal(new[] { n + "SET2", n + "CLEAR2" }, _collapseIds.Where(x => x.StartsWith(n)));
         }
         finally { _s.Call("PUT", "/api/settings/push", new { enabled = false }); }
     }
