@@ -96,20 +96,13 @@ public class TimeSyncTests : IDisposable
     }
 
     [Fact]
-    public void Sync_publishes_offset_tags_and_marks_clock_by_the_limit()
+    public void Lying_or_unsynchronised_server_is_reported_and_clock_unverified()
     {
-        _ntp.SkewMs = 40;
-        _s.Call("PUT", "/api/settings/ntp", new { enabled = true, servers = _ntp.Address, maxOffsetMs = 1000, correctTimestamps = false });
-        ServerFixture.WaitFor(() => Tag("Server.TimeSyncOk").ValueKind == JsonValueKind.True, what: "TimeSyncOk");
-        Assert.InRange(Tag("Server.TimeOffsetMs").GetDouble(), 0, 140);
-        Assert.Equal(2, Tag("Server.NtpStratum").GetInt32());
-        Assert.False(ServerClock.TimeUnverified);
-
         // Too far off without correction: synced but not ok, clock unverified.
         _ntp.SkewMs = 5000;
-        _s.Call("PUT", "/api/settings/ntp", new { maxOffsetMs = 1000 });
-        ServerFixture.WaitFor(() => ServerClock.TimeUnverified, what: "unverified");
+        _s.Call("PUT", "/api/settings/ntp", new { enabled = true, servers = _ntp.Address, maxOffsetMs = 1000, correctTimestamps = false });
         ServerFixture.WaitFor(() => Tag("Server.TimeOffsetMs").GetDouble() > 4900, what: "offset tag");
+        Assert.True(ServerClock.TimeUnverified);
         Assert.Equal(JsonValueKind.False, Tag("Server.TimeSyncOk").ValueKind);
 
         // An unsynchronised server is reported; the last good offset stays on the tag.
@@ -119,6 +112,18 @@ public class TimeSyncTests : IDisposable
         Assert.Equal(JsonValueKind.False, Tag("Server.NtpOnline").ValueKind);
         var last = _s.Call("GET", "/api/settings/ntp").Json.GetProperty("last");
         Assert.False(last.GetProperty("success").GetBoolean());
+    }
+
+    [Fact]
+    public void Chrony_on_this_machine_syncs_the_clock()
+    {
+        string port = Environment.GetEnvironmentVariable("DORMELOR_TEST_NTP_PORT");
+        Assert.False(string.IsNullOrEmpty(port), "DORMELOR_TEST_NTP_PORT unset: source .ci/setup-time.sh (chrony)");
+        _s.Call("PUT", "/api/settings/ntp", new { enabled = true, servers = "127.0.0.1:" + port, maxOffsetMs = 1000, correctTimestamps = false });
+        ServerFixture.WaitFor(() => Tag("Server.NtpServer").GetString().Contains(port) && Tag("Server.TimeSyncOk").ValueKind == JsonValueKind.True, what: "chrony sync");
+        Assert.Equal(8, Tag("Server.NtpStratum").GetInt32());
+        Assert.InRange(Tag("Server.TimeOffsetMs").GetDouble(), -50, 50);
+        Assert.False(ServerClock.TimeUnverified);
     }
 
     [Fact]
