@@ -1,7 +1,63 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using Xunit;
 
 namespace DormeLor.Tests;
+
+/// <summary>
+/// Stand-in for a Modbus TCP device: holding registers on loopback, answering FC3 (read),
+/// FC6 and FC16 (write) in MBAP frames.
+/// </summary>
+public sealed class FakeModbusDevice : IDisposable
+{
+    private readonly TcpListener _l = new(IPAddress.Loopback, 0);
+    public readonly ushort[] Regs = new ushort[64];
+    public int Port => ((IPEndPoint)_l.LocalEndpoint).Port;
+
+    public FakeModbusDevice()
+    {
+        _l.Start();
+        new Thread(() => { try { while (true) { var c = _l.AcceptTcpClient(); new Thread(() => Serve(c)) { IsBackground = true }.Start(); } } catch (SocketException) { } })
+            { IsBackground = true }.Start();
+    }
+
+    private void Serve(TcpClient c)
+    {
+        using var s = c.GetStream();
+        var h = new byte[7];
+        try
+        {
+            while (true)
+            {
+                s.ReadExactly(h);
+                var pdu = new byte[(h[4] << 8 | h[5]) - 1];
+                s.ReadExactly(pdu);
+                int a = pdu[1] << 8 | pdu[2], n = pdu[3] << 8 | pdu[4];
+                byte[] resp;
+                lock (Regs)
+                    if (pdu[0] == 3)
+                    {
+                        resp = new byte[2 + 2 * n]; resp[0] = 3; resp[1] = (byte)(2 * n);
+                        for (int i = 0; i < n; i++) { resp[2 + 2 * i] = (byte)(Regs[a + i] >> 8); resp[3 + 2 * i] = (byte)Regs[a + i]; }
+                    }
+                    else
+                    {
+                        if (pdu[0] == 6) Regs[a] = (ushort)n;
+                        else for (int i = 0; i < n; i++) Regs[a + i] = (ushort)(pdu[6 + 2 * i] << 8 | pdu[7 + 2 * i]);
+                        resp = pdu[..5];
+                    }
+                var f = new byte[7 + resp.Length];
+                Array.Copy(h, f, 4); f[5] = (byte)(resp.Length + 1); f[6] = h[6];
+                resp.CopyTo(f, 7);
+                s.Write(f);
+            }
+        }
+        catch (Exception e) when (e is IOException or EndOfStreamException or ObjectDisposedException) { }
+    }
+
+    public void Dispose() => _l.Stop();
+}
 
 [Collection("server")]
 public class AlarmSignalTests
@@ -9,13 +65,15 @@ public class AlarmSignalTests
     private readonly ServerFixture _s;
     public AlarmSignalTests(ServerFixture s) => _s = s;
 
-    /// A simulated Modbus tag (never polled, kept Good) whose value the test sets through PUT /api/tags/{id}.
-    private string NewTag(string name)
+    /// A Modbus tag. On the closed port 1 it is simulated (never polled, kept Good) and the test sets
+    /// its value through PUT /api/tags/{id}; on a device port it is polled as register 5 (Int16).
+    private string NewTag(string name, int port = 1)
     {
-        var r = _s.Call("POST", "/api/drivers/modbus/tags", new { opcItemId = name, host = "127.0.0.1", port = 1, slaveId = 1,
-            registerType = "HoldingRegister", address = 1, dataType = "Float", registerCount = 2, isSimulated = true, initialValue = "0", accessRights = 3 });
+        var r = _s.Call("POST", "/api/drivers/modbus/tags", new { opcItemId = name, host = "127.0.0.1", port, slaveId = 1,
+            registerType = "HoldingRegister", address = 5, dataType = port == 1 ? "Float" : "Int16", registerCount = port == 1 ? 2 : 1,
+            isSimulated = port == 1, initialValue = "0", accessRights = 3, pollIntervalMs = 200 });
         Assert.True(r.Status == 201, r.Body);
-        return "ModbusTcp.Modbus_127.0.0.1_1." + name;
+        return $"ModbusTcp.Modbus_127.0.0.1_{port}." + name;
     }
 
     private void Set(string tag, double v) => Assert.Equal(200, _s.Call("PUT", "/api/tags/" + tag, new { value = v }).Status);
@@ -111,5 +169,46 @@ public class AlarmSignalTests
         Assert.True(c.Status == 200 && c.Json.GetProperty("historyId").GetInt64() > 0, c.Body);
         var items = _s.Call("GET", "/api/alarms/comments?tag=" + t).Json.GetProperty("items");
         Assert.Contains(items.EnumerateArray(), i => i.ToString().Contains("valve checked"));
+    }
+
+    private JsonElement Value(string tag)
+    {
+        var r = _s.Call("GET", "/api/tags/" + tag);
+        return r.Status == 200 ? r.Json.GetProperty("value") : default;
+    }
+
+    [Fact]
+    public void Signals_follow_the_source_and_parameter_writes_are_saved_and_audited()
+    {
+        using var dev = new FakeModbusDevice();
+        var t = NewTag("alm_sig", dev.Port);
+        var put = _s.Call("PUT", "/api/signals", new { opcItemId = t, alias = "sigpump", raw = true, calib = true, mon = true, warn = true, alarm = true, dly = true, scale = 2, offset = 10, decimals = 1 });
+        Assert.True(put.Status == 200, put.Body);
+        var row = _s.Call("GET", "/api/signals").Json.GetProperty("items").EnumerateArray().Single(i => i.GetProperty("opcItemId").GetString() == t);
+        Assert.Equal("sigpump", row.GetProperty("alias").GetString());
+        Assert.Equal(2, row.GetProperty("scale").GetDouble());
+
+        lock (dev.Regs) dev.Regs[4] = dev.Regs[5] = 30;
+        ServerFixture.WaitFor(() => Value("sigpump").ValueKind == JsonValueKind.Number && Value("sigpump").GetDouble() == 70, what: "calibrated value");
+        Assert.Equal(30, Value("sigpump_raw").GetDouble());                 // raw × 2 + 10 on the tag
+        lock (dev.Regs) dev.Regs[4] = dev.Regs[5] = 40;
+        ServerFixture.WaitFor(() => Value(t).GetDouble() == 90, what: "follows the device");
+        // A client write of the calibrated value reaches the device uncalibrated: (50 − 10) / 2.
+        Assert.Equal(200, _s.Call("POST", "/api/drivers/write/" + t, new { value = 50 }).Status);
+        ServerFixture.WaitFor(() => dev.Regs[4] == 20 || dev.Regs[5] == 20, what: "device write");
+
+        var w = _s.Call("POST", "/api/drivers/write/sigpump_H", new { value = 66.66 });
+        Assert.True(w.Status == 200, w.Body);
+        Assert.Equal(66.7, Value("sigpump_H").GetDouble());
+        var alarmRow = _s.Call("GET", "/api/settings/alarms").Json.EnumerateArray().Single(r => r.GetProperty("opcItemId").GetString() == t);
+        Assert.Equal(66.7, alarmRow.GetProperty("alertHigh").GetDouble());
+        var audit = _s.Call("GET", "/api/audit?limit=20").Body;
+        Assert.Contains("sigpump_H", audit);
+
+        // The alias may not take the name of another tag's signal.
+        var other = NewTag("alm_sig2");
+        Assert.Equal(409, _s.Call("PUT", "/api/signals", new { opcItemId = other, alias = "sigpump", raw = true }).Status);
+        Assert.Equal(400, _s.Call("PUT", "/api/signals", new { opcItemId = other, alias = "bad alias!", raw = true }).Status);
+        Assert.Equal(400, _s.Call("PUT", "/api/signals", new { opcItemId = other, calib = true, scale = 0.4 }).Status);
     }
 }
