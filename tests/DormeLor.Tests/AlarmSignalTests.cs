@@ -145,8 +145,12 @@ public class AlarmSignalTests
     public void Ack_is_per_occurrence_and_comments_are_checked()
     {
         var t = NewTag("alm_ack");
-        Set(t, 90);
+        Set(t, 80.004);   // compared at two decimals: equal to the limit, not above it
         Limits(t, null, 80);
+        WaitStatus(t, "OK");
+        Thread.Sleep(1500);
+        Assert.Equal("OK", StatusOf(t));
+        Set(t, 90);
         WaitStatus(t, "ALARM_HIGH");
         Assert.Equal(200, _s.Call("POST", "/api/alarms/ack", new { opcItemId = t }).Status);
         Assert.Equal(409, _s.Call("POST", "/api/alarms/ack", new { opcItemId = t }).Status);

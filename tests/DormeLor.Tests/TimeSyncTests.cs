@@ -103,6 +103,13 @@ public class TimeSyncTests : IDisposable
         _s.Call("PUT", "/api/settings/ntp", new { enabled = true, servers = _ntp.Address, maxOffsetMs = 1000, correctTimestamps = false });
         ServerFixture.WaitFor(() => Tag("Server.TimeOffsetMs").GetDouble() > 4900, what: "offset tag");
         Assert.True(ServerClock.TimeUnverified);
+        // An alarm taken now is flagged in the history as taken on an unverified clock.
+        Assert.Equal(201, _s.Call("POST", "/api/drivers/modbus/tags", new { opcItemId = "ntp_alm", host = "127.0.0.1", port = 1, slaveId = 1,
+            registerType = "HoldingRegister", address = 9, dataType = "Float", registerCount = 2, isSimulated = true, initialValue = "5" }).Status);
+        const string tag = "ModbusTcp.Modbus_127.0.0.1_1.ntp_alm";
+        _s.Call("PUT", "/api/settings/alarms", new[] { new { opcItemId = tag, isEnable = true, alarmHigh = 1 } });
+        ServerFixture.WaitFor(() => _s.Call("GET", "/api/alarms/history?tag=" + tag).Json.GetProperty("items").GetArrayLength() > 0, what: "alarm row");
+        Assert.True(_s.Call("GET", "/api/alarms/history?tag=" + tag).Json.GetProperty("items")[0].GetProperty("timeUnverified").GetBoolean());
         Assert.Equal(JsonValueKind.False, Tag("Server.TimeSyncOk").ValueKind);
 
         // An unsynchronised server is reported; the last good offset stays on the tag.
