@@ -603,7 +603,9 @@ namespace DormeLor.Api
                 // Units are applied before ReloadFromDatabase. If they are stored in the database,
                 // applying them after the reload would leave the reloaded address space without
                 // them until the next reload.
-                ApplyUnitsFromBody(body, config.OpcItemId, userCtx);
+                // The stored tag's item id is its connection's prefix plus the name.
+                ApplyUnitsFromBody(body, result.ConnectionId is int cid && config.OpcItemId.IndexOf('.') < 0
+                    && _database.ConnectionItemPrefix(cid) is string pfx ? pfx + "." + config.OpcItemId : config.OpcItemId, userCtx);
                 _addressSpace.ReloadFromDatabase();
 
                 // Reload Modbus driveru s novým tagem

@@ -71,7 +71,7 @@ public class AlarmSignalTests
     {
         var r = _s.Call("POST", "/api/drivers/modbus/tags", new { opcItemId = name, host = "127.0.0.1", port, slaveId = 1,
             registerType = "HoldingRegister", address = 5, dataType = port == 1 ? "Float" : "Int16", registerCount = port == 1 ? 2 : 1,
-            isSimulated = port == 1, initialValue = "0", accessRights = 3, pollIntervalMs = 200 });
+            isSimulated = port == 1, initialValue = "0", accessRights = 3, pollIntervalMs = 200, units = port == 1 ? null : "bar" });
         Assert.True(r.Status == 201, r.Body);
         return $"ModbusTcp.Modbus_127.0.0.1_{port}." + name;
     }
@@ -195,6 +195,8 @@ public class AlarmSignalTests
         lock (dev.Regs) dev.Regs[4] = dev.Regs[5] = 30;
         ServerFixture.WaitFor(() => Value("sigpump").ValueKind == JsonValueKind.Number && Value("sigpump").GetDouble() == 70, what: "calibrated value");
         Assert.Equal(30, Value("sigpump_raw").GetDouble());                 // raw × 2 + 10 on the tag
+        Assert.Equal("bar", _s.Call("GET", "/api/tags/" + t).Json.GetProperty("units").GetString());
+        Assert.Equal("bar", Value("sigpump_unit").GetString());
         lock (dev.Regs) dev.Regs[4] = dev.Regs[5] = 40;
         ServerFixture.WaitFor(() => Value(t).GetDouble() == 90, what: "follows the device");
         // A client write of the calibrated value reaches the device uncalibrated: (50 − 10) / 2.
