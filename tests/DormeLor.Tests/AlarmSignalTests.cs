@@ -173,6 +173,9 @@ public class AlarmSignalTests
         Assert.True(c.Status == 200 && c.Json.GetProperty("historyId").GetInt64() > 0, c.Body);
         var items = _s.Call("GET", "/api/alarms/comments?tag=" + t).Json.GetProperty("items");
         Assert.Contains(items.EnumerateArray(), i => i.ToString().Contains("valve checked"));
+        var audit = _s.Call("GET", "/api/audit?limit=50").Body;
+        Assert.Contains("ALARM_ACK", audit);
+        Assert.Contains("ALARM_COMMENT", audit);
     }
 
     private JsonElement Value(string tag)
