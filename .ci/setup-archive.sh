@@ -62,3 +62,8 @@ AllowTcpForwarding yes
 CONF
 /usr/sbin/sshd -D -e -f "$ARCH_DIR/ssh/sshd_config" 2>"$ARCH_DIR/ssh/log" &
 CI_STOP+=("kill $!"); arch_wait $DORMELOR_TEST_SSH_PORT
+
+# InfluxDB 1.6 has no /health (the target's Test asks it first) and no v2 write: a small front adds them
+export DORMELOR_TEST_INFLUX_FRONT_PORT=$(arch_free_port) DORMELOR_TEST_INFLUX_TOKEN=influx-test-token
+/usr/bin/python3 stubs/influx-front/influx_front.py $DORMELOR_TEST_INFLUX_FRONT_PORT $DORMELOR_TEST_INFLUX_PORT $DORMELOR_TEST_INFLUX_TOKEN &
+CI_STOP+=("kill $!"); arch_wait $DORMELOR_TEST_INFLUX_FRONT_PORT

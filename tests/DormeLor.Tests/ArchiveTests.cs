@@ -74,6 +74,15 @@ public class ArchiveTests
         var badMy = Test(My("wrong")).Json;
         Assert.Contains("Access denied", badMy.GetProperty("message").GetString());
 
+        // InfluxDB: v1 and v2 through the front (stubs/influx-front) that adds /health and the v2 write to 1.6
+        string front = "http://127.0.0.1:" + Env("DORMELOR_TEST_INFLUX_FRONT_PORT");
+        var v1 = Test(new { kind = "influx", url = front, bucket = "dormelor", org = "" }).Json;
+        Assert.True(v1.GetProperty("success").GetBoolean(), v1.ToString());
+        var v2 = Test(new { kind = "influx", url = front, bucket = "dormelor", org = "o", token = Env("DORMELOR_TEST_INFLUX_TOKEN") }).Json;
+        Assert.True(v2.GetProperty("success").GetBoolean(), v2.ToString());
+        var badToken = Test(new { kind = "influx", url = front, bucket = "dormelor", org = "o", token = "wrong" }).Json;
+        Assert.StartsWith("HTTP 401", badToken.GetProperty("message").GetString());
+
         int closed = ServerFixture.FreePort();
         var ms = Test(new { kind = "mssql", host = "127.0.0.1", port = closed, database = "x", user = "sa", password = "x" }).Json;
         Assert.False(ms.GetProperty("success").GetBoolean());
