@@ -58,6 +58,7 @@ public class ArchiveTests
         Assert.Equal(404, _f.Call("PUT", "/api/archive/enable", new { opcItemId = "No.Such.tag", enable = true }).Status);
         ServerFixture.WaitFor(() => _f.Call("GET", "/api/archive/status").Json.GetProperty("targets").EnumerateArray()
             .Any(t => t.GetProperty("kind").GetString() == "sqlite"), what: "sqlite target in status");
+        Assert.Equal(200, _f.Call("PUT", "/api/settings/archive", new { enabled = false }).Status);
     }
 
     [Fact]
