@@ -60,7 +60,7 @@ public sealed class FakeModbusDevice : IDisposable
 }
 
 [Collection("server")]
-public class AlarmSignalTests
+public partial class AlarmSignalTests
 {
     private readonly ServerFixture _s;
     public AlarmSignalTests(ServerFixture s) => _s = s;

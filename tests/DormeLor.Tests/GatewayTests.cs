@@ -8,7 +8,7 @@ namespace DormeLor.Tests;
 
 /// <summary>Gateways (MQTT, Sparkplug B, HTTP server/client, learning, bridges, REST) through the started program.</summary>
 [Collection("server")]
-public class GatewayTests
+public partial class GatewayTests
 {
     private readonly ServerFixture _s;
     public GatewayTests(ServerFixture s) => _s = s;

@@ -15,7 +15,7 @@ public class VisuTests
     private static readonly HttpClient Https = new HttpClient(new HttpClientHandler
     { ServerCertificateCustomValidationCallback = (_, _, _, _) => true }) { Timeout = TimeSpan.FromSeconds(30) };
 
-    private ServerFixture.Reply Visu(int port, string method, string path, object body, string key)
+    internal static ServerFixture.Reply Visu(int port, string method, string path, object body, string key)
     {
         var msg = new HttpRequestMessage(new HttpMethod(method), $"https://127.0.0.1:{port}{path}");
         if (body != null) msg.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
