@@ -5,7 +5,7 @@ free_port() { /usr/bin/python3 -c 'import socket; s=socket.socket(); s.bind(("12
 export DORMELOR_TEST_SMTP_PORT=$(free_port) DORMELOR_TEST_SMTP_LOG=$(mktemp)
 /usr/bin/python3 -u -m aiosmtpd -n -l 127.0.0.1:$DORMELOR_TEST_SMTP_PORT >"$DORMELOR_TEST_SMTP_LOG" 2>&1 &
 CI_STOP+=("kill $!")
-export DORMELOR_TEST_SMS_PORT=$(free_port)
+export DORMELOR_TEST_SMS_PORT=$(free_port) DORMELOR_TEST_SMS_STUB=$PWD/stubs/sms-gateway/sms_gateway.py
 /usr/bin/python3 stubs/sms-gateway/sms_gateway.py $DORMELOR_TEST_SMS_PORT X-Api-Key sms-test-key &
 CI_STOP+=("kill $!")
 sleep 1

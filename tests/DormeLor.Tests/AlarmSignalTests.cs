@@ -67,7 +67,7 @@ public class AlarmSignalTests
 
     /// A Modbus tag. On the closed port 1 it is simulated (never polled, kept Good) and the test sets
     /// its value through PUT /api/tags/{id}; on a device port it is polled as register 5 (Int16).
-    private string NewTag(string name, int port = 1)
+    internal string NewTag(string name, int port = 1)
     {
         var r = _s.Call("POST", "/api/drivers/modbus/tags", new { opcItemId = name, host = "127.0.0.1", port, slaveId = 1,
             registerType = "HoldingRegister", address = 5, dataType = port == 1 ? "Float" : "Int16", registerCount = port == 1 ? 2 : 1,
@@ -76,7 +76,7 @@ public class AlarmSignalTests
         return $"ModbusTcp.Modbus_127.0.0.1_{port}." + name;
     }
 
-    private void Set(string tag, double v) => Assert.Equal(200, _s.Call("PUT", "/api/tags/" + tag, new { value = v }).Status);
+    internal void Set(string tag, double v) => Assert.Equal(200, _s.Call("PUT", "/api/tags/" + tag, new { value = v }).Status);
 
     private void Limits(string tag, double? alertHigh, double? alarmHigh, int alertDelay = 0, int alarmDelay = 0, double? alertLow = null, double? alarmLow = null)
     {
@@ -89,7 +89,7 @@ public class AlarmSignalTests
 
     private string StatusOf(string tag) => Status(tag)?.GetProperty("status").GetString();
 
-    private void WaitStatus(string tag, string status) => ServerFixture.WaitFor(() => StatusOf(tag) == status, what: status);
+    internal void WaitStatus(string tag, string status) => ServerFixture.WaitFor(() => StatusOf(tag) == status, what: status);
 
     [Fact]
     public void Alarm_settings_archive_and_enable_routes()

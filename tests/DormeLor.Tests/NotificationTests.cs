@@ -10,7 +10,7 @@ public class NotificationTests
     private readonly ServerFixture _s;
     public NotificationTests(ServerFixture s) => _s = s;
 
-    private static string Env(string name)
+    internal static string Env(string name)
         => Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException(name + " is not set: source .ci/setup-notify.sh first");
 
     [Fact]
