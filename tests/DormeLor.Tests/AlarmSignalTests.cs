@@ -18,7 +18,7 @@ public sealed class FakeModbusDevice : IDisposable
     public FakeModbusDevice()
     {
         _l.Start();
-        new Thread(() => { try { while (true) { var c = _l.AcceptTcpClient(); new Thread(() => Serve(c)) { IsBackground = true }.Start(); } } catch (SocketException) { } })
+        new Thread(() => { try { while (true) { var c = _l.AcceptTcpClient(); new Thread(() => Serve(c)) { IsBackground = true }.Start(); } } catch (Exception e) when (e is SocketException or InvalidOperationException) { } })
             { IsBackground = true }.Start();
     }
 
