@@ -168,6 +168,17 @@ public class ModbusTests : IDisposable
     }
 
     [Fact]
+    public void Opc_ua_client_write_to_a_modbus_tag_reaches_the_peer()
+    {
+        StartPeer();
+        AddTag("mbU_i16", "HoldingRegister", 40, "Int16");
+        WaitValue("mbU_i16", "0");
+        var r = OpcUaTests.Run($"opc.tcp://127.0.0.1:{_f.OpcUaPort}", "write", "ns=1;s=" + Id("mbU_i16"), "Int16", "-9");
+        Assert.Equal("Good", r.GetProperty("status").GetString());
+        Assert.Equal(new ushort[] { 0xFFF7 }, PeerRead(3, 40, 1));
+    }
+
+    [Fact]
     public void Modbus_tag_rest_lists_updates_and_reloads_without_restart()
     {
         StartPeer();

@@ -29,7 +29,7 @@ public class OpcUaTests
         return Process.Start(psi);
     }
 
-    private static JsonElement Run(params string[] args)
+    internal static JsonElement Run(params string[] args)
     {
         using var p = StartClient(args);
         var err = p.StandardError.ReadToEndAsync();
