@@ -119,6 +119,7 @@ public class ArchiveRetryTests
         }
         finally
         {
+            _f.Call("PUT", "/api/settings/archive/tags", new[] { new { opcItemId = item, isEnable = false } });
             _f.Call("PUT", "/api/settings/archive", new { enabled = false });
             proxy.Stop();
         }
