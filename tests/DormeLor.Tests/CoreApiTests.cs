@@ -215,31 +215,17 @@ public class CoreApiTests
     {
         string dir = Path.Combine(Path.GetTempPath(), "dormelor-stop-" + Guid.NewGuid().ToString("N"));
         int port = ServerFixture.FreePort();
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "src", "DormeLor.csproj"))) root = root.Parent;
-        string dll = Path.Combine(root.FullName, "src", "bin", "Debug", "net10.0", "DormeLor.dll");
-        var psi = new ProcessStartInfo("dotnet", $"\"{dll}\"") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
-        psi.Environment["INDUSTRY_DATA_DIR"] = dir;
-        psi.Environment["INDUSTRY_HTTP_PORT"] = port.ToString();
-        psi.Environment["INDUSTRY_HTTPS_PORT"] = ServerFixture.FreePort().ToString();
-        using var p = Process.Start(psi);
-        p.OutputDataReceived += (_, _) => { };
-        p.ErrorDataReceived += (_, _) => { };
-        p.BeginOutputReadLine();
-        p.BeginErrorReadLine();
+        using var p = _s.Spawn(ServerFixture.ProgramDir(), dir, port);
         string url = $"http://127.0.0.1:{port}";
         try
         {
-            ServerFixture.WaitFor(() => { try { return _s.Call("GET", "/api/status", key: null, baseUrl: url).Status == 200; } catch { return false; } },
-                60000, "the spawned program's REST API");
-            string key = Key(_s.Call("POST", "/api/login", new { username = "admin", password = "industry" }, null, url));
-            key = Key(_s.Call("POST", "/api/me/password", new { oldPassword = "industry", newPassword = "Stop-Pass-66" }, key, url));
+            string key = _s.FirstLogin(url, "Stop-Pass-66");
             Assert.Equal("stopping", _s.Call("POST", "/api/stop", null, key, url).Json.GetProperty("status").GetString());
             ServerFixture.WaitFor(() => { try { _s.Call("GET", "/api/status", key: null, baseUrl: url); return false; } catch { return true; } },
                 15000, "the REST API to stop");
             Assert.False(p.HasExited);
 
-            Assert.Equal(0, kill(p.Id, 15));
+            Assert.Equal(0, ServerFixture.kill(p.Id, 15));
             Assert.True(p.WaitForExit(30000), "no exit after SIGTERM");
             Assert.Equal(0, p.ExitCode);
             Assert.Contains("SERVICE STOP dokončen", File.ReadAllText(Path.Combine(dir, "service.log")));
@@ -250,7 +236,4 @@ public class CoreApiTests
             try { Directory.Delete(dir, true); } catch { }
         }
     }
-
-    [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
-    private static extern int kill(int pid, int sig);
 }

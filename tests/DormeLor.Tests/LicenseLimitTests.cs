@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using DormeLor.Config;
 using Xunit;
 
@@ -15,9 +14,7 @@ public class LicenseLimitTests
     public void Demo_mode_refuses_a_modbus_tag_post_past_the_tag_limit()
     {
         string root = Path.Combine(Path.GetTempPath(), "dormelor-demo-" + Guid.NewGuid().ToString("N")), app = root + "/app", data = root + "/data";
-        var src = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(src.FullName, "src", "DormeLor.csproj"))) src = src.Parent;
-        string bin = Path.Combine(src.FullName, "src", "bin", "Debug", "net10.0");
+        string bin = ServerFixture.ProgramDir();
         foreach (var f in Directory.GetFiles(bin, "*", SearchOption.AllDirectories))
         {
             string to = Path.Combine(app, Path.GetRelativePath(bin, f));
@@ -30,22 +27,11 @@ public class LicenseLimitTests
         using (var db = new ConfigDatabase(data + "/config.db")) { db.Open(); db.SetSystemSetting("opcua.port", ServerFixture.FreePort().ToString(), "opcua"); }
 
         int port = ServerFixture.FreePort(), deadPeer = ServerFixture.FreePort();
-        var psi = new ProcessStartInfo("dotnet", "DormeLor.dll") { WorkingDirectory = app, RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.Environment["INDUSTRY_DATA_DIR"] = data;
-        psi.Environment["INDUSTRY_HTTP_PORT"] = port.ToString();
-        psi.Environment["INDUSTRY_HTTPS_PORT"] = ServerFixture.FreePort().ToString();
-        using var p = Process.Start(psi);
-        p.OutputDataReceived += (_, _) => { };
-        p.ErrorDataReceived += (_, _) => { };
-        p.BeginOutputReadLine();
-        p.BeginErrorReadLine();
+        using var p = _s.Spawn(app, data, port);
         string url = $"http://127.0.0.1:{port}";
         try
         {
-            ServerFixture.WaitFor(() => { try { return _s.Call("GET", "/api/status", key: null, baseUrl: url).Status == 200; } catch { return false; } },
-                60000, "the spawned program's REST API");
-            string key = _s.Call("POST", "/api/login", new { username = "admin", password = "industry" }, null, url).Json.GetProperty("apiKey").GetString();
-            key = _s.Call("POST", "/api/me/password", new { oldPassword = "industry", newPassword = "Demo-Pass-77" }, key, url).Json.GetProperty("apiKey").GetString();
+            string key = _s.FirstLogin(url, "Demo-Pass-77");
             var lic = _s.Call("GET", "/api/license", null, key, url).Json;
             Assert.Equal(("Demo", 50), (lic.GetProperty("mode").GetString(), lic.GetProperty("tagLimit").GetInt32()));
 
@@ -59,7 +45,7 @@ public class LicenseLimitTests
             Assert.Equal((403, "LicenseTagLimit"), (refused.Status, refused.Json.GetProperty("error").GetString()));
             Assert.Equal(50, _s.Call("GET", "/api/license", null, key, url).Json.GetProperty("tagsUsed").GetInt32());
 
-            Assert.Equal(0, kill(p.Id, 15));
+            Assert.Equal(0, ServerFixture.kill(p.Id, 15));
             Assert.True(p.WaitForExit(30000), "no exit after SIGTERM");
         }
         finally
@@ -68,7 +54,4 @@ public class LicenseLimitTests
             try { Directory.Delete(root, true); } catch { }
         }
     }
-
-    [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
-    private static extern int kill(int pid, int sig);
 }

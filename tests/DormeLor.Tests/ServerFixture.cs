@@ -39,13 +39,53 @@ public sealed class ServerFixture : IDisposable
         Host = new ServerHost();
         Host.Start("DormeLorTests");
 
-        var login = Call("POST", "/api/login", new { username = "admin", password = "industry" }, key: null);
-        Assert.Equal(200, login.Status);
-        var changed = Call("POST", "/api/me/password", new { oldPassword = "industry", newPassword = AdminPassword },
-            key: login.Json.GetProperty("apiKey").GetString());
-        Assert.Equal(200, changed.Status);
-        AdminKey = changed.Json.GetProperty("apiKey").GetString();
+        AdminKey = FirstLogin(null, AdminPassword);
     }
+
+    /// <summary>The seeded admin's first login and must-change flow; returns the new key.</summary>
+    public string FirstLogin(string baseUrl, string newPassword)
+    {
+        var login = Call("POST", "/api/login", new { username = "admin", password = "industry" }, null, baseUrl);
+        Assert.Equal(200, login.Status);
+        var changed = Call("POST", "/api/me/password", new { oldPassword = "industry", newPassword },
+            login.Json.GetProperty("apiKey").GetString(), baseUrl);
+        Assert.Equal(200, changed.Status);
+        return changed.Json.GetProperty("apiKey").GetString();
+    }
+
+    /// <summary>Output folder of the built program (src/bin/Debug/net10.0).</summary>
+    public static string ProgramDir()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "src", "DormeLor.csproj"))) root = root.Parent;
+        return Path.Combine(root.FullName, "src", "bin", "Debug", "net10.0");
+    }
+
+    /// <summary>Starts `dotnet DormeLor.dll` from the folder as its own process on the data folder
+    /// and HTTP port; returns once its REST API answers.</summary>
+    public System.Diagnostics.Process Spawn(string programDir, string dataDir, int httpPort)
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo("dotnet", "DormeLor.dll")
+            { WorkingDirectory = programDir, RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.Environment["INDUSTRY_DATA_DIR"] = dataDir;
+        psi.Environment["INDUSTRY_HTTP_PORT"] = httpPort.ToString();
+        psi.Environment["INDUSTRY_HTTPS_PORT"] = FreePort().ToString();
+        var p = System.Diagnostics.Process.Start(psi);
+        p.OutputDataReceived += (_, _) => { };
+        p.ErrorDataReceived += (_, _) => { };
+        p.BeginOutputReadLine();
+        p.BeginErrorReadLine();
+        try
+        {
+            WaitFor(() => { try { return Call("GET", "/api/status", key: null, baseUrl: $"http://127.0.0.1:{httpPort}").Status == 200; } catch { return false; } },
+                60000, "the spawned program's REST API");
+        }
+        catch { p.Kill(true); throw; }
+        return p;
+    }
+
+    [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
+    public static extern int kill(int pid, int sig);
 
     public static int FreePort()
     {
