@@ -16,8 +16,8 @@ public class AlarmNotificationTests
     [Fact]
     public void An_alarm_mails_and_texts_the_contacts_who_see_its_tag_and_pushes_set_ack_clear()
     {
-        int smtpPort = int.Parse(NotificationTests.Env("DORMELOR_TEST_SMTP_PORT"));
-        string log = NotificationTests.Env("DORMELOR_TEST_SMTP_LOG"), sms = "http://127.0.0.1:" + NotificationTests.Env("DORMELOR_TEST_SMS_PORT");
+        int smtpPort = int.Parse(ServerFixture.Env("DORMELOR_TEST_SMTP_PORT"));
+        string log = ServerFixture.Env("DORMELOR_TEST_SMTP_LOG"), sms = "http://127.0.0.1:" + ServerFixture.Env("DORMELOR_TEST_SMS_PORT");
         var alarms = new AlarmSignalTests(_s);
         var push = new PushTests(_s);
         string n = Guid.NewGuid().ToString("N")[..6], t = alarms.NewTag("alm_notify_" + n), other = alarms.NewTag("alm_other_" + n);
@@ -76,7 +76,7 @@ public class AlarmNotificationTests
     [Fact]
     public void Sms_gateway_tags_follow_the_gateway_going_down_and_up()
     {
-        string stub = NotificationTests.Env("DORMELOR_TEST_SMS_STUB");
+        string stub = ServerFixture.Env("DORMELOR_TEST_SMS_STUB");
         int port = ServerFixture.FreePort();
         JsonElement Tag(string id) => _s.Call("GET", "/api/tags/Server.SmsGateway" + id).Json.GetProperty("value");
         Assert.Equal(200, _s.Call("PUT", "/api/settings/notifications", new { sms = new { url = $"http://127.0.0.1:{port}/send", apiKeyHeader = "X-Api-Key", apiKey = "k", statusIntervalSec = 1 } }).Status);

@@ -15,8 +15,7 @@ public class ArchiveRetryTests
     readonly ServerFixture _f;
     public ArchiveRetryTests(ServerFixture f) => _f = f;
 
-    static string Env(string name) => Environment.GetEnvironmentVariable(name)
-        ?? throw new InvalidOperationException(name + " is not set: source .ci/setup-archive.sh first");
+    static string Env(string name) => ServerFixture.Env(name);
 
     /// <summary>Forwards a loopback port to PostgreSQL; Stop closes the listener and every open pipe.</summary>
     sealed class Proxy

@@ -16,8 +16,7 @@ public class ArchiveTests
     readonly ServerFixture _f;
     public ArchiveTests(ServerFixture f) => _f = f;
 
-    static string Env(string name) => Environment.GetEnvironmentVariable(name)
-        ?? throw new InvalidOperationException(name + " is not set: source .ci/setup-archive.sh first");
+    static string Env(string name) => ServerFixture.Env(name);
 
     static object Pg(string password = null) => new
     {

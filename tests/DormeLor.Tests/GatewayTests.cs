@@ -88,7 +88,7 @@ public partial class GatewayTests
         int port = ServerFixture.FreePort();
         string conf = Path.Combine(_s.DataDir, "mq.conf");
         File.WriteAllText(conf, $"listener {port} 127.0.0.1\nallow_anonymous true\n");
-        string bin = Environment.GetEnvironmentVariable("DORMELOR_TEST_MOSQUITTO") ?? throw new InvalidOperationException("DORMELOR_TEST_MOSQUITTO not set");
+        string bin = ServerFixture.Env("DORMELOR_TEST_MOSQUITTO");
         var broker = Start(bin, "-c", conf);
         try
         {

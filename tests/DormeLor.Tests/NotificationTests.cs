@@ -10,14 +10,11 @@ public class NotificationTests
     private readonly ServerFixture _s;
     public NotificationTests(ServerFixture s) => _s = s;
 
-    internal static string Env(string name)
-        => Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException(name + " is not set: source .ci/setup-notify.sh first");
-
     [Fact]
     public void Test_mail_reaches_the_smtp_server_and_an_unreachable_server_gives_the_error()
     {
-        int port = int.Parse(Env("DORMELOR_TEST_SMTP_PORT"));
-        string log = Env("DORMELOR_TEST_SMTP_LOG");
+        int port = int.Parse(ServerFixture.Env("DORMELOR_TEST_SMTP_PORT"));
+        string log = ServerFixture.Env("DORMELOR_TEST_SMTP_LOG");
         string subject = "Visu-mail-" + Guid.NewGuid().ToString("N")[..8];
         var mail = new { enabled = true, host = "127.0.0.1", port, ssl = false, from = "server@example.test", to = "ops@example.test" };
         var sent = _s.Call("POST", "/api/settings/notifications/test-mail", new { mail, subject });
@@ -34,7 +31,7 @@ public class NotificationTests
     [Fact]
     public void Sms_test_probe_modem_and_credit_talk_to_the_gateway()
     {
-        string baseUrl = "http://127.0.0.1:" + Env("DORMELOR_TEST_SMS_PORT");
+        string baseUrl = "http://127.0.0.1:" + ServerFixture.Env("DORMELOR_TEST_SMS_PORT");
         var sms = new { enabled = false, url = baseUrl + "/send", apiKeyHeader = "X-Api-Key", apiKey = "sms-test-key", to = "+420777000111" };
         string text = "SMS-" + Guid.NewGuid().ToString("N")[..8];
         var sent = _s.Call("POST", "/api/settings/notifications/test-sms", new { sms, message = text });

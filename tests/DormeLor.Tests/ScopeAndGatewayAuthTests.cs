@@ -124,7 +124,7 @@ public partial class GatewayTests
         File.WriteAllText(Path.Combine(dir, "k.pem"), rsa.ExportRSAPrivateKeyPem());
         int port = ServerFixture.FreePort();
         File.WriteAllText(Path.Combine(dir, "m.conf"), $"listener {port} 127.0.0.1\nallow_anonymous true\ncertfile {dir}/c.pem\nkeyfile {dir}/k.pem\n");
-        var broker = Start(Environment.GetEnvironmentVariable("DORMELOR_TEST_MOSQUITTO") ?? throw new InvalidOperationException("DORMELOR_TEST_MOSQUITTO not set"),
+        var broker = Start(ServerFixture.Env("DORMELOR_TEST_MOSQUITTO"),
             "-c", Path.Combine(dir, "m.conf"));
         try
         {

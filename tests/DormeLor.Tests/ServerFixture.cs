@@ -53,6 +53,10 @@ public sealed class ServerFixture : IDisposable
         return changed.Json.GetProperty("apiKey").GetString();
     }
 
+    /// <summary>A variable that a .ci/setup-*.sh script exports for the tests (a peer's port, path...).</summary>
+    public static string Env(string name) => Environment.GetEnvironmentVariable(name)
+        ?? throw new InvalidOperationException(name + " is not set: source the .ci/setup-*.sh script that starts its peer");
+
     /// <summary>Output folder of the built program (src/bin/Debug/net10.0).</summary>
     public static string ProgramDir()
     {
