@@ -1,7 +1,6 @@
 # Notification peers: an SMTP server (Debian's aiosmtpd, printing each message to its log) and the
 # SMS gateway stand-in (stubs/sms-gateway), both on free loopback ports.
 apt_install python3-aiosmtpd
-free_port() { /usr/bin/python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1",0)); print(s.getsockname()[1])'; }
 export DORMELOR_TEST_SMTP_PORT=$(free_port) DORMELOR_TEST_SMTP_LOG=$(mktemp)
 /usr/bin/python3 -u -m aiosmtpd -n -l 127.0.0.1:$DORMELOR_TEST_SMTP_PORT >"$DORMELOR_TEST_SMTP_LOG" 2>&1 &
 CI_STOP+=("kill $!")

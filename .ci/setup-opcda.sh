@@ -1,6 +1,5 @@
 # OPC DA: builds and runs the in-process client example (examples/OpcDaClient) against a started
 # program; its output (values read, callbacks received) goes to the CI log.
-free_port() { python3 -c 'import socket;s=socket.socket();s.bind(("127.0.0.1",0));print(s.getsockname()[1])'; }
 INDUSTRY_HTTP_PORT=$(free_port) INDUSTRY_HTTPS_PORT=$(free_port) INDUSTRY_DATA_DIR=$(mktemp -d) \
     dotnet run --project examples/OpcDaClient 2>&1 | grep -E '^(GetStatus|Browse|Add|SetActive|Advise|Sync|GetState|Remove|  callback)' \
     || return 1

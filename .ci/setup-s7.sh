@@ -5,6 +5,5 @@ command -v npm >/dev/null || apt_install npm
 node stubs/s7-plc/plc.js > /tmp/s7-plc.log 2>&1 &
 S7_PLC_PID=$!
 CI_STOP+=("kill $S7_PLC_PID")
-for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/102) 2>/dev/null && break; sleep 0.2; done
-(exec 3<>/dev/tcp/127.0.0.1/102) 2>/dev/null || { cat /tmp/s7-plc.log; return 1; }
+wait_port 102 || { cat /tmp/s7-plc.log; return 1; }
 export DORMELOR_TEST_S7_HOST=127.0.0.1

@@ -2,7 +2,7 @@
 # without touching the system clock (-x). Tests read DORMELOR_TEST_NTP_PORT.
 apt_install chrony
 _chr=$(mktemp -d)
-DORMELOR_TEST_NTP_PORT=${DORMELOR_TEST_NTP_PORT:-11123}
+DORMELOR_TEST_NTP_PORT=$(free_port)
 cat > "$_chr/chrony.conf" <<CONF
 port $DORMELOR_TEST_NTP_PORT
 bindaddress 127.0.0.1

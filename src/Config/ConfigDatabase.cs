@@ -176,54 +176,25 @@ namespace DormeLor.Config
 
         /// <summary>Hodnota nastavení; <paramref name="defaultValue"/>, když klíč chybí nebo je NULL.</summary>
         public string GetSystemSetting(string key, string defaultValue = null)
-        {
-            using (var conn = OpenConnection())
-            using (var cmd = new SQLiteCommand("SELECT setting_value FROM SystemSettings WHERE setting_key = @k LIMIT 1", conn))
-            {
-                cmd.Parameters.AddWithValue("@k", key);
-                return Str(cmd.ExecuteScalar()) ?? defaultValue;
-            }
-        }
+            => Str(Scalar("SELECT setting_value FROM SystemSettings WHERE setting_key = @k LIMIT 1", ("@k", key))) ?? defaultValue;
 
         public void SetSystemSetting(string key, string value, string category)
-        {
-            using (var conn = OpenConnection())
-            using (var cmd = new SQLiteCommand(@"INSERT INTO SystemSettings (setting_key, setting_value, category, updated_at)
+            => Execute(@"INSERT INTO SystemSettings (setting_key, setting_value, category, updated_at)
                     VALUES (@k, @v, @c, datetime('now'))
-                    ON CONFLICT(setting_key) DO UPDATE SET setting_value = excluded.setting_value, updated_at = datetime('now')", conn))
-            {
-                cmd.Parameters.AddWithValue("@k", key);
-                cmd.Parameters.AddWithValue("@v", Db(value));
-                cmd.Parameters.AddWithValue("@c", Db(category));
-                cmd.ExecuteNonQuery();
-            }
-        }
+                    ON CONFLICT(setting_key) DO UPDATE SET setting_value = excluded.setting_value, updated_at = datetime('now')",
+                ("@k", key), ("@v", value), ("@c", category));
 
         // ── Drivery, připojení, tagy ────────────────────────────────
 
         private const string ItemIdExpr = "COALESCE(d.type_code,'') || '.' || COALESCE(c.instance_name,'') || '.' || COALESCE(t.tag_name,'')";
 
         public bool IsDriverActive(string typeCode)
-        {
-            using (var conn = OpenConnection())
-            using (var cmd = new SQLiteCommand("SELECT active FROM Drivers WHERE type_code = @t COLLATE NOCASE LIMIT 1", conn))
-            {
-                cmd.Parameters.AddWithValue("@t", typeCode ?? "");
-                return Int(cmd.ExecuteScalar()) == 1;
-            }
-        }
+            => Int(Scalar("SELECT active FROM Drivers WHERE type_code = @t COLLATE NOCASE LIMIT 1", ("@t", typeCode ?? ""))) == 1;
 
         /// <summary>Zapne/vypne typ driveru; projeví se po restartu služby.</summary>
         public void SetDriverActive(string typeCode, bool active)
-        {
-            using (var conn = OpenConnection())
-            using (var cmd = new SQLiteCommand("UPDATE Drivers SET active = @a, updated_at = datetime('now') WHERE type_code = @t COLLATE NOCASE", conn))
-            {
-                cmd.Parameters.AddWithValue("@a", active ? 1 : 0);
-                cmd.Parameters.AddWithValue("@t", typeCode ?? "");
-                cmd.ExecuteNonQuery();
-            }
-        }
+            => Execute("UPDATE Drivers SET active = @a, updated_at = datetime('now') WHERE type_code = @t COLLATE NOCASE",
+                ("@a", active ? 1 : 0), ("@t", typeCode ?? ""));
 
         /// <summary>
         /// Jedna konfigurace na aktivní připojení aktivního driveru – jen licencovaná spojení/typy.
@@ -319,15 +290,8 @@ namespace DormeLor.Config
 
         /// <summary>„typ.instance“ připojení (item ID tagu bez jména tagu), nebo null.</summary>
         public string ConnectionItemPrefix(int connectionId)
-        {
-            using (var conn = OpenConnection())
-            using (var cmd = new SQLiteCommand(@"SELECT COALESCE(d.type_code,'') || '.' || COALESCE(c.instance_name,'')
-                FROM Connections c LEFT JOIN Drivers d ON d.id = c.driver_id WHERE c.id = @id", conn))
-            {
-                cmd.Parameters.AddWithValue("@id", connectionId);
-                return Str(cmd.ExecuteScalar());
-            }
-        }
+            => Str(Scalar(@"SELECT COALESCE(d.type_code,'') || '.' || COALESCE(c.instance_name,'')
+                FROM Connections c LEFT JOIN Drivers d ON d.id = c.driver_id WHERE c.id = @id", ("@id", connectionId)));
 
         /// <summary>Zapíše jednotku tagu; vrací předchozí hodnotu ("" místo NULL), null = tag nenalezen.</summary>
         public string SetTagUnits(string itemId, string units) => SetTagText(itemId, "units", units);
@@ -337,29 +301,11 @@ namespace DormeLor.Config
 
         private string SetTagText(string itemId, string column, string value)
         {
-            using (var conn = OpenConnection())
-            {
-                long id; string old;
-                using (var cmd = new SQLiteCommand("SELECT t.id, t." + column + @" FROM Tags t
-                    JOIN Connections c ON c.id = t.connection_id LEFT JOIN Drivers d ON d.id = c.driver_id
-                    WHERE t.active = 1 AND " + ItemIdExpr + " = @k COLLATE NOCASE LIMIT 1", conn))
-                {
-                    cmd.Parameters.AddWithValue("@k", itemId ?? "");
-                    using (var r = cmd.ExecuteReader())
-                    {
-                        if (!r.Read()) return null;
-                        id = Convert.ToInt64(r[0]);
-                        old = Str(r[1]) ?? "";
-                    }
-                }
-                using (var cmd = new SQLiteCommand("UPDATE Tags SET " + column + " = @v WHERE id = @id", conn))
-                {
-                    cmd.Parameters.AddWithValue("@v", value ?? "");
-                    cmd.Parameters.AddWithValue("@id", id);
-                    cmd.ExecuteNonQuery();
-                }
-                return old;
-            }
+            int id = this.TagIdOf(itemId);
+            if (id < 0) return null;
+            string old = Str(Scalar("SELECT " + column + " FROM Tags WHERE id = @id", ("@id", id))) ?? "";
+            Execute("UPDATE Tags SET " + column + " = @v WHERE id = @id", ("@v", value ?? ""), ("@id", id));
+            return old;
         }
     }
 }

@@ -343,12 +343,12 @@ namespace DormeLor.Drivers
             }
         }
 
+        private readonly object _siemensReloadLock = new object();
+
         /// <summary>
         /// Reload Siemens driveru bez restartu služby.
         /// Načte nově konfigurace z databáze a znovu sestaví spojení i s tagy.
         /// </summary>
-        private readonly object _siemensReloadLock = new object();
-
         public void ReloadSiemensDriver()
         {
             if (_db == null) { ConsoleLogger.Warn("[DriverManager] ReloadSiemensDriver: Database not initialized"); return; }

@@ -290,20 +290,20 @@ internal static class Ua
     /// <summary>Built-in type ids (the Variant type byte and the ns=0 DataType NodeId).</summary>
     public enum UaBuiltInType : byte
     {
-        Boolean = 1,
-        SByte = 2,
-        Byte = 3,
-        Int16 = 4,
-        UInt16 = 5,
-        Int32 = 6,
-        UInt32 = 7,
-        Int64 = 8,
-        UInt64 = 9,
-        Float = 10,
-        Double = 11,
-        String = 12,
-        DateTime = 13,
-        ExtensionObject = 22,
+        Boolean = VtBoolean,
+        SByte = VtSByte,
+        Byte = VtByte,
+        Int16 = VtInt16,
+        UInt16 = VtUInt16,
+        Int32 = VtInt32,
+        UInt32 = VtUInt32,
+        Int64 = VtInt64,
+        UInt64 = VtUInt64,
+        Float = VtFloat,
+        Double = VtDouble,
+        String = VtString,
+        DateTime = VtDateTime,
+        ExtensionObject = VtExtensionObject,
     }
 
     /// <summary>Convierte la calidad OPC DA (0..192) al StatusCode OPC UA.</summary>

@@ -253,13 +253,14 @@ public sealed class MqttDriver : GatewayDriverBase
     [ThreadStatic] private static Dictionary<string, uint>? _spTypes;
     [ThreadStatic] private static string? _spDevice;
 
+    /// <summary>Path ["Motor/Speed"] becomes Motor/Speed, the metric name stored from the birth.</summary>
+    private static string MetricName(string path) => path is ['[', '"', .., '"', ']'] ? path[2..^2] : path;
+
     protected override string SuggestDataType(GatewayConnection c, string path, object value)
     {
         var types = _spTypes;
         if (types == null) return base.SuggestDataType(c, path, value);
-        // Path ["Motor/Speed"] becomes Motor/Speed so it matches the metric name stored from the
-        // birth.
-        var name = path is ['[', '"', .., '"', ']'] ? path[2..^2] : path;
+        var name = MetricName(path);
         return types.TryGetValue(_spDevice + "|" + name, out var t) ? t switch
         {
             1 or 2 or 3 or 5 or 6 => "Int32",
@@ -298,8 +299,7 @@ public sealed class MqttDriver : GatewayDriverBase
         var topic = "spBv1.0/" + parts[1] + "/" + (device ? "DCMD" : "NCMD") + "/" + parts[3] + (device ? "/" + parts[4] : "");
         // Remembered data type wins; otherwise the value text decides (true/false → boolean, whole number → long, else double).
         uint type = 0;
-        // A learned path ["Motor/Speed"] names the metric Motor/Speed (as in SuggestDataType).
-        var metric = t.Path is ['[', '"', .., '"', ']'] ? t.Path[2..^2] : t.Path;
+        var metric = MetricName(t.Path);
         // The built topic has the same group and edge, so Node returns the state filled by that
         // node's births.
         var node = Node(c, Sparkplug.ParseTopic("spBv1.0/" + parts[1] + "/X/" + parts[3])!);
