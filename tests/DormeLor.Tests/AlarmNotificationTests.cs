@@ -41,6 +41,19 @@ public class AlarmNotificationTests
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         using var apns = push.StartApns(key);
         string token = push.Register('0');
+        // A device of a user whose role sees only block "out" gets none of the tag's pushes.
+        Assert.Equal(200, _s.Call("POST", "/api/roles", new { name = "PushOut" + n, permissions = new[] { "values.view", "alarms.view" }, allBlocks = false, blocks = new[] { Block("out" + n) } }).Status);
+        Assert.Equal(200, _s.Call("POST", "/api/users", new { username = "push-" + n, roleName = "PushOut" + n, password = "Push-Test-1", manageServer = false }).Status);
+        int port = ServerFixture.FreePort();
+        Assert.Equal(200, _s.Call("PUT", "/api/settings/visu", new { enabled = true, port }).Status);
+        string outside = '0' + Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant()[1..];
+        try
+        {
+            string userKey = VisuTests.Visu(port, "POST", "/api/me/password", new { oldPassword = "Push-Test-1", newPassword = "Push-Test-2" },
+                VisuTests.Visu(port, "POST", "/api/login", new { username = "push-" + n, password = "Push-Test-1" }, null).Json.GetProperty("apiKey").GetString()).Json.GetProperty("apiKey").GetString();
+            Assert.Equal(200, VisuTests.Visu(port, "POST", "/api/push/register", new { platform = "ios", token = outside, environment = "development", language = "en" }, userKey).Status);
+        }
+        finally { _s.Call("PUT", "/api/settings/visu", new { enabled = false }); }
         Assert.Equal(200, _s.Call("PUT", "/api/settings/push", new { enabled = true, teamId = "TEAM012345", keyId = "KEY0123456", p8 = key.ExportPkcs8PrivateKeyPem(), minLevel = 1, onAck = true, onClear = true }).Status);
         try
         {
@@ -56,6 +69,7 @@ public class AlarmNotificationTests
             ServerFixture.WaitFor(() => Pushes() == 2, 10000, "the ACK push");
             alarms.Set(t, 10);
             ServerFixture.WaitFor(() => Pushes() == 3, 10000, "the CLEAR push");
+            Assert.DoesNotContain(push.Requests, q => q.Token == outside);
 
             string mail = File.ReadAllText(log);
             Assert.Contains($"c1-{n}@", mail);
@@ -68,6 +82,7 @@ public class AlarmNotificationTests
         finally
         {
             _s.Call("DELETE", "/api/settings/push/devices/" + push.DeviceId(token));
+            _s.Call("DELETE", "/api/settings/push/devices/" + push.DeviceId(outside));
             _s.Call("PUT", "/api/settings/push", new { enabled = false });
             _s.Call("PUT", "/api/settings/notifications", new { mail = new { enabled = false }, sms = new { enabled = false }, contacts = Array.Empty<object>() });
         }
