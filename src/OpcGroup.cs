@@ -782,6 +782,7 @@ public class OpcGroup : IOPCItemMgt, IOPCSyncIO, IOPCGroupStateMgt, IOPCAsyncIO2
             lock (_items) { _items.TryGetValue(phServer[i], out groupItem); }
             if (groupItem != null)
             {
+                clientHandles[i] = groupItem.ClientHandle;
                 // Re-check writability on every write (tag state may have changed)
                 TagDefinition? writeTag = _addressSpace.GetTag(groupItem.ItemId);
                 if (writeTag != null && writeTag.AccessRights == OpcServerConstants.OPC_READABLE)
@@ -796,7 +797,6 @@ public class OpcGroup : IOPCItemMgt, IOPCSyncIO, IOPCGroupStateMgt, IOPCAsyncIO2
                 try
                 {
                     _addressSpace.WriteValue(groupItem.ItemId, pItemValues[i], _clientName);
-                    clientHandles[i] = groupItem.ClientHandle;
                     errors[i] = OpcServerConstants.S_OK;
                     Marshal.WriteInt32(IntPtr.Add(ppErrors, i * sizeof(int)),
                         OpcServerConstants.S_OK);

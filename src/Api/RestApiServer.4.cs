@@ -496,6 +496,7 @@ namespace DormeLor.Api
             ConsoleLogger.Info($"[RestAPI] 👤 {username} ({clientIp}) → CREATE HTTP Tag: ItemId={config.OpcItemId ?? "?"}, Url={config.Url ?? "?"}");
 
             _database.CreateHttpTag(config);
+            GwReload("Http", true);
 
             if (userCtx != null)
             {

@@ -400,6 +400,29 @@ namespace DormeLor.Data
         /// </summary>
         public static void CreateHttpTag(this ConfigDatabase db, HttpTagConfig config)
         {
+            // The item id names the active Http connection and the tag: Http.<instance_name>.<tag_name>.
+            // The row is saved as a gateway tag (URL as its topic), then gets its method.
+            string[] parts = (config.OpcItemId ?? "").Split('.', 3);
+            var owner = parts.Length == 3 && string.Equals(parts[0], "Http", StringComparison.OrdinalIgnoreCase)
+                ? db.LoadGatewayConnections("Http").FirstOrDefault(c => string.Equals(c.Name, parts[1], StringComparison.OrdinalIgnoreCase))
+                : null;
+            if (owner == null)
+                throw new InvalidOperationException($"Http connection for '{config.OpcItemId}' not found or inactive");
+            var tag = new DormeLor.Drivers.Gateway.GatewayTag
+            {
+                ConnectionId = owner.Id, Name = parts[2], Topic = config.Url, Path = config.JsonPath,
+                Type = DormeLor.Drivers.Gateway.ValueConverter.ParseType(config.DataType),
+                Scale = config.Scale != 0 ? config.Scale : 1.0, Offset = config.Offset
+            };
+            int id = db.SaveGatewayTag(tag, null, out string error);
+            if (id < 0) throw new InvalidOperationException(error);
+
+            using var conn = new SQLiteConnection(db.ConnectionString);
+            conn.Open();
+            using var cmd = new SQLiteCommand("UPDATE Tags SET http_method = @Method WHERE id = @Id", conn);
+            cmd.Parameters.AddWithValue("@Method", string.IsNullOrWhiteSpace(config.Method) ? "GET" : config.Method.Trim().ToUpperInvariant());
+            cmd.Parameters.AddWithValue("@Id", id);
+            cmd.ExecuteNonQuery();
         }
 
         /// <summary>

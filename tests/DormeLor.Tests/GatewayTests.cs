@@ -135,7 +135,7 @@ public partial class GatewayTests
     }
 
     [Fact]
-    public void HttpClient_polls_writes_and_marks_unreachable()
+    public void HttpClient_polls_writes_takes_legacy_tags_and_marks_unreachable()
     {
         int port = ServerFixture.FreePort();
         var written = new System.Collections.Concurrent.ConcurrentQueue<string>();
@@ -163,6 +163,13 @@ public partial class GatewayTests
         var w = _s.Call("POST", "/api/drivers/write/Http.gwHc.x", new { value = 9 });
         Assert.True(w.Status == 200, w.Body);
         Assert.Contains("/api/set/x {\"v\":9}", written);
+        // The legacy route stores a tag of the connection its item id names, with a full URL; the reloaded driver polls it.
+        var legacy = new { OpcItemId = "Http.gwHc.y", Url = $"http://127.0.0.1:{port}/api/data", Method = "GET", JsonPath = "m.x", DataType = "Float32" };
+        Assert.Equal(201, _s.Call("POST", "/api/drivers/http/tags", legacy).Status);
+        WaitValue(id, "y", "5");
+        Assert.Contains(_s.Call("GET", "/api/drivers/http/tags").Json.EnumerateArray(),
+            t => t.GetProperty("OpcItemId").GetString() == "Http.gwHc.y" && t.GetProperty("Method").GetString() == "GET");
+        Assert.Equal(500, _s.Call("POST", "/api/drivers/http/tags", legacy with { OpcItemId = "Http.nowhere.y" }).Status);
 
         server.Stop();
         WaitValue(id, "x", "5", 24);

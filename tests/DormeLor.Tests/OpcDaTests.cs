@@ -138,7 +138,8 @@ public class OpcDaTests : IOPCDataCallback
         Advise(g);
         var async = (IOPCAsyncIO2)g;
         async.Write(2, hs, new object[] { 8.0, "y" }, 11, out _, out IntPtr pErr);
-        Assert.Equal(new[] { 0, READ_ONLY }, WaitCall(c => c.Kind == "write" && c.Txn == 11).Errors);
+        var write = WaitCall(c => c.Kind == "write" && c.Txn == 11);   // a refused item keeps its client handle
+        Assert.Equal(new[] { 100, 101, 0, READ_ONLY }, write.Handles.Concat(write.Errors));
         async.Read(2, new[] { hs[0], 999 }, 12, out _, out pErr);
         var read = WaitCall(c => c.Kind == "read" && c.Txn == 12);
         Assert.Equal((100, 8.0, 0, UNKNOWN_HANDLE), (read.Handles[0], read.Values[0], read.Errors[0], read.Errors[1]));
