@@ -493,6 +493,6 @@ namespace DormeLor.Api
         /// Zaokrouhlí číselnou hodnotu na daný počet desetinných míst; NaN a nekonečno vrací jako null.
         /// </summary>
         private static object? Rounded(object? v, int dec)
-            => v is float f ? Sig.Round(f, dec) : v is double d ? (double.IsNaN(d) || double.IsInfinity(d) ? (object?)null : Sig.Round(d, dec)) : v;
+            => v is float f ? (float.IsNaN(f) || float.IsInfinity(f) ? (object?)null : Sig.Round(f, dec)) : v is double d ? (double.IsNaN(d) || double.IsInfinity(d) ? (object?)null : Sig.Round(d, dec)) : v;
     }
 }
