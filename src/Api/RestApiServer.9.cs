@@ -355,13 +355,16 @@ namespace DormeLor.Api
             if (method != "POST" && method != "PUT" && method != "DELETE") return null;
             // Order matters here: this exemption list is checked before the users, roles and tag
             // rules. For example, a POST to "/api/users/5/test" ends in "/test" and returns null,
-            // not "users".
+            // not "users". The suffix tests skip tag writes, as a tag may itself be named "test".
+            // Meze alarmů se nastavují i zápisem tagu.
+            bool mtag = path.StartsWith("/api/tags/", StringComparison.Ordinal) && method == "PUT";
+            bool mwrite = path.StartsWith("/api/drivers/write/", StringComparison.Ordinal);
             if (path == "/api/login" || path == "/api/logout" || path == "/api/me/password"
                 || path.StartsWith("/api/gmp/", StringComparison.Ordinal)
                 || path == "/api/settings/gmp" || path == "/api/push/register" || path == "/api/push/unregister"
                 || path == "/api/alarms/comment"
-                || path.EndsWith("/test", StringComparison.Ordinal) || path.EndsWith("/sms-probe", StringComparison.Ordinal)
-                || path.EndsWith("/test-mail", StringComparison.Ordinal) || path.EndsWith("/test-sms", StringComparison.Ordinal)
+                || (!mtag && !mwrite && (path.EndsWith("/test", StringComparison.Ordinal) || path.EndsWith("/sms-probe", StringComparison.Ordinal)
+                || path.EndsWith("/test-mail", StringComparison.Ordinal) || path.EndsWith("/test-sms", StringComparison.Ordinal)))
                 || path == "/api/update/check" || path == "/api/gateway/preview"
                 || path == "/api/drivers/siemens/scan"
                 || path.StartsWith("/api/drivers/siemens/proxy/", StringComparison.Ordinal)) return null;
@@ -369,9 +372,6 @@ namespace DormeLor.Api
                 || path == "/api/roles" || path.StartsWith("/api/roles/", StringComparison.Ordinal)) return "users";
             if (path == "/api/alarms/ack") return "ack";
             if (path == "/api/settings/alarms" || path == "/api/alarms/enable") return "limits";
-            // Meze alarmů se nastavují i zápisem tagu.
-            bool mtag = path.StartsWith("/api/tags/", StringComparison.Ordinal) && method == "PUT";
-            bool mwrite = path.StartsWith("/api/drivers/write/", StringComparison.Ordinal);
             // The rest of the path is unescaped as the tag name: "/api/tags/Tank%201" gives "Tank
             // 1". The write-driver prefix applies to any method that got this far.
             if (mtag || mwrite)

@@ -87,10 +87,12 @@ public class GmpTests
     public void Signed_change_needs_reason_and_password_is_listed_and_wrong_passwords_lock_signing()
     {
         string other = NewAdmin("gmp_signer", approver: false);
-        WithGmp(new { enabled = true, reason = true, signConfig = true, signUsers = true }, () =>
+        WithGmp(new { enabled = true, reason = true, signConfig = true, signUsers = true, signWrite = true }, () =>
         {
             var status = _s.Call("GET", "/api/gmp/status");
             Assert.True(status.Json.GetProperty("active").GetBoolean());
+            // A tag whose name ends in "/test" is still a value write, not a test endpoint.
+            Assert.Equal(428, _s.Call("POST", "/api/drivers/write/Mqtt.gw.line/test", new { value = "1" }).Status);
 
             var unsigned = _s.Call("POST", "/api/roles", new { name = "GmpRole1", permissions = new[] { "values.view" } });
             Assert.Equal(428, unsigned.Status);
