@@ -687,7 +687,7 @@ public partial class RestApiServer
         long n;
         try
         {
-            using (var sw = new StreamWriter(resp.OutputStream, new UTF8Encoding(false), 64 * 1024))
+            using (var sw = new StreamWriter(resp.OutputStream, new UTF8Encoding(false), 64 * 1024, true))
             {
                 n = DormeLor.Drivers.Output.Archive.ArchiveHistoryReader.Export(sqliteTarget, tag, from, to, sw);
                 sw.Flush();
