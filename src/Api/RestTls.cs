@@ -187,7 +187,7 @@ namespace DormeLor.Api
             // A random temp name in the same directory, so the final Move is a replace within one
             // volume.
             string tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            File.WriteAllBytes(tmp, data);
+            File.WriteAllBytes(tmp, Array.Empty<byte>());
             try
             {
                 if (OperatingSystem.IsWindows())
@@ -221,6 +221,7 @@ namespace DormeLor.Api
             }
             // The temp file is moved over any existing file, so readers never see a half-written
             // certificate.
+            File.WriteAllBytes(tmp, data);
             File.Move(tmp, path, true);
         }
 
