@@ -578,7 +578,7 @@ namespace DormeLor.Data
             if (v is long lv) return lv;
             if (v is int iv) return iv;
             // CultureInfo.InvariantCulture — user locale may use comma as decimal separator
-            if (double.TryParse(v.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed)) return parsed;
+            if (double.TryParse(v.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed)) return parsed;
             return null;
         }
 
