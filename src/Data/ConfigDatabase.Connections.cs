@@ -352,10 +352,10 @@ namespace DormeLor.Data
                 bool active = !data.ContainsKey("active") || Convert.ToBoolean(data["active"]);
 
                 // config_json is rebuilt whole from rack, slot and plcType, so any other keys it
-                // held are dropped on update. Quotes in plcType are backslash-escaped. For
+                // held are dropped on update. Backslashes and quotes in plcType are escaped. For
                 // example, rack 0, slot 1, "S7-1500" gives
                 // {"rack":0,"slot":1,"plcType":"S7-1500"}.
-                string configJson = $"{{\"rack\":{rack},\"slot\":{slot},\"plcType\":\"{plcType.Replace("\"", "\\\"")}\"}}";
+                string configJson = $"{{\"rack\":{rack},\"slot\":{slot},\"plcType\":\"{plcType.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"}}";
 
                 // Check for duplicate
                 using var checkCmd = new SQLiteCommand(@"
