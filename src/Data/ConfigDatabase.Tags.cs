@@ -607,7 +607,7 @@ namespace DormeLor.Data
                             INNER JOIN Connections c ON t.connection_id = c.id
                             INNER JOIN Drivers d ON c.driver_id = d.id
                             WHERE d.type_code IN ('ModbusTcp', 'Modbus') 
-                              AND t.tag_name = @TagName
+                              AND t.tag_name = @TagName AND t.active = 1
                         ", conn, transaction);
                         checkCmd.Parameters.AddWithValue("@TagName", config.OpcItemId ?? "");
                         if (Convert.ToInt32(checkCmd.ExecuteScalar() ?? 0) > 0)
@@ -924,7 +924,7 @@ namespace DormeLor.Data
                     INNER JOIN Connections c ON t.connection_id = c.id
                     INNER JOIN Drivers d ON c.driver_id = d.id
                     WHERE d.type_code IN ('S7', 'Siemens', 'SiemensS7')
-                      AND t.tag_name = @TagName
+                      AND t.tag_name = @TagName AND t.active = 1
                 ", conn, transaction);
                 checkCmd.Parameters.AddWithValue("@TagName", itemId);
 

@@ -195,6 +195,10 @@ public class ModbusTests : IDisposable
         WaitValue("mbR_reg", "1234");
         Assert.Equal(409, _f.Call("POST", "/api/drivers/modbus/tags",
             new { OpcItemId = "mbR_reg", Host = "127.0.0.1", Port = _port }).Status);
+        // A deleted tag's name can be taken again.
+        Assert.Equal(200, _f.Call("DELETE", "/api/tags/" + Uri.EscapeDataString(Id("mbR_reg"))).Status);
+        AddTag("mbR_reg", "InputRegister", 0, "Int16");
+        WaitValue("mbR_reg", "-5");
     }
 
     [Fact]
