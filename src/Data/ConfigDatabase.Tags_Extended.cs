@@ -85,12 +85,19 @@ namespace DormeLor.Data
                         if (!string.IsNullOrEmpty(typeSpecific))
                         {
                             // The substring tests are case-sensitive. "Float32" matches through
-                            // "32", and "FLOAT" catches upper-case float names.
+                            // "32", "FLOAT" catches upper-case float names, and the VT_ names of
+                            // 32- and 64-bit types are listed.
                             if (dataType.Contains("32")
                                 || dataType.Contains("64")
                                 || dataType.Contains("INT32")
                                 || dataType.Contains("UINT32")
-                                || dataType.Contains("FLOAT"))
+                                || dataType.Contains("FLOAT")
+                                || dataType.Contains("VT_R4")
+                                || dataType.Contains("VT_I4")
+                                || dataType.Contains("VT_UI4")
+                                || dataType.Contains("VT_I8")
+                                || dataType.Contains("VT_R8")
+                                || dataType.Contains("VT_UI8"))
                             {
                                 byteOrder = typeSpecific;
                             }
