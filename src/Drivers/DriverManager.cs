@@ -1263,6 +1263,8 @@ namespace DormeLor.Drivers
                 case "VT_UI2": case "UInt16": return VarEnum.VT_UI2;
                 case "VT_I4": case "Int32": return VarEnum.VT_I4;
                 case "VT_UI4": case "UInt32": return VarEnum.VT_UI4;
+                case "VT_I8": case "Int64": return VarEnum.VT_I8;
+                case "VT_UI8": case "UInt64": return VarEnum.VT_UI8;
                 case "Float32": case "VT_R4": return VarEnum.VT_R4;
                 case "Float64": case "VT_R8": return VarEnum.VT_R8;
                 case "VT_BSTR": case "String": return VarEnum.VT_BSTR;

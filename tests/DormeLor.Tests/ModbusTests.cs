@@ -155,8 +155,9 @@ public class ModbusTests : IDisposable
         AddTag("mbW_coil", "Coil", 5, "Bool");
         AddTag("mbW_i16", "HoldingRegister", 20, "Int16");
         AddTag("mbW_f32", "HoldingRegister", 22, "Float32", new { RegisterCount = 2, WordOrder = "CDAB" });
+        AddTag("mbW_i64", "HoldingRegister", 26, "Int64");
         WaitValue("mbW_i16", "0");
-        foreach (var (name, value) in new[] { ("mbW_coil", "1"), ("mbW_i16", "-7"), ("mbW_f32", "2.5") })
+        foreach (var (name, value) in new[] { ("mbW_coil", "1"), ("mbW_i16", "-7"), ("mbW_f32", "2.5"), ("mbW_i64", "-2") })
         {
             var r = _f.Call("POST", "/api/drivers/write/" + Id(name), new { value });
             Assert.True(r.Status == 200, name + ": " + r.Body);
@@ -164,6 +165,8 @@ public class ModbusTests : IDisposable
         Assert.Equal(new ushort[] { 1 }, PeerRead(1, 5, 1));
         Assert.Equal(new ushort[] { 0xFFF9, 0, 0x0000, 0x4020 }, PeerRead(3, 20, 4));
         WaitValue("mbW_f32", "2.5");
+        Assert.Equal(new ushort[] { 0xFFFF, 0xFFFF, 0xFFFF, 0xFFFE }, PeerRead(3, 26, 4));
+        WaitValue("mbW_i64", "-2");
         Assert.Equal(422, _f.Call("POST", "/api/drivers/write/" + Id("mbW_i16"), new { value = "x" }).Status);
     }
 

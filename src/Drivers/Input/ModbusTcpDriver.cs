@@ -263,10 +263,10 @@ namespace DormeLor.Drivers.Input
                     ApplyByteOrderForWrite(regs2, bo);
                     return RegsToBytes(regs2);
                 }
-                else if (vt == VarEnum.VT_R8)
+                else if (vt == VarEnum.VT_R8 || vt == VarEnum.VT_I8 || vt == VarEnum.VT_UI8)
                 {
-                    double dv = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
-                    ulong db = BitConverter.ToUInt64(BitConverter.GetBytes(dv), 0);
+                    ulong db = vt == VarEnum.VT_I8 ? (ulong)long.Parse(value) : vt == VarEnum.VT_UI8 ? ulong.Parse(value)
+                        : BitConverter.ToUInt64(BitConverter.GetBytes(double.Parse(value, System.Globalization.CultureInfo.InvariantCulture)), 0);
                     ushort[] regs2 = new ushort[]
                     {
                         (ushort)(db >> 48), (ushort)((db >> 32) & 0xFFFF),
@@ -594,7 +594,7 @@ namespace DormeLor.Drivers.Input
             ApplyByteOrder(regs, byteOrder ?? "ABCD");
 
             // Scale and offset are applied only to R4 and R8; integer and Boolean types come back
-            // raw. I4 and UI4 take regs[0] as the high word after byte ordering. For VT_BOOL, a
+            // raw. I4, UI4, I8 and UI8 take regs[0] as the high word after byte ordering. For VT_BOOL, a
             // BitNumber of 0–15 selects that bit of the first register; otherwise any nonzero
             // register is true.
             return vt switch
@@ -608,6 +608,8 @@ namespace DormeLor.Drivers.Input
                 VarEnum.VT_UI4  => ((uint)regs[0] << 16) | regs[1],
                 VarEnum.VT_R4   => (float)(BitConverter.ToSingle(
                                         BitConverter.GetBytes(((uint)regs[0] << 16) | regs[1]), 0) * scale + offset),
+                VarEnum.VT_I8   => (long)(((ulong)regs[0] << 48) | ((ulong)regs[1] << 32) | ((ulong)regs[2] << 16) | regs[3]),
+                VarEnum.VT_UI8  => ((ulong)regs[0] << 48) | ((ulong)regs[1] << 32) | ((ulong)regs[2] << 16) | regs[3],
                 VarEnum.VT_R8   => BitConverter.ToDouble(
                                         BitConverter.GetBytes(
                                         ((ulong)regs[0] << 48) | ((ulong)regs[1] << 32) |
