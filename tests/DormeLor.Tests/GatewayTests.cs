@@ -345,6 +345,8 @@ public class GatewayPayloadRuleTests
         Assert.False(p.TryGet("a", out _, out _));
         Assert.False(p.TryGet("zz", out _, out _));
         Assert.Contains(p.Flatten(), kv => kv.Key == "[\"Motor/Speed\"]" && Payload.ToText(kv.Value) == "2");
+        var x = Payload.Parse("<r><i><v>1</v><v>2</v></i><i><v>3</v></i></r>", PayloadFormat.Auto, "", out _);
+        Assert.Contains(x.Flatten(), kv => kv.Key == "/r/i[1]/v[2]" && Payload.ToText(kv.Value) == "2");
         Assert.Null(Payload.Parse("{bad", PayloadFormat.Json, "", out var err));
         Assert.NotNull(err);
     }

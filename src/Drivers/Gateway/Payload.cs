@@ -462,7 +462,18 @@ namespace DormeLor.Drivers.Gateway
 					output.Add(new KeyValuePair<string, object>(path, c.InnerText));
 				return;
 			}
-			foreach (XmlElement k in kids) FlattenXml(k, path, output);
+			var counts = kids.GroupBy(k => k.LocalName).ToDictionary(g => g.Key, g => g.Count());
+			var idx = new Dictionary<string, int>();
+			foreach (XmlElement k in kids)
+			{
+				if (counts[k.LocalName] > 1)
+				{
+					idx.TryGetValue(k.LocalName, out int i); i++;
+					idx[k.LocalName] = i;
+					FlattenXmlIndexed(k, path, i, output);
+				}
+				else FlattenXml(k, path, output);
+			}
 		}
 
 		#endregion
