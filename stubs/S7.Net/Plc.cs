@@ -184,6 +184,12 @@ namespace S7.Net
                 default:
                     throw new ArgumentException($"Cannot write a value of type {value?.GetType().Name ?? "null"} to the PLC");
             }
+            WriteBytes(dataType, db, startByte, bytes);
+        }
+
+        /// <summary>Writes the bytes as they are, in as many requests as the PDU size needs.</summary>
+        public void WriteBytes(DataType dataType, int db, int startByte, byte[] bytes)
+        {
             for (int done = 0; done < bytes.Length;)
             {
                 int n = Math.Min(MaxPDUSize - WriteOverhead, bytes.Length - done);
@@ -223,6 +229,16 @@ namespace S7.Net
             bytes[0] = (byte)max;
             bytes[1] = (byte)chars.Length;
             chars.CopyTo(bytes, 2);
+            return bytes;
+        }
+
+        internal static byte[] EncodeS7WString(string text, int max)
+        {
+            var chars = Encoding.BigEndianUnicode.GetBytes(text.Length > max ? text.Substring(0, max) : text);
+            var bytes = new byte[4 + chars.Length];
+            BinaryPrimitives.WriteUInt16BigEndian(bytes, (ushort)max);
+            BinaryPrimitives.WriteUInt16BigEndian(bytes.AsSpan(2), (ushort)(chars.Length / 2));
+            chars.CopyTo(bytes, 4);
             return bytes;
         }
 
@@ -397,5 +413,15 @@ namespace S7.Net
             _stream.ReadExactly(buffer, 0, count);  // throws EndOfStreamException (an IOException) when the PLC closes
             return buffer;
         }
+    }
+}
+
+namespace S7.Net.Types
+{
+    /// <summary>S7 WSTRING: [max length, current length] as big-endian words, then UTF-16BE characters.</summary>
+    public static class S7WString
+    {
+        /// <summary>Text longer than reservedLength is cut to it.</summary>
+        public static byte[] ToByteArray(string value, int reservedLength) => Plc.EncodeS7WString(value, reservedLength);
     }
 }

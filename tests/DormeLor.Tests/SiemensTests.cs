@@ -90,8 +90,9 @@ public class SiemensTests
         Tag(c, "wr", "DB1.DBD104", 104, "Real");
         Tag(c, "wx", "DB1.DBX108.3", 108, "Bool", 3);
         Tag(c, "wstr", "DB1.STRING110", 110, "String", -1, 20);
-        ServerFixture.WaitFor(() => new[] { "ww", "wr", "wx", "wstr" }.All(k => Good("Siemens.s7write." + k)), 20000, "write tags Good");
-        foreach (var (k, v) in new[] { ("ww", "\"54321\""), ("wr", "\"-2.75\""), ("wx", "true"), ("wstr", "\"Ahoj PLC\"") })
+        Tag(c, "wws", "DB1.DBB140", 140, "WString", -1, 10);
+        ServerFixture.WaitFor(() => new[] { "ww", "wr", "wx", "wstr", "wws" }.All(k => Good("Siemens.s7write." + k)), 20000, "write tags Good");
+        foreach (var (k, v) in new[] { ("ww", "\"54321\""), ("wr", "\"-2.75\""), ("wx", "true"), ("wstr", "\"Ahoj PLC\""), ("wws", "\"Čau 42\"") })
         {
             var r = _s.Call("POST", "/api/drivers/write/Siemens.s7write." + k, "{\"value\":" + v + "}");
             Assert.True(r.Status == 200, k + ": " + r.Body);
@@ -101,6 +102,7 @@ public class SiemensTests
         Assert.Equal(-2.75f, plc.Read(DataType.DataBlock, 1, 104, VarType.Real, 1));
         Assert.Equal((byte)0x08, plc.Read(DataType.DataBlock, 1, 108, VarType.Byte, 1));
         Assert.Equal("Ahoj PLC", plc.Read(DataType.DataBlock, 1, 110, VarType.S7String, 20));
+        Assert.Equal("Čau 42", plc.Read(DataType.DataBlock, 1, 140, VarType.S7WString, 10));
     }
 
     [Fact]

@@ -874,6 +874,14 @@ namespace DormeLor.Drivers.Input
                 return;
             }
 
+            // WString - Unicode
+            if (vt == "WSTRING" || vt == "VT_WSTR")
+            {
+                int wLen = tag.StringLength > 0 ? tag.StringLength : 254;
+                plc.WriteBytes(area, db, tag.StartByte, S7.Net.Types.S7WString.ToByteArray(value ?? "", wLen));
+                return;
+            }
+
             // Default: float
             {
                 // Any type not matched above is parsed and written as a 4-byte REAL.
