@@ -112,7 +112,7 @@ namespace DormeLor.Drivers.Output
 
         private void WorkerLoop()
         {
-            while (_running)
+            while (_running && ReferenceEquals(Thread.CurrentThread, Volatile.Read(ref _workerThread)))
             {
                 try
                 {
