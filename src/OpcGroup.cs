@@ -551,12 +551,16 @@ public class OpcGroup : IOPCItemMgt, IOPCSyncIO, IOPCGroupStateMgt, IOPCAsyncIO2
                 {
                     // The failure is confined to this item; the call still returns S_OK, so
                     // callers must check ppErrors.
+                    Marshal.StructureToPtr(new OPCITEMSTATE { hClient = groupItem.ClientHandle },
+                        IntPtr.Add(ppItemValues, i * stateSize), false);
                     Marshal.WriteInt32(IntPtr.Add(ppErrors, i * sizeof(int)),
                         E_FAIL);
                 }
             }
             else
             {
+                Marshal.StructureToPtr(new OPCITEMSTATE(),
+                    IntPtr.Add(ppItemValues, i * stateSize), false);
                 Marshal.WriteInt32(IntPtr.Add(ppErrors, i * sizeof(int)),
                     ITEM_E_UNKNOWN_HANDLE);
             }
