@@ -200,6 +200,9 @@ internal sealed class UaEncoder
             case 11: _w.Write(Convert.ToDouble(o)); break;
             case 12: String(o?.ToString()); break;
             case 13: DateTime(Convert.ToDateTime(o)); break;
+            case 14: Guid((System.Guid)o); break;
+            case 15: ByteString(o as byte[]); break;
+            case 17: NodeId(o as UaNodeId); break;
             case 19: _w.Write(Convert.ToUInt32(o)); break;
             // Types not listed here are written as their ToString text.
             default: String(o?.ToString()); break;
