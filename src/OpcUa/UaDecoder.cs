@@ -203,8 +203,27 @@ internal sealed class UaDecoder
                 // to a null value.
                 ReadLocalizedText();
                 return null;
+            case 16: return String();                       // XmlElement
+            case 18: return ExpandedNodeId();
+            case Ua.VtExtensionObject: SkipExtensionObject(); return null;
+            case Ua.VtDataValue: return DataValueRead();
+            case 24: return Variant();
+            case 25: SkipDiagnosticInfo(); return null;     // DiagnosticInfo
             default: return null;
         }
+    }
+
+    /// <summary>DiagnosticInfo: byte de campos presentes y después los que están; se descarta.</summary>
+    private void SkipDiagnosticInfo()
+    {
+        byte m = Byte();
+        if ((m & 0x01) != 0) Int32();              // SymbolicId
+        if ((m & 0x02) != 0) Int32();              // NamespaceUri
+        if ((m & 0x08) != 0) Int32();              // Locale
+        if ((m & 0x04) != 0) Int32();              // LocalizedText
+        if ((m & 0x10) != 0) String();             // AdditionalInfo
+        if ((m & 0x20) != 0) UInt32();             // InnerStatusCode
+        if ((m & 0x40) != 0) SkipDiagnosticInfo(); // InnerDiagnosticInfo
     }
 
     /// <summary>
