@@ -366,7 +366,7 @@ internal sealed class OpcUaServer
             case 826 /* PublishRequest */: HandlePublish(conn, requestId, handle, rd); break;
             case 832 /* RepublishRequest */:
                 // Bez historie notifikací vracíme BadMessageNotAvailable.
-                SendServiceFault(conn, requestId, handle, 0x80B50000u); /* BadMessageNotAvailable */
+                SendServiceFault(conn, requestId, handle, Ua.StatusBadMessageNotAvailable);
                 break;
             case 452 /* CloseSecureChannelRequest */: return true;
             default: SendServiceFault(conn, requestId, handle, 0x800B0000); /* BadServiceUnsupported */ break;

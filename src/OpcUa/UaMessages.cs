@@ -222,7 +222,7 @@ internal static class Ua
     // Subscription/MonitoredItem StatusCodes
     public const uint StatusBadSubscriptionIdInvalid = 0x80280000u;
     public const uint StatusBadMonitoredItemIdInvalid = 0x80420000u;
-    public const uint StatusBadMessageNotAvailable = 0x80B50000u;
+    public const uint StatusBadMessageNotAvailable = 0x807B0000u;
 
     // ------------------------------------------------------------------ Browse direction
     public const int BrowseForward = 0;
