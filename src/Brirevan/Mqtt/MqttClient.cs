@@ -1,260 +1,312 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 
-namespace Brirevan.Mqtt;
-
-public sealed class MqttPacket
-{
-    public MqttPacketType Type;
-    public byte Flags;
-    public byte[] Body;
-}
-
-public sealed class MqttMessage
-{
-    public string Topic;
-    public byte[] Payload;
-    public int Qos;
-    public bool Retain;
-    public ushort PacketId;
-    public string PayloadText => Encoding.UTF8.GetString(Payload ?? Array.Empty<byte>());
-}
-
-/// <summary>Kódování MQTT 3.1.1 paketů – jen to, co Brirevan potřebuje.</summary>
-public static class MqttCodec
+namespace Brirevan.Mqtt
 {
     /// <summary>
-    /// 4,195,328 bytes. Read rejects a larger remaining length before allocating the body.
+    /// Lehký klient MQTT 3.1.1 nad surovým TCP/TLS.
+    ///
+    /// Obsluha: Subscribe + Publish + příjem.
+    /// Jedno připojení na brokera; odchozí zprávy se sériují zámkem, příjem běží
+    /// ve vlastním vlákně.
     /// </summary>
-    public const int MaxPacket = 4 * 1024 * 1024 + 1024;
-
-    // ———————————————————————— Čtení paketu
-
-    public static MqttPacket? Read(Stream s)
+    public sealed class MqttClient : IDisposable
     {
-        int first = s.ReadByte();
-        // Null means the stream ended, either before a packet or in the middle of one; a partial
-        // packet is dropped.
-        if (first < 0) return null;
+        // ---------------------------------------------------------- stav
 
-        int len = 0, mul = 1;
-        int lengthBytes = 0;
-        while (true)
+        private TcpClient _tcp;
+        private Stream _stream;
+        private Thread _reader;
+        private Timer _ping;
+        private int _packetId;
+        private volatile bool _closed;
+        private ushort _keepAlive;
+        private DateTime _lastRx = DateTime.UtcNow;
+
+        private readonly Dictionary<ushort, ManualResetEventSlim> _pending =
+            new Dictionary<ushort, ManualResetEventSlim>();
+        private readonly Dictionary<ushort, byte[]> _subAcks = new Dictionary<ushort, byte[]>();
+
+        public event Action<MqttMessage> MessageReceived;
+        public event Action<string> Disconnected;
+
+        public bool Connected => !_closed && _tcp != null && _tcp.Connected;
+
+        public string ServerCertificateFingerprint { get; private set; }
+
+        // ---------------------------------------------------------- spojení
+
+        /// <summary>
+        /// Připojí se k brokeru. Vrací null, jestli se připojení podařilo; jinak český důvod.
+        /// </summary>
+        public string Connect(string host, int port, string tlsMode, string pin,
+                              string clientId, string user, string pass,
+                              ushort keepAlive, bool cleanSession,
+                              string willTopic, byte[] willPayload, int timeoutMs)
         {
-            // At most four length bytes are accepted, so a fifth continuation byte is malformed.
-            if (lengthBytes >= 4) throw new IOException("Chybná délka paketu MQTT.");
-            int b = s.ReadByte();
-            if (b < 0) return null;
-            // Base-128, low group first, with bit 7 as the continuation flag: 0xC1 0x02 gives 65 +
-            // 2*128 = 321.
-            len += (b & 0x7f) * mul; mul *= 128;
-            if ((b & 0x80) == 0) break;
-            lengthBytes++;
+            try
+            {
+                _keepAlive = keepAlive;
+
+                _tcp = new TcpClient { NoDelay = true, ReceiveTimeout = 0, SendTimeout = timeoutMs };
+                IAsyncResult ar = _tcp.BeginConnect(host, port, null, null);
+                if (!ar.AsyncWaitHandle.WaitOne(timeoutMs))
+                {
+                    Close();
+                    return $"Broker {host}:{port} neodpovídá (časový limit).";
+                }
+                _tcp.EndConnect(ar);
+
+                Stream stream = _tcp.GetStream();
+                string mode = (tlsMode ?? "").ToLowerInvariant();
+                if (mode == "verify" || mode == "ignore" || mode == "pin")
+                {
+                    string want = (pin ?? "").Replace(":", "").Replace(" ", "").ToUpperInvariant();
+                    var ssl = new SslStream(stream, false, (o, cert, ch, err) =>
+                    {
+                        if (cert != null)
+                        {
+                            using (SHA256 sha = SHA256.Create())
+                                ServerCertificateFingerprint =
+                                    BitConverter.ToString(sha.ComputeHash(cert.GetRawCertData())).Replace("-", ":");
+                        }
+                        if (mode == "ignore") return true;
+                        if (mode == "pin") return want.Length > 0 &&
+                                ((ServerCertificateFingerprint ?? "").Replace(":", "") == want);
+                        return err == SslPolicyErrors.None;
+                    })
+                    { ReadTimeout = timeoutMs };
+                    ssl.AuthenticateAsClient(host);
+                    ssl.ReadTimeout = System.Threading.Timeout.Infinite;
+                    stream = ssl;
+                }
+                _stream = stream;
+
+                Send(MqttCodec.Connect(clientId, user, pass, keepAlive, cleanSession,
+                                       willTopic, willPayload, true));
+
+                // CONNACK jen s časovým limitem; pak už se dál čte ve vlákně.
+                _tcp.ReceiveTimeout = timeoutMs;
+                MqttPacket ack = MqttCodec.Read(_stream);
+                _tcp.ReceiveTimeout = 0;
+                if (ack == null || ack.Type != MqttPacketType.ConnAck || ack.Body.Length < 2)
+                {
+                    Close();
+                    return "Broker neposlal CONNACK.";
+                }
+                if (ack.Body[1] != 0)
+                {
+                    Close();
+                    return ConnAckText(ack.Body[1]);
+                }
+
+                _closed = false;
+                _lastRx = DateTime.UtcNow;
+                _reader = new Thread(ReadLoop) { IsBackground = true, Name = "MQTT_rx_" + clientId };
+                _reader.Start();
+
+                if (keepAlive > 0)
+                    _ping = new Timer(_ => PingTick(), null,
+                                      keepAlive * 500, keepAlive * 500); // PINGREQ v půli intervalu
+                return null;
+            }
+            catch (AuthenticationException ex)
+            {
+                Close();
+                return $"TLS: certifikát brokeru neprošel kontrolou ({ex.Message}).";
+            }
+            catch (Exception ex)
+            {
+                Close();
+                return ex.GetBaseException().Message;
+            }
         }
-        if (len > MaxPacket) throw new IOException("Paket MQTT je příliš velký (" + len + " B).");
 
-        byte[] body = new byte[len];
-        int got = 0;
-        while (got < len)
+        public static string ConnAckText(byte code)
         {
-            int n = s.Read(body, got, len - got);
-            if (n <= 0) return null;
-            got += n;
+            switch (code)
+            {
+                case 1: return "Broker odmítl verzi protokolu.";
+                case 2: return "Broker odmítl Client ID.";
+                case 3: return "Broker není dostupný.";
+                case 4: return "Chybné jméno nebo heslo.";
+                case 5: return "Broker připojení nepovolil (oprávnění).";
+                default: return $"Broker odmítl připojení (kód {code}).";
+            }
         }
-        // The high nibble is the packet type; the low nibble holds the type-specific flags.
-        return new MqttPacket { Type = (MqttPacketType)(byte)(first >> 4), Flags = (byte)(first & 0x0F), Body = body };
-    }
 
-    // ———————————————————————— Výstavba paketu
+        // ---------------------------------------------------------- odchozí pakety
 
-    public static byte[] Encode(MqttPacketType type, byte flags, byte[] body)
-    {
-        body = body ?? Array.Empty<byte>();
-        // The capacity covers one header byte plus up to four length bytes.
-        var ms = new MemoryStream(body.Length + 5);
-        ms.WriteByte((byte)(((byte)type << 4) | (flags & 0x0F)));
-        int remaining = body.Length;
-        do
+        /// <summary>Všechno odchozí jde tudy — zámek drží pořadí paketů.</summary>
+        private void Send(byte[] packet)
         {
-            // For example, 321 is written as 0xC1 0x02, and a length of 0 still writes the single
-            // byte 0x00.
-            int b = remaining % 128;
-            remaining /= 128;
-            if (remaining > 0) b |= 0x80;
-            ms.WriteByte((byte)b);
-        } while (remaining > 0);
-        ms.Write(body, 0, body.Length);
-        return ms.ToArray();
-    }
-
-    public static void WriteStr(Stream s, string v)
-    {
-        // The prefix counts UTF-8 bytes, not characters, so "č" takes two.
-        byte[] b = Encoding.UTF8.GetBytes(v ?? "");
-        WriteU16(s, (ushort)b.Length);
-        s.Write(b, 0, b.Length);
-    }
-    public static void WriteBin(Stream s, byte[] b)
-    {
-        b = b ?? Array.Empty<byte>();
-        WriteU16(s, (ushort)b.Length);
-        s.Write(b, 0, b.Length);
-    }
-    public static void WriteU16(Stream s, ushort v) { s.WriteByte((byte)(v >> 8)); s.WriteByte((byte)v); }
-
-    // ———————————————————————— Čtení polí
-
-    public static ushort ReadU16(byte[] b, ref int i)
-    {
-        if (i + 2 > b.Length) throw new IOException("Zkrácený paket MQTT.");
-        ushort v = (ushort)((b[i] << 8) | b[i + 1]);
-        i += 2;
-        return v;
-    }
-    public static string ReadStr(byte[] b, ref int i)
-    {
-        int n = ReadU16(b, ref i);
-        if (i + n > b.Length) throw new IOException("Zkrácený paket MQTT.");
-        string v = Encoding.UTF8.GetString(b, i, n);
-        i += n;
-        return v;
-    }
-    public static byte[] ReadBin(byte[] b, ref int i)
-    {
-        int n = ReadU16(b, ref i);
-        if (i + n > b.Length) throw new IOException("Zkrácený paket MQTT.");
-        byte[] v = new byte[n];
-        Buffer.BlockCopy(b, i, v, 0, n);
-        i += n;
-        return v;
-    }
-
-    // ———————————————————————— CONNECT
-
-    public static byte[] Connect(string? clientId, string? user, string? pass,
-                                 ushort keepAlive, bool clean,
-                                 string? willTopic, byte[]? willPayload, bool willRetain)
-    {
-        var ms = new MemoryStream();
-        WriteStr(ms, "MQTT");
-        // Protocol level 4 means MQTT 3.1.1.
-        ms.WriteByte(4);                       // 3.1.1
-        byte flags = 0;
-        if (clean) flags |= 0x02;
-        // 0x08 sets the will QoS to 1, and will retain is set only together with a will.
-        if (!string.IsNullOrEmpty(willTopic)) { flags |= 0x04; if (willRetain) flags |= 0x20; flags |= 0x08; }
-        if (!string.IsNullOrEmpty(user)) flags |= 0x80;
-        // A password is sent only together with a user name; 3.1.1 forbids the password flag
-        // without the user flag.
-        if (!string.IsNullOrEmpty(user) && pass != null) flags |= 0x40;
-        ms.WriteByte(flags);
-        WriteU16(ms, keepAlive);
-
-        // The payload fields must follow this order: client id, will topic, will message, user,
-        // password.
-        WriteStr(ms, clientId ?? "");
-        if (!string.IsNullOrEmpty(willTopic))
-        {
-            WriteStr(ms, willTopic);
-            WriteBin(ms, willPayload);
+            lock (_write)
+            {
+                if (_stream == null) throw new IOException("Nepřipojeno.");
+                _stream.Write(packet, 0, packet.Length);
+                _stream.Flush();
+            }
         }
-        if (!string.IsNullOrEmpty(user)) WriteStr(ms, user);
-        if (!string.IsNullOrEmpty(user) && pass != null) WriteStr(ms, pass);
 
-        return Encode(MqttPacketType.Connect, 0, ms.ToArray());
-    }
+        private readonly object _write = new object();
 
-    // ———————————————————————— PUBLISH
-
-    public static byte[] Publish(string topic, byte[]? payload, int qos, bool retain,
-                                 ushort packetId, bool dup)
-    {
-        var ms = new MemoryStream();
-        WriteStr(ms, topic);
-        // The packet id is present only for QoS 1 and 2. The payload has no length prefix and runs
-        // to the end of the body. Flags example: dup, QoS 1 and retain give 0b1011.
-        if (qos > 0) WriteU16(ms, packetId);
-        if (payload != null) ms.Write(payload, 0, payload.Length);
-        byte flags = (byte)((dup ? 1 : 0) << 3 | (qos & 3) << 1 | (retain ? 1 : 0));
-        return Encode(MqttPacketType.Publish, flags, ms.ToArray());
-    }
-
-    public static MqttMessage ParsePublish(MqttPacket p)
-    {
-        int i = 0;
-        var msg = new MqttMessage
+        private ushort NextId()
         {
-            Qos = (p.Flags >> 1) & 3,
-            Retain = (p.Flags & 1) != 0,
-        };
-        msg.Topic = ReadStr(p.Body, ref i);
-        // Mirrors Publish: a packet id only when QoS > 0, and everything after it is payload.
-        if (msg.Qos > 0) msg.PacketId = ReadU16(p.Body, ref i);
-        msg.Payload = new byte[p.Body.Length - i];
-        Buffer.BlockCopy(p.Body, i, msg.Payload, 0, msg.Payload.Length);
-        return msg;
-    }
-
-    // ———————————————————————— PUBACK / SUBSCRIBE
-
-    public static byte[] Ack(MqttPacketType type, ushort packetId)
-    {
-        var ms = new MemoryStream();
-        WriteU16(ms, packetId);
-        // PUBREL requires fixed-header flags 0b0010; the other acks use zero.
-        return Encode(type, type == MqttPacketType.PubRel ? (byte)2 : (byte)0, ms.ToArray());
-    }
-
-    public static byte[] Subscribe(ushort packetId, IList<KeyValuePair<string, int>> filters)
-    {
-        var ms = new MemoryStream();
-        WriteU16(ms, packetId);
-        foreach (var f in filters)
-        {
-            WriteStr(ms, f.Key);               // topic filter
-            // The requested QoS is capped at 1.
-            ms.WriteByte((byte)Math.Min(1, f.Value));   // QoS (0 nebo 1)
+            int n = Interlocked.Increment(ref _packetId) & 0xFFFF;
+            return (ushort)(n == 0 ? 1 : n);
         }
-        return Encode(MqttPacketType.Subscribe, 0b0010 /*QoS 1*/, ms.ToArray());
-    }
 
-    // ———— Filtr vs téma
-
-    /// <summary>Je filtr platný? (`+` a `#` jen jako celý segment, `#` jen na konci)</summary>
-    public static bool IsValidFilter(string f)
-    {
-        if (string.IsNullOrEmpty(f) || f.Length > 65535) return false;
-        var segs = f.Split('/');
-        for (int i = 0; i < segs.Length; i++)
+        /// <summary>
+        /// Předplatí filtry; vrátí null po potvrzení brokerem, jinak důvod.
+        /// SUBACK je jen jeden (na všechny filtry), takže se čeká synchronně.
+        /// </summary>
+        public string Subscribe(IList<KeyValuePair<string, int>> filters, int timeoutMs)
         {
-            string s = segs[i];
-            // "#" and "a/#" pass; "a/#/b", "a#" and "a+/b" fail.
-            if (s.Contains("#") && (s != "#" || i != segs.Length - 1)) return false;
-            if (s.Contains("+") && s != "+") return false;
-        }
-        return true;
-    }
+            if (filters == null || filters.Count == 0) return null;
+            ushort id = NextId();
+            var wait = new ManualResetEventSlim();
+            lock (_pending) _pending[id] = wait;
+            try
+            {
+                Send(MqttCodec.Subscribe(id, filters));
+                if (!wait.Wait(timeoutMs)) return "Broker nepotvrdil odběr (SUBACK).";
 
-    public static bool TopicMatches(string? filter, string? topic)
-    {
-        if (filter is null || topic is null) return false;
-        if (filter == topic) return true;
-        // Stops "#" and "+/…" from matching topics such as "$SYS/x". An identical filter has
-        // already matched above.
-        if (topic.StartsWith("$") && !filter.StartsWith("$")) return false;   // MQTT §4.7.2
-        var fs = filter.Split('/');
-        var ts = topic.Split('/');
-        for (int i = 0; i < fs.Length; i++)
-        {
-            // "#" also matches the parent level: "a/#" matches "a", because the loop reaches "#"
-            // before running out of topic segments.
-            if (fs[i] == "#") return true;
-            if (i >= ts.Length) return false;
-            if (fs[i] != "+" && fs[i] != ts[i]) return false;
+                byte[] codes;
+                lock (_pending) _subAcks.TryGetValue(id, out codes);
+                var refused = new List<string>();
+                for (int i = 0; codes != null && i < codes.Length && i < filters.Count; i++)
+                    if (codes[i] == 0x80) refused.Add(filters[i].Key);
+                return refused.Count == 0 ? null : "Broker odmítl odběr: " + string.Join(", ", refused);
+            }
+            finally
+            {
+                lock (_pending) { _pending.Remove(id); _subAcks.Remove(id); }
+            }
         }
-        // Without a trailing "#", the segment counts must agree, so "a/+" does not match "a/b/c".
-        return fs.Length == ts.Length;
+
+        /// <summary>Publikuje; vrací důvod, jestli broker QoS 1 nepotvrdil přijetí.</summary>
+        public string Publish(string topic, byte[] payload, int qos, bool retain, int timeoutMs)
+        {
+            try
+            {
+                if (qos <= 0) { Send(MqttCodec.Publish(topic, payload, 0, retain, 0, false)); return null; }
+
+                ushort id = NextId();
+                var wait = new ManualResetEventSlim();
+                lock (_pending) _pending[id] = wait;
+                try
+                {
+                    Send(MqttCodec.Publish(topic, payload, 1, retain, id, false));
+                    return wait.Wait(timeoutMs) ? null : "Broker nepotvrdil zprávu (PUBACK).";
+                }
+                finally
+                {
+                    lock (_pending) _pending.Remove(id);
+                }
+            }
+            catch (Exception ex) { return ex.GetBaseException().Message; }
+        }
+
+        private void PingTick()
+        {
+            try
+            {
+                if (_closed) return;
+                if ((DateTime.UtcNow - _lastRx).TotalSeconds > _keepAlive * 1.5 + 5)
+                { Fail("Broker neodpovídá (keep-alive)."); return; }
+                Send(MqttCodec.Encode(MqttPacketType.PingReq, 0, null));
+            }
+            catch (Exception ex) { Fail(ex.GetBaseException().Message); }
+        }
+
+        // ---------------------------------------------------------- příjem
+
+        private void ReadLoop()
+        {
+            try
+            {
+                while (!_closed)
+                {
+                    MqttPacket p = MqttCodec.Read(_stream);
+                    if (p == null) { Fail("Broker ukončil spojení."); return; }
+                    _lastRx = DateTime.UtcNow;
+
+                    switch (p.Type)
+                    {
+                        case MqttPacketType.Publish:
+                            MqttMessage m = MqttCodec.ParsePublish(p);
+                            if (m.Qos == 1) Send(MqttCodec.Ack(MqttPacketType.PubAck, m.PacketId));
+                            else if (m.Qos == 2) Send(MqttCodec.Ack(MqttPacketType.PubRec, m.PacketId));
+                            try { MessageReceived?.Invoke(m); } catch { }
+                            break;
+
+                        case MqttPacketType.PubRel:
+                            int po = 0;
+                            Send(MqttCodec.Ack(MqttPacketType.PubComp, MqttCodec.ReadU16(p.Body, ref po)));
+                            break;
+
+                        case MqttPacketType.PubAck:
+                        case MqttPacketType.UnsubAck:
+                            int p0 = 0; Signal(MqttCodec.ReadU16(p.Body, ref p0), null);
+                            break;
+
+                        case MqttPacketType.SubAck:
+                            int s = 0;
+                            ushort id = MqttCodec.ReadU16(p.Body, ref s);
+                            var codes = new byte[p.Body.Length - s];
+                            Buffer.BlockCopy(p.Body, s, codes, 0, codes.Length);
+                            Signal(id, codes);
+                            break;
+
+                        // PINGRESP a ostatní: už se počítá _lastRx, nic dalšího.
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                if (!_closed) Fail(ex.GetBaseException().Message);
+            }
+        }
+
+        private void Signal(ushort id, byte[] codes)
+        {
+            lock (_pending)
+            {
+                if (codes != null) _subAcks[id] = codes;
+                if (_pending.TryGetValue(id, out ManualResetEventSlim w)) w.Set();
+            }
+        }
+
+        private void Fail(string reason)
+        {
+            if (_closed) return;
+            Close();
+            try { Disconnected?.Invoke(reason); } catch { }
+        }
+
+        private void Close()
+        {
+            _closed = true;
+            _ping?.Dispose(); _ping = null;
+            try { _stream?.Dispose(); } catch { }
+            try { _tcp?.Close(); } catch { }
+            _stream = null;
+        }
+
+        public void Dispose()
+        {
+            if (!_closed)
+            {
+                try { Send(MqttCodec.Encode(MqttPacketType.Disconnect, 0, null)); } catch { }
+            }
+            Close();
+        }
     }
 }
