@@ -1,4 +1,4 @@
-# Archive peers (issue 13): PostgreSQL 15, MariaDB, sshd (tunnel) and InfluxDB 1.6, each on a loopback
+# Archive peers: PostgreSQL 15, MariaDB, sshd (tunnel) and InfluxDB 1.6, each on a loopback
 # port with its data in a temp dir. Exports DORMELOR_TEST_{PG,MY,INFLUX,SSH}_* for tests/ArchiveTests.cs.
 apt_install postgresql mariadb-server openssh-server influxdb
 ARCH_DIR=$(mktemp -d /tmp/dormelor-archive.XXXXXX); chmod 755 "$ARCH_DIR"

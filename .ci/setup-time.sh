@@ -1,4 +1,4 @@
-# Time sync (issue 16): Debian's chrony serving NTP on 127.0.0.1 from its local clock (stratum 8),
+# Time sync: Debian's chrony serving NTP on 127.0.0.1 from its local clock (stratum 8),
 # without touching the system clock (-x). Tests read DORMELOR_TEST_NTP_PORT.
 apt_install chrony
 _chr=$(mktemp -d)

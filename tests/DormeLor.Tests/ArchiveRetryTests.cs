@@ -6,7 +6,7 @@ using Xunit;
 namespace DormeLor.Tests;
 
 /// <summary>
-/// Archive (issue 13) retry and interval sampling: a PostgreSQL target reached through a TCP proxy that
+/// Archive retry and interval sampling: a PostgreSQL target reached through a TCP proxy that
 /// the test stops and restarts (peers from .ci/setup-archive.sh).
 /// </summary>
 [Collection("server")]

@@ -7,7 +7,7 @@ using Xunit;
 namespace DormeLor.Tests;
 
 /// <summary>
-/// Archive (issue 13) against the peers of .ci/setup-archive.sh: PostgreSQL, MariaDB, InfluxDB 1.6, sshd.
+/// Archive against the peers of .ci/setup-archive.sh: PostgreSQL, MariaDB, InfluxDB 1.6, sshd.
 /// SQL Server is only shown failing against a closed port.
 /// </summary>
 [Collection("server")]

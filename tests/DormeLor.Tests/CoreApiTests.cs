@@ -4,7 +4,7 @@ using Xunit;
 
 namespace DormeLor.Tests;
 
-/// <summary>The core REST jobs of issue 7 through the started program, and the rules they rest on.</summary>
+/// <summary>The core REST jobs through the started program, and the rules they rest on.</summary>
 [Collection("server")]
 public class CoreApiTests
 {
