@@ -172,7 +172,7 @@ internal sealed class OpcUaServer
 
             // Handshake HEL → ACK
             var f = ReadFrame(conn.Stream);
-            if (f == null || f.Type != "HEL") { SendError(conn, 0x80020000, "Expected HEL"); return; }
+            if (f == null || f.Type != "HEL") { SendError(conn, Ua.StatusBadInternalError, "Expected HEL"); return; }
             HandleHello(conn, f.Payload);
             conn.Greeted = true;
             MyOpcDaServer.Log($"[OPC UA] ▶ Spojení z {conn.Remote ?? "?"}");
@@ -344,32 +344,32 @@ internal sealed class OpcUaServer
 
         switch (typeIdId)
         {
-            case 428 /* GetEndpointsRequest */: HandleGetEndpoints(conn, requestId, handle, rd); break;
-            case 422 /* FindServersRequest */: HandleFindServers(conn, requestId, handle, rd); break;
-            case 461 /* CreateSessionRequest */: HandleCreateSession(conn, requestId, handle, rd); break;
-            case 467 /* ActivateSessionRequest */: HandleActivateSession(conn, requestId, handle); break;
-            case 473 /* CloseSessionRequest */: HandleCloseSession(conn, requestId, handle); break;
-            case 631 /* ReadRequest */: HandleRead(conn, requestId, handle, rd); break;
-            case 673 /* WriteRequest */: HandleWrite(conn, requestId, handle, rd); break;
-            case 527 /* BrowseRequest */: HandleBrowse(conn, requestId, handle, rd); break;
-            case 533 /* BrowseNextRequest */: HandleBrowseNext(conn, requestId, handle, rd); break;
-            case 560 /* RegisterNodesRequest */: HandleRegisterNodes(conn, requestId, handle, rd); break;
-            case 566 /* UnregisterNodesRequest */: HandleUnregisterNodes(conn, requestId, handle); break;
-            case 787 /* CreateSubscriptionRequest */: HandleCreateSubscription(conn, requestId, handle, rd); break;
-            case 793 /* ModifySubscriptionRequest */: HandleModifySubscription(conn, requestId, handle, rd); break;
-            case 799 /* SetPublishingModeRequest */: HandleSetPublishingMode(conn, requestId, handle, rd); break;
-            case 847 /* DeleteSubscriptionsRequest */: HandleDeleteSubscriptions(conn, requestId, handle, rd); break;
-            case 751 /* CreateMonitoredItemsRequest */: HandleCreateMonitoredItems(conn, requestId, handle, rd); break;
-            case 763 /* ModifyMonitoredItemsRequest */: HandleModifyMonitoredItems(conn, requestId, handle, rd); break;
-            case 769 /* SetMonitoringModeRequest */: HandleSetMonitoringMode(conn, requestId, handle, rd); break;
-            case 781 /* DeleteMonitoredItemsRequest */: HandleDeleteMonitoredItems(conn, requestId, handle, rd); break;
-            case 826 /* PublishRequest */: HandlePublish(conn, requestId, handle, rd); break;
-            case 832 /* RepublishRequest */:
+            case Ua.IdGetEndpointsRequest: HandleGetEndpoints(conn, requestId, handle, rd); break;
+            case Ua.IdFindServersRequest: HandleFindServers(conn, requestId, handle, rd); break;
+            case Ua.IdCreateSessionRequest: HandleCreateSession(conn, requestId, handle, rd); break;
+            case Ua.IdActivateSessionRequest: HandleActivateSession(conn, requestId, handle); break;
+            case Ua.IdCloseSessionRequest: HandleCloseSession(conn, requestId, handle); break;
+            case Ua.IdReadRequest: HandleRead(conn, requestId, handle, rd); break;
+            case Ua.IdWriteRequest: HandleWrite(conn, requestId, handle, rd); break;
+            case Ua.IdBrowseRequest: HandleBrowse(conn, requestId, handle, rd); break;
+            case Ua.IdBrowseNextRequest: HandleBrowseNext(conn, requestId, handle, rd); break;
+            case Ua.IdRegisterNodesRequest: HandleRegisterNodes(conn, requestId, handle, rd); break;
+            case Ua.IdUnregisterNodesRequest: HandleUnregisterNodes(conn, requestId, handle); break;
+            case Ua.IdCreateSubscriptionRequest: HandleCreateSubscription(conn, requestId, handle, rd); break;
+            case Ua.IdModifySubscriptionRequest: HandleModifySubscription(conn, requestId, handle, rd); break;
+            case Ua.IdSetPublishingModeRequest: HandleSetPublishingMode(conn, requestId, handle, rd); break;
+            case Ua.IdDeleteSubscriptionsRequest: HandleDeleteSubscriptions(conn, requestId, handle, rd); break;
+            case Ua.IdCreateMonitoredItemsRequest: HandleCreateMonitoredItems(conn, requestId, handle, rd); break;
+            case Ua.IdModifyMonitoredItemsRequest: HandleModifyMonitoredItems(conn, requestId, handle, rd); break;
+            case Ua.IdSetMonitoringModeRequest: HandleSetMonitoringMode(conn, requestId, handle, rd); break;
+            case Ua.IdDeleteMonitoredItemsRequest: HandleDeleteMonitoredItems(conn, requestId, handle, rd); break;
+            case Ua.IdPublishRequest: HandlePublish(conn, requestId, handle, rd); break;
+            case Ua.IdRepublishRequest:
                 // Bez historie notifikací vracíme BadMessageNotAvailable.
                 SendServiceFault(conn, requestId, handle, Ua.StatusBadMessageNotAvailable);
                 break;
-            case 452 /* CloseSecureChannelRequest */: return true;
-            default: SendServiceFault(conn, requestId, handle, 0x800B0000); /* BadServiceUnsupported */ break;
+            case Ua.IdCloseSecureChannelRequest: return true;
+            default: SendServiceFault(conn, requestId, handle, Ua.StatusBadServiceUnsupported); break;
         }
         return false;
     }
@@ -397,7 +397,7 @@ internal sealed class OpcUaServer
         }
 
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 449)); // OpenSecureChannelResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdOpenSecureChannelResponse));
         WriteResponseHeader(e, handle, 0);
         e.UInt32(0);                          // ServerProtocolVersion
         e.UInt32(conn.ChannelId);             // SecureChannelId
@@ -448,7 +448,7 @@ internal sealed class OpcUaServer
         string url = d.String();
         string clientUrl = string.IsNullOrEmpty(url) ? EndpointUrl(conn) : url;
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 431)); // GetEndpointsResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdGetEndpointsResponse));
         WriteResponseHeader(e, handle);
         e.Int32(1);
         WriteEndpointDescription(e, clientUrl);
@@ -460,7 +460,7 @@ internal sealed class OpcUaServer
         string url = d.String();
         string clientUrl = string.IsNullOrEmpty(url) ? EndpointUrl(conn) : url;
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 425)); // FindServersResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdFindServersResponse));
         WriteResponseHeader(e, handle);
         e.Int32(1);
         WriteApplicationDescription(e, clientUrl);
@@ -485,7 +485,7 @@ internal sealed class OpcUaServer
         string echo = string.IsNullOrEmpty(clientUrl) ? EndpointUrl(conn) : clientUrl!;
 
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 464)); // CreateSessionResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdCreateSessionResponse));
         WriteResponseHeader(e, handle);
         e.NodeId(sessId);
         e.NodeId(authToken);
@@ -505,7 +505,7 @@ internal sealed class OpcUaServer
     private void HandleActivateSession(Conn conn, uint requestId, uint handle)
     {
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 470)); // ActivateSessionResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdActivateSessionResponse));
         WriteResponseHeader(e, handle);
         e.ByteString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)); // ServerNonce
         e.Int32(0);                            // Results count
@@ -516,7 +516,7 @@ internal sealed class OpcUaServer
     private void HandleCloseSession(Conn conn, uint requestId, uint handle)
     {
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 476)); // CloseSessionResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdCloseSessionResponse));
         WriteResponseHeader(e, handle);
         SendMsg(conn, requestId, e.ToArray());
     }
@@ -530,7 +530,7 @@ internal sealed class OpcUaServer
         if (nCount < 0) nCount = 0;
 
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 634)); // ReadResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdReadResponse));
         WriteResponseHeader(e, handle);
         e.Int32(nCount);
         for (int i = 0; i < nCount; i++)
@@ -559,7 +559,7 @@ internal sealed class OpcUaServer
             results[i] = _nodes.ApplyWrite(node, attr, value);
         }
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 676)); // WriteResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdWriteResponse));
         WriteResponseHeader(e, handle);
         e.Int32(nCount);
         for (int i = 0; i < nCount; i++) e.StatusCode(results[i]);
@@ -578,7 +578,7 @@ internal sealed class OpcUaServer
         if (nCount < 0) nCount = 0;
 
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 530)); // BrowseResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdBrowseResponse));
         WriteResponseHeader(e, handle);
         e.Int32(nCount);
 
@@ -606,7 +606,7 @@ internal sealed class OpcUaServer
         if (nCount < 0) nCount = 0;
 
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 536)); // BrowseNextResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdBrowseNextResponse));
         WriteResponseHeader(e, handle);
         e.Int32(nCount);
         for (int i = 0; i < nCount; i++)
@@ -659,7 +659,7 @@ internal sealed class OpcUaServer
         var ids = new UaNodeId[n];
         for (int i = 0; i < n; i++) ids[i] = d.NodeId();
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 563)); // RegisterNodesResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdRegisterNodesResponse));
         WriteResponseHeader(e, handle);
         e.Int32(n);
         for (int i = 0; i < n; i++) e.NodeId(ids[i]);     // vracíme stejná NodeId, registrace ignorována
@@ -669,7 +669,7 @@ internal sealed class OpcUaServer
     private void HandleUnregisterNodes(Conn conn, uint requestId, uint handle)
     {
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 569)); // UnregisterNodesResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdUnregisterNodesResponse));
         WriteResponseHeader(e, handle);
         SendMsg(conn, requestId, e.ToArray());
     }
@@ -729,7 +729,7 @@ internal sealed class OpcUaServer
         EnsureSampleTimer(conn);
 
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 790)); // CreateSubscriptionResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdCreateSubscriptionResponse));
         WriteResponseHeader(e, handle);
         e.UInt32(sub.Id);
         e.Double(pub);                           // RevisedPublishingInterval
@@ -751,7 +751,7 @@ internal sealed class OpcUaServer
         if (sub != null) { sub.PublishingInterval = pub; sub.MaxKeepAlive = maxKeepAlive; }
 
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 796)); // ModifySubscriptionResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdModifySubscriptionResponse));
         WriteResponseHeader(e, handle);
         e.Double(pub);
         e.UInt32(maxLifetimeCount);
@@ -772,10 +772,10 @@ internal sealed class OpcUaServer
             ids[i] = id;
             var sub = FindSub(conn, id);
             if (sub != null) { sub.PublishingEnabled = enable; results[i] = 0; }
-            else results[i] = 0x80280000; // BadSubscriptionIdInvalid
+            else results[i] = Ua.StatusBadSubscriptionIdInvalid;
         }
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 802)); // SetPublishingModeResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdSetPublishingModeResponse));
         WriteResponseHeader(e, handle);
         e.Int32(n);
         for (int i = 0; i < n; i++) e.StatusCode(results[i]);
@@ -790,10 +790,10 @@ internal sealed class OpcUaServer
         for (int i = 0; i < n; i++)
         {
             uint id = d.UInt32();
-            results[i] = RemoveSub(conn, id) ? 0u : 0x80280000u; // BadSubscriptionIdInvalid
+            results[i] = RemoveSub(conn, id) ? Ua.StatusGood : Ua.StatusBadSubscriptionIdInvalid;
         }
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 850)); // DeleteSubscriptionsResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdDeleteSubscriptionsResponse));
         WriteResponseHeader(e, handle);
         e.Int32(n);
         for (int i = 0; i < n; i++) e.StatusCode(results[i]);
@@ -810,7 +810,7 @@ internal sealed class OpcUaServer
         var sub = FindSub(conn, subId);
 
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 754)); // CreateMonitoredItemsResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdCreateMonitoredItemsResponse));
         WriteResponseHeader(e, handle);
         e.Int32(n);
         for (int i = 0; i < n; i++)
@@ -827,7 +827,7 @@ internal sealed class OpcUaServer
 
             uint monId = 0;
             uint sc = 0;
-            if (sub == null) sc = 0x80280000;    // BadSubscriptionIdInvalid
+            if (sub == null) sc = Ua.StatusBadSubscriptionIdInvalid;
             else
             {
                 monId = (uint)Interlocked.Increment(ref _monIdCounter);
@@ -850,7 +850,7 @@ internal sealed class OpcUaServer
         d.Int32();
         int n = d.Int32(); if (n < 0) n = 0;
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 766)); // ModifyMonitoredItemsResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdModifyMonitoredItemsResponse));
         WriteResponseHeader(e, handle);
         e.Int32(n);
         for (int i = 0; i < n; i++) { e.StatusCode(0); e.Double(250); e.UInt32(1); e.ExtensionObjectNull(); }
@@ -864,7 +864,7 @@ internal sealed class OpcUaServer
         d.Int32();
         int n = d.Int32(); if (n < 0) n = 0;
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 772)); // SetMonitoringModeResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdSetMonitoringModeResponse));
         WriteResponseHeader(e, handle);
         e.Int32(n);
         for (int i = 0; i < n; i++) e.StatusCode(0);
@@ -893,7 +893,7 @@ internal sealed class OpcUaServer
             }
         }
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 784)); // DeleteMonitoredItemsResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdDeleteMonitoredItemsResponse));
         WriteResponseHeader(e, handle);
         e.Int32(n);
         for (int i = 0; i < n; i++) e.StatusCode(results[i]);
@@ -933,7 +933,7 @@ internal sealed class OpcUaServer
                     var changed = new List<MonItem>();
                     foreach (var m in items)
                     {
-                        if (m.AttributeId != 13) continue;   // sledujeme jen atribut Value (13)
+                        if (m.AttributeId != Ua.AttrValue) continue;   // sledujeme jen atribut Value
                         if (!_nodes.TryMonitorSignature(m.NodeId, out var sig)) continue;
                         if (!m.HasLast || m.LastSig != sig)
                         {
@@ -985,7 +985,7 @@ internal sealed class OpcUaServer
         body.Int32(0); // DiagnosticInfos[]
 
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 829)); // PublishResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdPublishResponse));
         WriteResponseHeader(e, pp.Handle);
         e.UInt32(sub.Id);                       // SubscriptionId
         e.Int32(1);                             // AvailableSequenceNumbers count
@@ -995,7 +995,7 @@ internal sealed class OpcUaServer
         e.UInt32(sub.SeqNum);                   // SequenceNumber
         e.DateTime(DateTime.UtcNow);            // PublishTime
         e.Int32(1);                             // NotificationData count
-        e.NodeId(UaNodeId.FromNumeric(0, 811)); // DataChangeNotification
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdDataChangeNotification));
         e.Byte(1);                              // ExtensionObject encoding = ByteString body
         e.ByteString(body.ToArray());
         // Results[AckCount] = Good
@@ -1009,7 +1009,7 @@ internal sealed class OpcUaServer
     private void SendKeepAlive(Conn conn, Subscription sub, PendingPub pp)
     {
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 829)); // PublishResponse
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdPublishResponse));
         WriteResponseHeader(e, pp.Handle);
         e.UInt32(sub.Id);
         e.Int32(0);  // AvailableSequenceNumbers prázdné
@@ -1038,7 +1038,7 @@ internal sealed class OpcUaServer
     private void SendServiceFault(Conn conn, uint requestId, uint requestHandle, uint serviceResult)
     {
         var e = new UaEncoder();
-        e.NodeId(UaNodeId.FromNumeric(0, 397)); // ServiceFault
+        e.NodeId(UaNodeId.FromNumeric(0, Ua.IdServiceFault));
         WriteResponseHeader(e, requestHandle, serviceResult);
         SendMsg(conn, requestId, e.ToArray());
     }

@@ -187,23 +187,23 @@ internal sealed class UaEncoder
     {
         switch (type)
         {
-            case 1: _w.Write(Convert.ToBoolean(o)); break;
-            case 2: _w.Write(Convert.ToSByte(o)); break;
-            case 3: _w.Write(Convert.ToByte(o)); break;
-            case 4: _w.Write(Convert.ToInt16(o)); break;
-            case 5: _w.Write(Convert.ToUInt16(o)); break;
-            case 6: _w.Write(Convert.ToInt32(o)); break;
-            case 7: _w.Write(Convert.ToUInt32(o)); break;
-            case 8: _w.Write(Convert.ToInt64(o)); break;
-            case 9: _w.Write(Convert.ToUInt64(o)); break;
-            case 10: _w.Write(Convert.ToSingle(o)); break;
-            case 11: _w.Write(Convert.ToDouble(o)); break;
-            case 12: String(o?.ToString()); break;
-            case 13: DateTime(Convert.ToDateTime(o)); break;
-            case 14: Guid((System.Guid)o); break;
-            case 15: ByteString(o as byte[]); break;
-            case 17: NodeId(o as UaNodeId); break;
-            case 19: _w.Write(Convert.ToUInt32(o)); break;
+            case Ua.VtBoolean: _w.Write(Convert.ToBoolean(o)); break;
+            case Ua.VtSByte: _w.Write(Convert.ToSByte(o)); break;
+            case Ua.VtByte: _w.Write(Convert.ToByte(o)); break;
+            case Ua.VtInt16: _w.Write(Convert.ToInt16(o)); break;
+            case Ua.VtUInt16: _w.Write(Convert.ToUInt16(o)); break;
+            case Ua.VtInt32: _w.Write(Convert.ToInt32(o)); break;
+            case Ua.VtUInt32: _w.Write(Convert.ToUInt32(o)); break;
+            case Ua.VtInt64: _w.Write(Convert.ToInt64(o)); break;
+            case Ua.VtUInt64: _w.Write(Convert.ToUInt64(o)); break;
+            case Ua.VtFloat: _w.Write(Convert.ToSingle(o)); break;
+            case Ua.VtDouble: _w.Write(Convert.ToDouble(o)); break;
+            case Ua.VtString: String(o?.ToString()); break;
+            case Ua.VtDateTime: DateTime(Convert.ToDateTime(o)); break;
+            case Ua.VtGuid: Guid((System.Guid)o); break;
+            case Ua.VtByteString: ByteString(o as byte[]); break;
+            case Ua.VtNodeId: NodeId(o as UaNodeId); break;
+            case Ua.VtStatusCode: _w.Write(Convert.ToUInt32(o)); break;
             // Types not listed here are written as their ToString text.
             default: String(o?.ToString()); break;
         }
@@ -212,8 +212,7 @@ internal sealed class UaEncoder
     public void DataValue(UaVariant value, uint status, System.DateTime sourceTs)
     {
         // The mask says value, status and source timestamp follow, in that order.
-        byte enc = 0x01 | 0x02 | 0x04;
-        _w.Write(enc);
+        _w.Write(Ua.DvValueMask);
         Variant(value);
         _w.Write(status);
         DateTime(sourceTs);
@@ -224,18 +223,18 @@ internal sealed class UaEncoder
     public void DataValueStatus(uint status) { _w.Write((byte)0x02); _w.Write(status); }
 
     // Zkrácené zápisy typové hodnoty Variant (BOOL, UINT32, DOUBLE,...) pro potřeby adresního prostoru.
-    public void VarBoolean(bool v) { _w.Write((byte)1); _w.Write(v); }
-    public void VarByte(byte v) { _w.Write((byte)3); _w.Write(v); }
-    public void VarInt32(int v) { _w.Write((byte)6); _w.Write(v); }
-    public void VarUInt32(uint v) { _w.Write((byte)7); _w.Write(v); }
-    public void VarDouble(double v) { _w.Write((byte)11); _w.Write(v); }
-    public void VarNodeId(UaNodeId n) { _w.Write((byte)17); NodeId(n); }
-    public void VarQualifiedName(ushort ns, string name) { _w.Write((byte)20); _w.Write(ns); String(name); }
-    public void VarLocalizedText(string text) { _w.Write((byte)21); LocalizedText(text); }
-    public void VarDateTime(System.DateTime dt) { _w.Write((byte)13); DateTime(dt); }
+    public void VarBoolean(bool v) { _w.Write(Ua.VtBoolean); _w.Write(v); }
+    public void VarByte(byte v) { _w.Write(Ua.VtByte); _w.Write(v); }
+    public void VarInt32(int v) { _w.Write(Ua.VtInt32); _w.Write(v); }
+    public void VarUInt32(uint v) { _w.Write(Ua.VtUInt32); _w.Write(v); }
+    public void VarDouble(double v) { _w.Write(Ua.VtDouble); _w.Write(v); }
+    public void VarNodeId(UaNodeId n) { _w.Write(Ua.VtNodeId); NodeId(n); }
+    public void VarQualifiedName(ushort ns, string name) { _w.Write(Ua.VtQualifiedName); _w.Write(ns); String(name); }
+    public void VarLocalizedText(string text) { _w.Write(Ua.VtLocalizedText); LocalizedText(text); }
+    public void VarDateTime(System.DateTime dt) { _w.Write(Ua.VtDateTime); DateTime(dt); }
     public void VarStringArray(string[] arr)
     {
-        _w.Write((byte)(12 | 0x80));
+        _w.Write((byte)(Ua.VtString | 0x80));
         // A null array gets length -1.
         if (arr == null) { _w.Write(-1); return; }
         _w.Write(arr.Length);
@@ -243,7 +242,7 @@ internal sealed class UaEncoder
     }
     public void VarExtensionObject(UaNodeId typeId, byte[] body)
     {
-        _w.Write((byte)22);
+        _w.Write(Ua.VtExtensionObject);
         NodeId(typeId);
         // Marks the body as a ByteString.
         _w.Write((byte)0x01); // bajtové tělo

@@ -60,7 +60,7 @@ internal sealed class UaNodeManager
             // HasTypeDefinition is added forward only, not through Link, so type nodes hold no
             // inverse references to their instances. A typeDef of 0 means no type definition.
             if (typeDef != 0)
-                n.References.Add(new UaReference { ReferenceType = 40 /*HasTypeDefinition*/, IsForward = true,
+                n.References.Add(new UaReference { ReferenceType = Ua.RefHasTypeDefinition, IsForward = true,
                                                    Target = UaNodeId.FromNumeric(0, typeDef) });
             return n;
         }
@@ -147,18 +147,18 @@ internal sealed class UaNodeManager
             var server = NewNode(UaNodeId.FromNumeric(0, Ua.NsServer), 1, 0, "Server", Ua.NsServerType);
             Link(objects, server, Ua.NsOrganizes);
 
-            var serverArray = NewSysVar(UaNodeId.FromNumeric(0, 2254), "ServerArray",
+            var serverArray = NewSysVar(UaNodeId.FromNumeric(0, Ua.NodeServerArray), "ServerArray",
                                         (byte)Ua.UaBuiltInType.String, SysVal.ServerArray,
                                         (uint)Ua.UaBuiltInType.String, 1 /*OneDimension*/);
             Link(server, serverArray, Ua.NsHasProperty);
-            var nsArray = NewSysVar(UaNodeId.FromNumeric(0, 2255), "NamespaceArray",
+            var nsArray = NewSysVar(UaNodeId.FromNumeric(0, Ua.NodeNamespaceArray), "NamespaceArray",
                                     (byte)Ua.UaBuiltInType.String, SysVal.NamespaceArray,
                                     (uint)Ua.UaBuiltInType.String, 1);
             Link(server, nsArray, Ua.NsHasProperty);
 
             var status = NewSysVar(UaNodeId.FromNumeric(0, Ua.NsServerStatus), "ServerStatus",
                                    (byte)Ua.UaBuiltInType.ExtensionObject, SysVal.ServerStatus,
-                                   862 /*ServerStatusDataType*/, -1 /*Scalar*/);
+                                   Ua.DtServerStatusDataType, -1 /*Scalar*/);
             Link(server, status, Ua.NsHasComponent);
             var startTime = NewSysVar(UaNodeId.FromNumeric(0, Ua.NsServerStatus_StartTime), "StartTime",
                                       (byte)Ua.UaBuiltInType.DateTime, SysVal.StartTime,
@@ -170,7 +170,7 @@ internal sealed class UaNodeManager
             Link(status, currentTime, Ua.NsHasComponent);
             var state = NewSysVar(UaNodeId.FromNumeric(0, Ua.NsServerStatus_State), "State",
                                   (byte)Ua.UaBuiltInType.Int32, SysVal.ServerState,
-                                  852 /*ServerState*/, -1);
+                                  Ua.DtServerState, -1);
             Link(status, state, Ua.NsHasComponent);
         }
 
@@ -544,7 +544,7 @@ internal sealed class UaNodeManager
                 return Ua.BadNotWritable;
             if ((node.AccessLevel & 0x02) == 0) return Ua.BadNotWritable;
             // A variant without a type or value is refused before it reaches AddressSpace.
-            if (value.BuiltinType == 0 || value.Value == null) return 0x800F0000u;
+            if (value.BuiltinType == 0 || value.Value == null) return Ua.StatusBadNothingToDo;
 
             try
             {
