@@ -106,7 +106,7 @@ namespace DormeLor
 
             var clientDisplay = string.IsNullOrEmpty(_clientName) ? "(unknown)" : _clientName;
             Log($"[OPC DA Wrapper] ▶ Connected: client='{clientDisplay}' group='{szName}' rate={dwRequestedUpdateRate}ms");
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -116,7 +116,7 @@ namespace DormeLor
             // The text is only the HRESULT in hex, whatever the locale. For example,
             // OPC_E_UNKNOWNITEMID gives "Error 0xC0040007".
             ppString = "Error 0x" + dwError.ToString("X8");
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -130,7 +130,7 @@ namespace DormeLor
                 if (string.Equals(kvp.Value.Name, szName, StringComparison.OrdinalIgnoreCase))
                 {
                     ppUnk = GetGroupInterface(kvp.Value, riid);
-                    return 0;
+                    return OpcServerConstants.S_OK;
                 }
             }
             ppUnk = null!;
@@ -179,7 +179,7 @@ namespace DormeLor
                 _lastGetStatusLog = now;
                 _getStatusCount = 0;
             }
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -195,7 +195,7 @@ namespace DormeLor
                 removed.Dispose();   // stops the group's timer, else it keeps calling OnDataChange
                 Log($"[OPC DA Wrapper] ▶ Disconnected: client='{clientName}' group='{groupName}'");
             }
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -203,7 +203,7 @@ namespace DormeLor
         public int CreateGroupEnumerator(int dwScope, ref Guid riid, out object ppUnk)
         {
             ppUnk = null!;
-            return unchecked((int)0x80004001); // E_NOTIMPL
+            return OpcServerConstants.E_NOTIMPL;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -211,7 +211,7 @@ namespace DormeLor
         public int SetLocaleID(int dwLcid)
         {
             _localeId = dwLcid;
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -219,7 +219,7 @@ namespace DormeLor
         public int GetLocaleID(out int pdwLcid)
         {
             pdwLcid = _localeId;
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -230,7 +230,7 @@ namespace DormeLor
             // This is a one-element array from the COM task allocator, which the caller frees.
             pdwLcid = Marshal.AllocCoTaskMem(4);
             Marshal.WriteInt32(pdwLcid, 0);
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         #endregion
@@ -243,7 +243,7 @@ namespace DormeLor
         {
             // Same output as the IOPCServer overload, minus the locale argument.
             ppString = "Error 0x" + dwError.ToString("X8");
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -253,7 +253,7 @@ namespace DormeLor
             // AddGroup passes the current value to each new group, so a name set later does not
             // reach groups already created.
             _clientName = szName;
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         #endregion
@@ -265,7 +265,7 @@ namespace DormeLor
         public int QueryOrganization(out OPCNAMESPACETYPE pNameSpaceType)
         {
             pNameSpaceType = OPCNAMESPACETYPE.OPC_NS_HIERARCHIAL;
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -273,7 +273,7 @@ namespace DormeLor
         public int ChangeBrowsePosition(OPCBROWSEDIRECTION dwBrowseDirection, string szString)
         {
             _addressSpace.ChangeBrowsePosition(dwBrowseDirection, szString);
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -283,7 +283,7 @@ namespace DormeLor
         {
             var items = _addressSpace.Browse(dwBrowseFilterType);
             ppIEnumString = new OpcEnumString(items);
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -291,7 +291,7 @@ namespace DormeLor
         public int GetItemID(string szItemDataID, out string szItemID)
         {
             szItemID = _addressSpace.GetFullItemId(szItemDataID);
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -299,7 +299,7 @@ namespace DormeLor
         public int BrowseAccessPaths(string szItemID, out IEnumString ppIEnumString)
         {
             ppIEnumString = new OpcEnumString(new List<string>());
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         #endregion
@@ -344,7 +344,7 @@ namespace DormeLor
                 ppPropertyIDs = IntPtr.Zero;
                 ppDescriptions = IntPtr.Zero;
                 ppvtDataTypes = IntPtr.Zero;
-                return 0;
+                return OpcServerConstants.S_OK;
             }
 
             int count = MandatoryPropertyIDs.Length;
@@ -367,7 +367,7 @@ namespace DormeLor
                 Marshal.WriteInt16(IntPtr.Add(ppvtDataTypes, i * 2), (short)MandatoryPropertyTypes[i]);
             }
 
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -396,7 +396,7 @@ namespace DormeLor
                 ppvData = IntPtr.Zero;
                 for (int i = 0; i < dwCount; i++)
                     Marshal.WriteInt32(IntPtr.Add(ppErrors, i * 4), unchecked((int)0xC0040007)); // OPC_E_UNKNOWNITEMID
-                return 0;
+                return OpcServerConstants.S_OK;
             }
 
             // A VARIANT is 16 bytes on x86 and 24 bytes on x64.
@@ -424,17 +424,17 @@ namespace DormeLor
                         Marshal.GetNativeVariantForObject(tag.Value, varAddr);
                         break;
                     case 3: // Quality
-                        Marshal.GetNativeVariantForObject((short)tag.Quality, varAddr);
+                        Marshal.GetNativeVariantForObject(tag.Quality, varAddr);
                         break;
                     case 4: // Timestamp
                         Marshal.GetNativeVariantForObject(tag.Timestamp, varAddr);
                         break;
                     case 5: // Access Rights
-                        Marshal.GetNativeVariantForObject((int)tag.AccessRights, varAddr);
+                        Marshal.GetNativeVariantForObject(tag.AccessRights, varAddr);
                         break;
                     case 6: // Server Scan Rate
                         // The float matches the VT_R4 type advertised for property 6.
-                        Marshal.GetNativeVariantForObject((float)100.0f, varAddr);
+                        Marshal.GetNativeVariantForObject(100.0f, varAddr);
                         break;
                     default:
                         errorCode = unchecked((int)0xC0040203); // OPC_E_INVALIDPROPERTYID
@@ -443,7 +443,7 @@ namespace DormeLor
                 Marshal.WriteInt32(IntPtr.Add(ppErrors, i * 4), errorCode);
             }
 
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -462,7 +462,7 @@ namespace DormeLor
             ppErrors = Marshal.AllocCoTaskMem(4 * dwCount);
             for (int i = 0; i < dwCount; i++)
                 Marshal.WriteInt32(IntPtr.Add(ppErrors, i * 4), 0);
-            return 0;
+            return OpcServerConstants.S_OK;
         }
 
         #endregion
@@ -534,7 +534,7 @@ namespace DormeLor
         public void EnumConnections(out IEnumConnections ppEnum)
         {
             ppEnum = null!;
-            throw new COMException("EnumConnections not implemented", unchecked((int)0x80004001));
+            throw new COMException("EnumConnections not implemented", OpcServerConstants.E_NOTIMPL);
         }
     }
 
@@ -563,7 +563,7 @@ namespace DormeLor
             }
             if (pceltFetched != IntPtr.Zero)
                 Marshal.WriteInt32(pceltFetched, fetched);
-            return fetched == celt ? 0 : 1;
+            return fetched == celt ? OpcServerConstants.S_OK : OpcServerConstants.S_FALSE;
         }
 
         public int Skip(int celt)
@@ -571,7 +571,7 @@ namespace DormeLor
             // Skipping past the end returns S_FALSE, and later Next calls then fetch nothing
             // because _index stays at or above the count.
             _index += celt;
-            return _index <= _items.Count ? 0 : 1;
+            return _index <= _items.Count ? OpcServerConstants.S_OK : OpcServerConstants.S_FALSE;
         }
 
         public void Reset() => _index = 0;

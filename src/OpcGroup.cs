@@ -179,7 +179,7 @@ public class OpcGroup : IOPCItemMgt, IOPCSyncIO, IOPCGroupStateMgt, IOPCAsyncIO2
             values[i]         = tag?.Value;
             qualities[i]      = tag?.Quality ?? OpcServerConstants.OPC_QUALITY_BAD;
             timestamps[i]     = DateTimeToFileTime(tag?.Timestamp ?? DateTime.UtcNow);
-            errors[i]         = 0;
+            errors[i]         = OpcServerConstants.S_OK;
         }
 
         // _callbackLock keeps this push from overlapping the async read, write and refresh
@@ -191,8 +191,8 @@ public class OpcGroup : IOPCItemMgt, IOPCSyncIO, IOPCGroupStateMgt, IOPCAsyncIO2
                 callback.OnDataChange(
                     dwTransid:      0,
                     hGroup:         _clientGroup,
-                    hrMasterQuality: 0,
-                    hrMasterError:  0,
+                    hrMasterQuality: OpcServerConstants.S_OK,
+                    hrMasterError:  OpcServerConstants.S_OK,
                     dwCount:        count,
                     phClient:       clientHandles,
                     pvValues:       values,
@@ -747,8 +747,8 @@ public class OpcGroup : IOPCItemMgt, IOPCSyncIO, IOPCGroupStateMgt, IOPCAsyncIO2
                     callback.OnReadComplete(
                         dwTransid: captureTxn,
                         hGroup: captureClientGroup,
-                        hrMasterQuality: 0,
-                        hrMasterError: 0,
+                        hrMasterQuality: OpcServerConstants.S_OK,
+                        hrMasterError: OpcServerConstants.S_OK,
                         dwCount: captureCount,
                         phClient: clientHandles,
                         pvValues: values,
@@ -883,8 +883,8 @@ public class OpcGroup : IOPCItemMgt, IOPCSyncIO, IOPCGroupStateMgt, IOPCAsyncIO2
                     callback.OnDataChange(
                         dwTransid: captureTxn,
                         hGroup: captureCG,
-                        hrMasterQuality: 0,
-                        hrMasterError: 0,
+                        hrMasterQuality: OpcServerConstants.S_OK,
+                        hrMasterError: OpcServerConstants.S_OK,
                         dwCount: captureCount,
                         phClient: clientHandles,
                         pvValues: values,

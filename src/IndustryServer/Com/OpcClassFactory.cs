@@ -51,7 +51,7 @@ public class OpcClassFactory : IClassFactory
             // Every request returns an interface on the same shared _serverInstance. The returned
             // pointer carries a reference that the COM caller must release.
             ppvObject = Marshal.GetComInterfaceForObject(_serverInstance, interfaceType);
-            return 0; // S_OK
+            return OpcServerConstants.S_OK;
         }
         catch
         {
@@ -89,6 +89,6 @@ public class OpcClassFactory : IClassFactory
     public int LockServer(bool fLock)
     {
         // No lock count is kept, so LockServer has no effect on server lifetime.
-        return 0; // Success
+        return OpcServerConstants.S_OK;
     }
 }
