@@ -105,7 +105,7 @@ namespace DormeLor.Api
                 bool tlsOk = false;
                 // If "sms" holds anything other than a Dictionary<string, object>, the request is
                 // handled as if no settings were sent.
-                if (data != null && data.ContainsKey("sms") && data["sms"] as Dictionary<string, object> is Dictionary<string, object> s)
+                if (data != null && data.ContainsKey("sms") && data["sms"] is Dictionary<string, object> s)
                 {
                     online = NotificationSender.ProbeSmsGateway(new SmsGatewayConfig
                     {
@@ -351,7 +351,7 @@ namespace DormeLor.Api
                 if (data == null) { SendJson(resp, 400, ToJson(new Dictionary<string, object> { ["error"] = "Invalid JSON" })); return; }
 
                 bool enabled = NotifyBool(data, "enabled");
-                int retDays = NotifyInt(data, "retentionDays", 90);
+                int retDays = NotifyInt(data, "retentionDays", AlarmDriver.DefaultRetentionDays);
                 // Negative retention is clamped to 0 rather than rejected. For example, -5 is
                 // stored as 0.
                 if (retDays < 0) retDays = 0;
@@ -392,7 +392,7 @@ namespace DormeLor.Api
                 var to = ParseUtc(req.QueryString["to"]);
                 if (!int.TryParse(req.QueryString["limit"],
                         NumberStyles.Integer, CultureInfo.InvariantCulture, out int limit))
-                    limit = 500;
+                    limit = ConfigDatabaseExtensions.AlarmHistoryDefaultLimit;
 
                 if (_scope != null && !string.IsNullOrWhiteSpace(tag) && !InScope(tag))
                 { SendOutOfScope(resp); return; }
@@ -473,7 +473,7 @@ namespace DormeLor.Api
         private int AlarmArchiveRetentionDays()
         {
             return int.TryParse((_database.GetSystemSetting("alarms.archive.retentionDays", null) ?? "").Trim(),
-                NumberStyles.Integer, CultureInfo.InvariantCulture, out var d) && d >= 0 ? d : 90;
+                NumberStyles.Integer, CultureInfo.InvariantCulture, out var d) && d >= 0 ? d : AlarmDriver.DefaultRetentionDays;
         }
 
         // --- HTTP Tags ---

@@ -698,18 +698,18 @@ namespace DormeLor.Api
 
         private void ApplyUnits(string itemId, object? units, RestApiServer.UserContext? userCtx)
         {
-            string ok = Sig.CleanUnit(units);  // jeden způsob čištění
+            string unit = Sig.CleanUnit(units);  // jeden způsob čištění
             // Returns the previous value. null means nothing was stored, so the memory update and
             // audit are skipped.
-            string? old = _database.SetTagUnits(itemId, ok);
-            if (old == null || old == ok) return;            // nezměněno
+            string? old = _database.SetTagUnits(itemId, unit);
+            if (old == null || old == unit) return;            // nezměněno
             // Sets the value in memory before any reload so readers see the new unit at once. The
             // audit entity gets the _unit suffix, the same suffix IsRoleAllowed refuses for direct
             // writes.
-            _addressSpace.SetUnitsInMemory(itemId, ok);      // ukázat OKAMŽITĚ, bez čekání na reload DriverManageru
+            _addressSpace.SetUnitsInMemory(itemId, unit);      // ukázat OKAMŽITĚ, bez čekání na reload DriverManageru
             // Log do auditu pokud userCtx
             if (userCtx != null)
-                _database.AddAuditTrail(userCtx.UserId, "TAG_UNIT", "Tag", itemId + "_unit", "Změna jednotky", old, ok, userCtx.ClientIp);
+                _database.AddAuditTrail(userCtx.UserId, "TAG_UNIT", "Tag", itemId + "_unit", "Změna jednotky", old, unit, userCtx.ClientIp);
         }
 
         // ==================== PUT /api/tags/modbus/update ====================

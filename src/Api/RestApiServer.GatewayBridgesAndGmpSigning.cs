@@ -434,7 +434,7 @@ namespace DormeLor.Api
                 // GmpSignWindow block signing.
                 if (!_gmpSignFails.TryGetValue(userId, out var f)) return false;
                 f.RemoveAll(t => DateTime.UtcNow - t > GmpSignWindow);
-                return f.Count >= 5;
+                return f.Count >= GmpSignMaxFails;
             }
         }
 

@@ -143,7 +143,7 @@ public partial class RestApiServer : IDisposable
                     return "Cesta nesmí začínat /api.";
                 host = path;   // ukládá se v host jako „path“
                 cfg["path"] = path;
-                if (port <= 0) port = 8090;   // bez zadání → 8090; rozsah 1–65535
+                if (port <= 0) port = HttpServerDriver.DefaultPort;   // bez zadání → 8090; rozsah 1–65535
                 if (port > 65535) return "Neplatný port.";
                 if (Array.IndexOf(ReservedPorts, port) >= 0)
                     return "Port " + port + " používá server INDUSTRY (REST/OPC UA) – zvolte jiný (výchozí 8090).";

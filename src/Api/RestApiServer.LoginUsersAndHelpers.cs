@@ -163,9 +163,9 @@ namespace DormeLor.Api
                 if (_driverManager == null)
                 {
                     ConsoleLogger.Warn("[RestAPI] ERROR: DriverManager is NULL");
-                    var dummy = new Dictionary<string, object>();
-                    dummy["error"] = "DriverManager not available";
-                    SendJson(resp, 503, ToJson(dummy));
+                    var err = new Dictionary<string, object>();
+                    err["error"] = "DriverManager not available";
+                    SendJson(resp, 503, ToJson(err));
                     return;
                 }
                 
@@ -558,7 +558,7 @@ namespace DormeLor.Api
                     {"visu", visu},
                     {"apiKey", apiKey},
                     {"mustChangePassword", loggedUserId.HasValue && _database.MustChangePassword(loggedUserId.Value)},
-                    {"minPasswordLength", 8},
+                    {"minPasswordLength", ConfigDatabase.MinPasswordLength},
                     {"idleLogout", idleLogout},
                     {"idleMinutes", idleMinutes}
                 }));
@@ -690,20 +690,20 @@ namespace DormeLor.Api
                 string extra = "";
                 if (err == null && data.ContainsKey("idleLogout"))
                 {
-                    bool il = B("idleLogout", false);
+                    bool idleLogout = B("idleLogout", false);
                     // Same parsing as the update path, but the value is passed through ClampIdle
                     // before storing. A failure here does not fail the creation; it only leaves
                     // the idle settings out of the audit text.
-                    double imD; int im = double.TryParse(S("idleMinutes"), NumberStyles.Float, CultureInfo.InvariantCulture, out imD) ? (int)Math.Round(imD) : 15;
-                    if (_database.SetUserIdleLogout(newUserId, il, ConfigDatabase.ClampIdle(im)) == null)
-                        extra = string.Format(CultureInfo.InvariantCulture, ", idleLogout={0}, idleMinutes={1}", il, ConfigDatabase.ClampIdle(im));
+                    double minutes; int idleMinutes = double.TryParse(S("idleMinutes"), NumberStyles.Float, CultureInfo.InvariantCulture, out minutes) ? (int)Math.Round(minutes) : 15;
+                    if (_database.SetUserIdleLogout(newUserId, idleLogout, ConfigDatabase.ClampIdle(idleMinutes)) == null)
+                        extra = string.Format(CultureInfo.InvariantCulture, ", idleLogout={0}, idleMinutes={1}", idleLogout, ConfigDatabase.ClampIdle(idleMinutes));
                 }
                 // gmpApprover is ignored without any message when the GMP schema is not available.
                 if (err == null && data.ContainsKey("gmpApprover") && DormeLor.Data.GmpStore.SchemaOk)
                 {
-                    bool ga = B("gmpApprover", false);
-                    DormeLor.Data.GmpStore.SetApprover(_database, newUserId, ga);
-                    extra += ", gmpApprover=" + ga;
+                    bool gmpApprover = B("gmpApprover", false);
+                    DormeLor.Data.GmpStore.SetApprover(_database, newUserId, gmpApprover);
+                    extra += ", gmpApprover=" + gmpApprover;
                 }
                 // The audit entry is written for both outcomes; a failure gets the "_FAILED"
                 // suffix and the error text.
@@ -777,9 +777,9 @@ namespace DormeLor.Api
                 }
                 if (err == null && data.ContainsKey("gmpApprover") && DormeLor.Data.GmpStore.SchemaOk)
                 {
-                    bool ga = B("gmpApprover", false);
-                    DormeLor.Data.GmpStore.SetApprover(_database, targetId, ga);
-                    body += ", gmpApprover=" + ga;
+                    bool gmpApprover = B("gmpApprover", false);
+                    DormeLor.Data.GmpStore.SetApprover(_database, targetId, gmpApprover);
+                    body += ", gmpApprover=" + gmpApprover;
                 }
             }
 

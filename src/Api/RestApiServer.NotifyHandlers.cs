@@ -68,7 +68,7 @@ namespace DormeLor.Api
             {
                 { "enabled", s.Enabled },
                 { "host", s.Host ?? "" },
-                { "port", s.Port > 0 ? s.Port : 22 },
+                { "port", s.Port > 0 ? s.Port : DormeLor.Drivers.Output.Archive.SshTunnelConfig.DefaultPort },
                 { "user", s.User ?? "" },
                 { "auth", s.UsesKey ? "key" : "password" },
                 { "password", s.Password ?? "" },
@@ -205,7 +205,7 @@ namespace DormeLor.Api
                     _database.SetSystemSetting("notify.sms.to", NotifyStr(s, "to"), "Notifications");
                     _database.SetSystemSetting("notify.sms.contentType", NotifyStr(s, "contentType", "application/json"), "Notifications");
                     _database.SetSystemSetting("notify.sms.bodyTemplate", NotifyStr(s, "bodyTemplate", "{\"phone\":\"{phone}\",\"message\":\"{message}\",\"recipient\":\"{name}\",\"source\":\"{source}\"}"), "Notifications");
-                    if (s.ContainsKey("statusIntervalSec")) _database.SetSystemSetting("notify.sms.statusIntervalSec", NotifyInt(s, "statusIntervalSec", 20).ToString(CultureInfo.InvariantCulture), "Notifications");
+                    if (s.ContainsKey("statusIntervalSec")) _database.SetSystemSetting("notify.sms.statusIntervalSec", NotifyInt(s, "statusIntervalSec", NotificationSender.DefaultSmsStatusIntervalSec).ToString(CultureInfo.InvariantCulture), "Notifications");
                     // Recipients come as a list of {name, phone, active} → stored as one JSON value.
                     if (s.ContainsKey("recipients")) _database.SetSystemSetting("notify.sms.recipients", RecipientsToJson(s["recipients"]), "Notifications");
                 }

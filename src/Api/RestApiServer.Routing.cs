@@ -235,7 +235,7 @@ namespace DormeLor.Api
                         ["permissions"] = RolePermissions.Of(user.RoleName),
                         ["manageServer"] = user.ManageServer,
                         ["mustChangePassword"] = user.MustChangePassword,
-                        ["minPasswordLength"] = 8,
+                        ["minPasswordLength"] = ConfigDatabase.MinPasswordLength,
                         ["idleLogout"] = user.IdleLogout,
                         ["idleMinutes"] = user.IdleMinutes
                     }));

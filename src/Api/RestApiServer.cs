@@ -94,7 +94,7 @@ namespace DormeLor.Api
             if (httpPort == 0 && cert == null)
             {
                 ConsoleLogger.Warn("[RestAPI] Žádný povolený endpoint (HTTP vypnuto, HTTPS selhalo) – zapínám HTTP jen pro localhost.");
-                httpPort = endpoints.HttpPort > 0 ? endpoints.HttpPort : 8099;
+                httpPort = endpoints.HttpPort > 0 ? endpoints.HttpPort : RestEndpointSettings.DefaultHttpPort;
                 loopbackOnly = true;
             }
             try
@@ -111,7 +111,7 @@ namespace DormeLor.Api
                 // HTTP without TLS.
                 ConsoleLogger.Warn("[RestAPI] Nelze naslouchat (" + Describe(httpPort, loopbackOnly, cert != null ? endpoints.HttpsPort : 0)
                                    + "): " + ex.GetBaseException().Message + " – zkouším jen HTTP pro localhost.");
-                httpPort = endpoints.HttpPort > 0 ? endpoints.HttpPort : 8099;
+                httpPort = endpoints.HttpPort > 0 ? endpoints.HttpPort : RestEndpointSettings.DefaultHttpPort;
                 try
                 {
                     _host = StartHost(httpPort, loopbackOnly: true, null, 0);
