@@ -177,19 +177,19 @@ public abstract class GatewayDriverBase : IDriver
     protected void SetStatus(GatewayConnection c, string status, string detail = "")
     {
         var st = StateOf(c);
-        bool wasError;
+        bool changed;
         lock (Sync)
         {
             // This is true when the status changes, or when an error repeats with a different
             // detail. Only such changes are logged.
-            wasError = st.Status != status || (status == "error" && st.Detail != detail);
+            changed = st.Status != status || (status == "error" && st.Detail != detail);
             st.Status = status;
             st.Detail = detail ?? "";
             // Every error call counts, even when it repeats the same error.
             if (status == "error") { st.LastErrorUtc = DateTime.UtcNow; st.Errors++; }
         }
         if (status == "error") Interlocked.Increment(ref _errors);
-        if (wasError && (status == "error" || status == "running"))
+        if (changed && (status == "error" || status == "running"))
             Log($"{c.Name} → {(status == "running" ? "OK" : "CHYBA")}{(string.IsNullOrEmpty(detail) ? "" : " (" + detail + ")")}");
     }
 

@@ -105,9 +105,9 @@ public static class ValueConverter {
         // číselné typy: 2) převod na číslo 3) škála y = x × scale + offset
         double d;
         // Native bool, long and double values skip text parsing. A bool counts as 1 or 0.
-        if (raw is bool rr) d = rr ? 1 : 0;
-        else if (raw is long il) d = il;
-        else if (raw is double id) d = id;
+        if (raw is bool rawBool) d = rawBool ? 1 : 0;
+        else if (raw is long rawLong) d = rawLong;
+        else if (raw is double rawDouble) d = rawDouble;
         else if (!TryParseNumber(text, out d)) {
             // Numeric items also accept bool words, so "on" becomes 1 before scaling.
             if (TryParseBool(text, out bool bb)) d = bb ? 1 : 0;

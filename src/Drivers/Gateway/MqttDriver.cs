@@ -100,7 +100,7 @@ public sealed class MqttDriver : GatewayDriverBase
             client.Disconnected += reason =>
             {
                 SetStatus(c, "error", reason);
-                MarkTags(c, 24, null);
+                MarkTags(c, QualityCommFailure, null);
                 w.Lost.Set();
             };
 
@@ -132,7 +132,7 @@ public sealed class MqttDriver : GatewayDriverBase
             try { client.Dispose(); } catch { }
             if (!w.Running) break;
 
-            if (err != null) { failures++; SetStatus(c, "error", err); MarkTags(c, 24, null); }
+            if (err != null) { failures++; SetStatus(c, "error", err); MarkTags(c, QualityCommFailure, null); }
             // Example: failures 1 gives 2000 ms, 3 gives 8000 ms, 6 or more gives 64000 capped to
             // 60000. After a drop from a working connection failures is 0 and the retry comes
             // after 1 s.
@@ -186,7 +186,7 @@ public sealed class MqttDriver : GatewayDriverBase
             // prefix, all its devices; a device death marks only tags whose topic equals that
             // device's filter.
             var prefix = "spBv1.0/" + t.Group + "/+/" + t.Edge;
-            MarkTags(c, 24, g => g.Topic != null &&
+            MarkTags(c, QualityCommFailure, g => g.Topic != null &&
                 (t.IsNode ? g.Topic.Trim() == prefix || g.Topic.Trim().StartsWith(prefix + "/", StringComparison.Ordinal)
                           : g.Topic.Trim() == t.TagFilter));
             Capture(c, m.Topic, c.Host, "sparkplug", t.Type + " – " + (t.IsNode ? t.Edge : t.Edge + "/" + t.Device) + " offline");

@@ -276,16 +276,16 @@ namespace DormeLor.Drivers.Input
                 {
                     if (string.IsNullOrEmpty(tag.OpcItemId)) continue;
                     var vt = DataTypeToVarEnum(tag.DataType);
-                    object rv;
+                    object initialVal;
                     if (tag.IsSimulated)
                     {
-                        rv = SimulatedInitialValue(tag.InitialValue, vt, tag.Scale, tag.ScaleOffset);
+                        initialVal = SimulatedInitialValue(tag.InitialValue, vt, tag.Scale, tag.ScaleOffset);
                     }
                     else
                     {
-                        rv = DefaultValue(vt);
+                        initialVal = DefaultValue(vt);
                     }
-                    _addressSpace.RegisterTag(tag.OpcItemId, rv, vt, "", tag.AccessRights);
+                    _addressSpace.RegisterTag(tag.OpcItemId, initialVal, vt, "", tag.AccessRights);
                 }
             }
 

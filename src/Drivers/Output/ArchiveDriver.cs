@@ -363,7 +363,7 @@ namespace DormeLor.Drivers.Output
 
             DateTime now = DateTime.UtcNow;
             int selected = 0;
-            int written = 0;
+            int good = 0;
             int bad = 0;
 
             foreach (Dictionary<string, object> cfg in _tagConfig)
@@ -416,7 +416,7 @@ namespace DormeLor.Drivers.Output
                 if (!dueByInterval && !dueByChange)
                 {
                     // Tags that are not yet due are still counted as good in this cycle.
-                    written++;
+                    good++;
                     continue;
                 }
 
@@ -440,7 +440,7 @@ namespace DormeLor.Drivers.Output
                 // The next due time counts from this sample, not from the previous due time, so a
                 // late cycle never causes a burst of catch-up samples.
                 st.NextDueUtc = now.AddSeconds(interval);
-                written++;
+                good++;
                 Interlocked.Increment(ref _samplesTaken);
             }
 
@@ -474,7 +474,7 @@ namespace DormeLor.Drivers.Output
 
             // These counts cover top-level tags only, not block members.
             _archivedTagCount = selected;
-            _lastCycleGoodTagCount = written;
+            _lastCycleGoodTagCount = good;
             _lastCycleBadTagCount = bad;
         }
 

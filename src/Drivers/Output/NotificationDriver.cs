@@ -290,10 +290,10 @@ namespace DormeLor.Drivers.Output
             _modemCheckedAt = DateTime.UtcNow;
 
             // Pokud modem není v pořádku (OK=false), nastavíme chybu.
-            var modemOk = Regex.Match(raw ?? "", "\"modem\"\\s*:\\s*\"([^\"]*)\"");
+            var modemMatch = Regex.Match(raw ?? "", "\"modem\"\\s*:\\s*\"([^\"]*)\"");
             // Marks an error only when a "modem" field exists and is not "OK" (case-insensitive).
             // A missing field leaves _modemError empty.
-            if (modemOk.Success && !string.Equals(modemOk.Groups[1].Value, "OK", StringComparison.OrdinalIgnoreCase))
+            if (modemMatch.Success && !string.Equals(modemMatch.Groups[1].Value, "OK", StringComparison.OrdinalIgnoreCase))
             {
                 var em = Regex.Match(raw ?? "", "\"error\"\\s*:\\s*\"([^\"]*)\"");
                 _modemError = "Brána běží, ale modem neodpovídá" +

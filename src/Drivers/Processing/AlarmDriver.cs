@@ -57,7 +57,7 @@ namespace DormeLor.Drivers.Processing
         public void RequestConfigReload() => _forceReload = true;
         private volatile bool _forceReload;
 
-        // Archivace události alarmů (§8.1/E4.5): zápis jen na HRANĚ stavu.
+        // Archivace události alarmů: zápis jen na HRANĚ stavu.
         // Zapínačem a retencí dní je řídí systémové nastavení (alarms.archive.*).
         private bool _historyEnabled = true;
         private int _historyRetentionDays = DefaultRetentionDays;
@@ -133,8 +133,8 @@ namespace DormeLor.Drivers.Processing
             { error = "Tag není v alarmu."; return false; }
             // ACK svazan s IDENTITOU alarm.eventu (Since), ne s tagem - novy vyskyt se
             // znovu potvrzuje (strict set-compare). Viz docs/specs/SPEC-ALARM-ACK.md §4.
-            if (_acks.TryGetValue(itemId, out var ex2) && ex2.Since == s.Since.Value)
-            { error = $"Alarm už je potvrzený ({ex2.By})."; return false; }
+            if (_acks.TryGetValue(itemId, out var existingAck) && existingAck.Since == s.Since.Value)
+            { error = $"Alarm už je potvrzený ({existingAck.By})."; return false; }
             // The ack is stored before the snapshot is touched. If the worker swaps in a snapshot
             // built before this call, the next cycle still rebuilds it with acked=true from _acks.
             _acks[itemId] = new AckInfo { Since = s.Since.Value, By = user ?? "", At = DateTime.UtcNow };
@@ -433,7 +433,7 @@ namespace DormeLor.Drivers.Processing
             // tolerantní parita s /api/plc: žádný flap z šumu. Lze-li tag číst,
             // což je nutné i pro výpočet jména instance (worker).
             var snap = new Dictionary<string, AlarmStatusInfo>(StringComparer.OrdinalIgnoreCase);
-            int o = 0, a = 0, w2 = 0;
+            int outOfRange = 0, alerts = 0, alarms = 0;
             foreach (var cfg in _alarmConfig)
             {
                 string? opcItemId = GetStr(cfg, "opcItemId");
@@ -460,8 +460,8 @@ namespace DormeLor.Drivers.Processing
                             type == "ALARM_HIGH" ? "alarmHigh" :
                             type == "ALARM_LOW"  ? "alarmLow"  :
                             type == "ALERT_LOW"  ? "alertLow"  : "alertHigh");
-                        o++;
-                        if (st.Confirmed == AlarmLevel.Alarm) w2++; else a++;
+                        outOfRange++;
+                        if (st.Confirmed == AlarmLevel.Alarm) alarms++; else alerts++;
                     }
                 }
                 // SCADA potvrzení (ACK) svazané s identitou aktivního výskytu (Since).
@@ -475,9 +475,9 @@ namespace DormeLor.Drivers.Processing
 
                 // A good-quality tag with a non-numeric value is still listed, with Value NaN and
                 // its raw text.
-                double vNum2; if (!TryToDouble(tag.Value, out vNum2)) vNum2 = double.NaN;
+                double numericValue; if (!TryToDouble(tag.Value, out numericValue)) numericValue = double.NaN;
                 snap[opcItemId] = new AlarmStatusInfo {
-                    OpcItemId = opcItemId, Level = lvl, Type = type, Value = vNum2,
+                    OpcItemId = opcItemId, Level = lvl, Type = type, Value = numericValue,
                     ValueText = FormatTagValue(tag.Value), Since = since, Limit = lim, Enabled = isEnable,
                     Acked = ack != null, AckedBy = ack?.By, AckedAt = ack?.At,
                 };
@@ -485,7 +485,7 @@ namespace DormeLor.Drivers.Processing
             // The reference swap is atomic, so readers see either the old or the new snapshot
             // whole. The counts are published separately and can briefly disagree with it.
             _statusSnapshot = snap;  // atomický přepnutí referenci (thread-safe čtení z webu)
-            _outOfRangeCount = o; _alertCount = a; _alarmCount = w2;
+            _outOfRangeCount = outOfRange; _alertCount = alerts; _alarmCount = alarms;
             return stats;
         }
 
@@ -603,7 +603,7 @@ namespace DormeLor.Drivers.Processing
             }
         }
 
-        /// <summary>Zápis události alarmu do tabulky AlarmHistory (§8.1/E4.5).</summary>
+        /// <summary>Zápis události alarmu do tabulky AlarmHistory.</summary>
         private void WriteHistory(ConfigDatabase db, int tagId, string alarmType,
                                   string alarmState, double value, string message)
         {

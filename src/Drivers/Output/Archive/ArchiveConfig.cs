@@ -23,10 +23,10 @@ namespace DormeLor.Drivers.Output.Archive
 
         public bool   Enabled      { get; set; }
         /// <summary>Период записи (с).</summary>
-        public int    IntervalSec  { get; set; } = 10;
-        public int    BatchSize    { get; set; } = 500;
-        public int    FlushSec     { get; set; } = 5;
-        public int    QueueLimit   { get; set; } = 200000;
+        public int    IntervalSec  { get; set; } = DefaultIntervalSec;
+        public int    BatchSize    { get; set; } = DefaultBatchSize;
+        public int    FlushSec     { get; set; } = DefaultFlushSec;
+        public int    QueueLimit   { get; set; } = DefaultQueueLimit;
         /// <summary>Ротация: хранить N дней (0 = неограниченно).</summary>
         public int    RetentionDays { get; set; } = 0;
 
@@ -67,10 +67,10 @@ namespace DormeLor.Drivers.Output.Archive
             c.Enabled      = Bool(db.GetSystemSetting("archive.enabled", "false"));
             // Ranges: interval 1..86400 s, batch 1..10000, flush 1..3600 s, queue 1000..5000000.
             // Retention is 0..36500 days, where 0 keeps everything.
-            c.IntervalSec  = Int(db.GetSystemSetting("archive.intervalSec", null),  10,    1, 86400);
-            c.BatchSize    = Int(db.GetSystemSetting("archive.batchSize",   null),  500,   1, 10000);
-            c.FlushSec     = Int(db.GetSystemSetting("archive.flushSec",    null),  5,     1, 3600);
-            c.QueueLimit   = Int(db.GetSystemSetting("archive.queueLimit",  null),  200000, 1000, 5000000);
+            c.IntervalSec  = Int(db.GetSystemSetting("archive.intervalSec", null),  DefaultIntervalSec, MinIntervalSec, 86400);
+            c.BatchSize    = Int(db.GetSystemSetting("archive.batchSize",   null),  DefaultBatchSize, 1, 10000);
+            c.FlushSec     = Int(db.GetSystemSetting("archive.flushSec",    null),  DefaultFlushSec, 1, 3600);
+            c.QueueLimit   = Int(db.GetSystemSetting("archive.queueLimit",  null),  DefaultQueueLimit, 1000, 5000000);
             c.RetentionDays = Int(db.GetSystemSetting("archive.retentionDays", null), 0, 0, 36500);
 
             // One target is built for every entry in Kinds, even if no keys are stored. After
@@ -147,7 +147,7 @@ namespace DormeLor.Drivers.Output.Archive
         {
             Enabled            = Bool(db.GetSystemSetting(prefix + "ssh.enabled", "false")),
             Host               = db.GetSystemSetting(prefix + "ssh.host", "") ?? "",
-            Port               = Int(db.GetSystemSetting(prefix + "ssh.port", null), 22, 1, 65535),
+            Port               = Int(db.GetSystemSetting(prefix + "ssh.port", null), SshTunnelConfig.DefaultPort, 1, 65535),
             User               = db.GetSystemSetting(prefix + "ssh.user", "") ?? "",
             Auth               = db.GetSystemSetting(prefix + "ssh.auth", "password") ?? "password",
             Password           = db.GetSystemSetting(prefix + "ssh.password", "") ?? "",
@@ -169,7 +169,7 @@ namespace DormeLor.Drivers.Output.Archive
             db.SetSystemSetting(p + "host",          s.Host ?? "", m);
             // A port of zero or less is stored as 22. Load clamps to 1..65535, so a stored "0"
             // would reload as port 1 instead of the default.
-            db.SetSystemSetting(p + "port",          (s.Port > 0 ? s.Port : 22).ToString(inv), m);
+            db.SetSystemSetting(p + "port",          (s.Port > 0 ? s.Port : SshTunnelConfig.DefaultPort).ToString(inv), m);
             db.SetSystemSetting(p + "user",          s.User ?? "", m);
             // Written from UsesKey rather than the Auth string, so the stored value is always
             // exactly "key" or "password".

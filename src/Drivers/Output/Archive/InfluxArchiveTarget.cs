@@ -258,7 +258,7 @@ public sealed class InfluxArchiveTarget : IArchiveTarget
             string b = BaseUrl; // přes otevřený tunel míří na lokální konec
 
             // Liveness: GET /health.
-            string statusOk = "";
+            string version = "";
             using (var resp = _http.GetAsync(b + "/health").GetAwaiter().GetResult())
             {
                 string body = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -269,7 +269,7 @@ public sealed class InfluxArchiveTarget : IArchiveTarget
                 }
                 // Only a string-valued "version" is read. If it is missing or not a string, the
                 // message shows "?".
-                statusOk = ExtractJsonField(body, "version");
+                version = ExtractJsonField(body, "version");
             }
 
             // Zkušební zápis s prázdným tělem ověří autorizaci a cílový bucket / databázi.
@@ -290,7 +290,7 @@ public sealed class InfluxArchiveTarget : IArchiveTarget
             }
 
             // On success the status text is also returned through error.
-            error = $"OK – InfluxDB {(string.IsNullOrEmpty(statusOk) ? "?" : statusOk)}, "
+            error = $"OK – InfluxDB {(string.IsNullOrEmpty(version) ? "?" : version)}, "
                   + (IsV2 ? "bucket " + _cfg.Bucket : "db " + _cfg.Bucket)
                   + (_cfg.UsesSsh && _tunnel != null ? $" (přes SSH tunel, lokální port {_tunnel.LocalPort})" : "");
             return true;

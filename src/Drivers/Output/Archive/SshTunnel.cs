@@ -146,7 +146,7 @@ namespace DormeLor.Drivers.Output.Archive
         private ConnectionInfo BuildConnectionInfo()
         {
             // A port of zero or less falls back to the standard SSH port 22.
-            int port = _cfg.Port > 0 ? _cfg.Port : 22;
+            int port = _cfg.Port > 0 ? _cfg.Port : SshTunnelConfig.DefaultPort;
             string user = _cfg.User.Trim();
             if (_cfg.UsesKey)
             {

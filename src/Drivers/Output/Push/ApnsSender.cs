@@ -164,9 +164,9 @@ namespace DormeLor.Drivers.Output.Push
                     using (var resp = _http.SendAsync(req, ct).GetAwaiter().GetResult())
                     {
                         int code = (int)resp.StatusCode;
-                        string body2 = resp.Content.ReadAsStringAsync(ct).GetAwaiter().GetResult() ?? "";
+                        string responseBody = resp.Content.ReadAsStringAsync(ct).GetAwaiter().GetResult() ?? "";
                         // Jen "reason" (u 410 je v těle navíc "timestamp").
-                        var mm = System.Text.RegularExpressions.Regex.Match(body2, "\"reason\"\\s*:\\s*\"([^\"]*)\"");
+                        var mm = System.Text.RegularExpressions.Regex.Match(responseBody, "\"reason\"\\s*:\\s*\"([^\"]*)\"");
                         // The JSON "reason" wins. If there is none, 200 gives null and any other
                         // status gives the HTTP reason phrase.
                         string reason = mm.Success ? mm.Groups[1].Value : (code == 200 ? null : resp.ReasonPhrase);
