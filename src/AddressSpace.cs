@@ -630,15 +630,15 @@ namespace DormeLor
                 foreach (var id in _connOrder)
                     if (_connTags.ContainsKey(id)) list.Add(id);
                 // DB tagy, odvozené signály a aliasy – abecedně
-                var yDbOrder = new List<string>();
+                var dbOrder = new List<string>();
                 foreach (var id in _dbOrder)
-                    if (_dbTags.ContainsKey(id)) yDbOrder.Add(id);
+                    if (_dbTags.ContainsKey(id)) dbOrder.Add(id);
                 foreach (var id in _sigOrder)
-                    if (_sigTags.ContainsKey(id) || _mirrors.ContainsKey(id) || _unitTags.ContainsKey(id)) yDbOrder.Add(id);
+                    if (_sigTags.ContainsKey(id) || _mirrors.ContainsKey(id) || _unitTags.ContainsKey(id)) dbOrder.Add(id);
                 // Sorting interleaves DB tags, signals and aliases, so "Tank_raw" sits next to
                 // "Tank". System and connection tags stay first, in insertion order.
-                yDbOrder.Sort(StringComparer.OrdinalIgnoreCase);  // deterministické pro SCADA rescan
-                list.AddRange(yDbOrder);
+                dbOrder.Sort(StringComparer.OrdinalIgnoreCase);  // deterministické pro SCADA rescan
+                list.AddRange(dbOrder);
             }
             return list;
         }
@@ -957,10 +957,10 @@ namespace DormeLor
 
                     // Control.Setpoint se kopíruje do Control.SetpointTest
                     if (itemId.Equals("Control.Setpoint", StringComparison.OrdinalIgnoreCase)
-                        && _sysTags.TryGetValue("Control.SetpointTest", out var tag2))
+                        && _sysTags.TryGetValue("Control.SetpointTest", out var setpointTest))
                     {
-                        tag2.Value = tag.Value;
-                        tag2.Timestamp = DateTime.UtcNow;
+                        setpointTest.Value = tag.Value;
+                        setpointTest.Timestamp = DateTime.UtcNow;
                     }
                 }
             }

@@ -765,14 +765,14 @@ namespace DormeLor.Data
                         // Jeden registr: byte_order = ByteOrder (AB/BA),
                         // více registrů: byte_order = WordOrder (ABCD/CDAB/...).
                         int registerCount = config.RegisterCount > 0 ? config.RegisterCount : 1;
-                        string endianOff = (registerCount == 1) ?
+                        string byteOrder = (registerCount == 1) ?
                             (!string.IsNullOrEmpty(config.ByteOrder) ? config.ByteOrder.ToUpperInvariant() : "AB") :
                             (!string.IsNullOrEmpty(config.WordOrder) ? config.WordOrder.ToUpperInvariant() : "ABCD");
 
                         // The chosen order goes into byte_order, and word_order is always NULL.
                         // GetModbusTags reads that NULL as "CDAB".
                         if (columns.Contains("byte_order"))
-                            insertCmd.Parameters.AddWithValue("@ByteOrder", (object)endianOff ?? DBNull.Value);
+                            insertCmd.Parameters.AddWithValue("@ByteOrder", (object)byteOrder ?? DBNull.Value);
                         if (columns.Contains("word_order"))
                             insertCmd.Parameters.AddWithValue("@WordOrder", DBNull.Value);
                         if (columns.Contains("register_count"))

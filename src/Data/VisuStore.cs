@@ -307,7 +307,7 @@ public static class VisuStore
             int id;
             using (var cmd = new SQLiteCommand(@"SELECT t.id FROM Tags t JOIN Connections c ON c.id = t.connection_id
                 JOIN Drivers d ON d.id = c.driver_id
-                WHERE " + ItemExpr.Replace("COALESCE(t.tag_name,'')", "COALESCE(t.tag_name,'')").Replace(ItemExpr, ItemExpr) + @" = @k COLLATE NOCASE AND t.active = 1 LIMIT 1", conn))
+                WHERE " + ItemExpr + @" = @k COLLATE NOCASE AND t.active = 1 LIMIT 1", conn))
             {
                 cmd.Parameters.AddWithValue("@k", itemId ?? "");
                 object v = cmd.ExecuteScalar();

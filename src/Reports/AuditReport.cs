@@ -406,9 +406,9 @@ namespace DormeLor.Reports
             // Rough height of the closing block: the end line, signature title, declaration and
             // the 118 pt boxes come to about 178 pt, plus 10.5 pt per review line. With the 30 pt
             // margin, a listing without a review stays on the same page only if y ≤ 337.28.
-            double concl1 = 178 + concl.Count * 10.5;
+            double closingHeight = 178 + concl.Count * 10.5;
             // The page opened here gets no column header, because no rows follow.
-            if (y + 30 + concl1 > BodyBottom) newPage();
+            if (y + 30 + closingHeight > BodyBottom) newPage();
             y += 14;
             // Read after the last possible page break. Nothing below adds pages, so the count in
             // the end line matches the running page numbers.
@@ -476,7 +476,7 @@ namespace DormeLor.Reports
             }
 
             // ----- running title + page numbers on every page -----
-            int totalPages_ = doc.Pages.Count;
+            int pageCount = doc.Pages.Count;
             var logoGradient = doc.AddLinearGradient(doc.Pages[0], M, BodyTop - 62, 70, 56, new[] { 0.133, 0.827, 0.933 }, new[] { 0.388, 0.4, 0.945 });
             // The full name is left out when it is empty or equal to the user name.
             string by = string.IsNullOrWhiteSpace(m.PrintedByName) || m.PrintedByName == m.PrintedByUser
@@ -485,13 +485,13 @@ namespace DormeLor.Reports
             string printedAt = m.PrintedAt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " (" + Offset(m.PrintedAt.Offset) + ")";
             // The running header and footer are drawn last, once every page exists, so "page x of
             // y" uses the final total.
-            for (int i = 0; i < totalPages_; i++)
+            for (int i = 0; i < pageCount; i++)
             {
                 var p = doc.Pages[i];
                 Logo(p, M, BodyTop - 62, 34, logoGradient);
                 p.Text(bold, 14, 80, BodyTop - 46, "Brirevan INDUSTRY", Ink);
                 p.Text(font, 9, 80, BodyTop - 32, Ttl(m), Muted);
-                p.TextRight(bold, 10, 805.89, BodyTop - 50, L(m, "page", i + 1, totalPages_), Ink);
+                p.TextRight(bold, 10, 805.89, BodyTop - 50, L(m, "page", i + 1, pageCount), Ink);
                 p.TextRight(font, 7.8, 805.89, BodyTop - 38, L(m, "printed", by), Muted);
                 p.TextRight(font, 7.8, 805.89, BodyTop - 28, L(m, "printedAt", printedAt), Muted);
                 p.Line(M, BodyTop - 18, 805.89, BodyTop - 18, Accent, 1.2);

@@ -147,7 +147,7 @@ namespace Brirevan.Mqtt
         /// <summary>Všechno odchozí jde tudy — zámek drží pořadí paketů.</summary>
         private void Send(byte[] packet)
         {
-            lock (_write)
+            lock (_writeLock)
             {
                 if (_stream == null) throw new IOException("Nepřipojeno.");
                 _stream.Write(packet, 0, packet.Length);
@@ -155,7 +155,7 @@ namespace Brirevan.Mqtt
             }
         }
 
-        private readonly object _write = new object();
+        private readonly object _writeLock = new object();
 
         private ushort NextId()
         {

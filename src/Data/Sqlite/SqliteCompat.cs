@@ -115,7 +115,7 @@ namespace DormeLor.Data.Sqlite
                 // is cleared here rather than attached to later commands.
                 var t = ActiveTransaction;
                 // Spojení zavřené/uvolněné bez Commit — ztracenou transakci zapomeň.
-                if (t != null && t.Connection == null) { var c = this; t = null; c.ActiveTransaction = null; }
+                if (t != null && t.Connection == null) { t = null; ActiveTransaction = null; }
                 return t;
             }
         }
