@@ -434,6 +434,11 @@ namespace DormeLor.Drivers.Gateway
 					output.Add(new KeyValuePair<string, object>(path, e.InnerText));
 				return;
 			}
+			FlattenXmlChildren(children, path, output);
+		}
+
+		private void FlattenXmlChildren(List<XmlElement> children, string path, List<KeyValuePair<string, object>> output)
+		{
 			// Repeated sibling names get 1-based XPath indexes and unique names get none:
 			// <a><b/><b/><c/></a> gives /a/b[1], /a/b[2], /a/c.
 			var counts = children.GroupBy(c => c.LocalName).ToDictionary(g => g.Key, g => g.Count());
@@ -462,18 +467,7 @@ namespace DormeLor.Drivers.Gateway
 					output.Add(new KeyValuePair<string, object>(path, c.InnerText));
 				return;
 			}
-			var counts = kids.GroupBy(k => k.LocalName).ToDictionary(g => g.Key, g => g.Count());
-			var idx = new Dictionary<string, int>();
-			foreach (XmlElement k in kids)
-			{
-				if (counts[k.LocalName] > 1)
-				{
-					idx.TryGetValue(k.LocalName, out int i); i++;
-					idx[k.LocalName] = i;
-					FlattenXmlIndexed(k, path, i, output);
-				}
-				else FlattenXml(k, path, output);
-			}
+			FlattenXmlChildren(kids, path, output);
 		}
 
 		#endregion
