@@ -232,16 +232,6 @@ namespace S7.Net
             return bytes;
         }
 
-        internal static byte[] EncodeS7WString(string text, int max)
-        {
-            var chars = Encoding.BigEndianUnicode.GetBytes(text.Length > max ? text.Substring(0, max) : text);
-            var bytes = new byte[4 + chars.Length];
-            BinaryPrimitives.WriteUInt16BigEndian(bytes, (ushort)max);
-            BinaryPrimitives.WriteUInt16BigEndian(bytes.AsSpan(2), (ushort)(chars.Length / 2));
-            chars.CopyTo(bytes, 4);
-            return bytes;
-        }
-
         private static object Values<T>(byte[] raw, int size, Func<ReadOnlySpan<byte>, T> decode)
         {
             var values = new T[raw.Length / size];
@@ -422,6 +412,14 @@ namespace S7.Net.Types
     public static class S7WString
     {
         /// <summary>Text longer than reservedLength is cut to it.</summary>
-        public static byte[] ToByteArray(string value, int reservedLength) => Plc.EncodeS7WString(value, reservedLength);
+        public static byte[] ToByteArray(string value, int reservedLength)
+        {
+            var chars = Encoding.BigEndianUnicode.GetBytes(value.Length > reservedLength ? value.Substring(0, reservedLength) : value);
+            var bytes = new byte[4 + chars.Length];
+            BinaryPrimitives.WriteUInt16BigEndian(bytes, (ushort)reservedLength);
+            BinaryPrimitives.WriteUInt16BigEndian(bytes.AsSpan(2), (ushort)(chars.Length / 2));
+            chars.CopyTo(bytes, 4);
+            return bytes;
+        }
     }
 }
