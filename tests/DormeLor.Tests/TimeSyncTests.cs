@@ -22,13 +22,17 @@ public sealed class FakeSntpServer : IDisposable
 
     private void Serve()
     {
-        var from = new IPEndPoint(IPAddress.Any, 0);
+        // The socket is held here: once disposed, UdpClient.Receive would meet a null socket
+        // (NullReferenceException on this thread), while the socket itself throws
+        // ObjectDisposedException.
+        Socket socket = _udp.Client;
+        EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+        var q = new byte[512];
         try
         {
             while (true)
             {
-                byte[] q = _udp.Receive(ref from);
-                if (q.Length < 48) continue;
+                if (socket.ReceiveFrom(q, ref from) < 48) continue;
                 var r = new byte[48];
                 r[0] = (byte)((Leap << 6) | (4 << 3) | 4);
                 r[1] = (byte)Stratum;
@@ -36,7 +40,7 @@ public sealed class FakeSntpServer : IDisposable
                 else { r[12] = 127; r[15] = 1; }
                 Array.Copy(q, 40, r, 24, 8);   // origin = client's transmit time
                 Stamp(r, 32); Stamp(r, 40);
-                _udp.Send(r, r.Length, from);
+                socket.SendTo(r, from);
             }
         }
         catch (ObjectDisposedException) { }
