@@ -361,17 +361,17 @@ namespace DormeLor
                     FileLog("INFO", "RestApiServerExtended zastaven.");
                 }
 
+                if (_driverManager != null)
+                {
+                    _driverManager.Stop();
+                    FileLog("INFO", "DriverManager zastaven.");
+                }
+
                 if (_database != null)
                 {
                     _database.Dispose();
                     _database = null;
                     FileLog("INFO", "Databáze zavřena.");
-                }
-
-                if (_driverManager != null)
-                {
-                    _driverManager.Stop();
-                    FileLog("INFO", "DriverManager zastaven.");
                 }
 
                 // Signalizujeme STA thread aby skončil
