@@ -76,7 +76,7 @@ namespace DormeLor.Api
                 }
 
                 var cpuType = ProxyParseCpuType(cpu);
-                var plc = new S7.Net.Plc(cpuType, host, (short)rack, (short)slot);
+                var plc = new S7.Net.Plc(cpuType, host, port, (short)rack, (short)slot);
                 plc.ReadTimeout  = 3000;
                 plc.WriteTimeout = 3000;
 
@@ -161,7 +161,7 @@ namespace DormeLor.Api
                 int port    = data.ContainsKey("port")     ? Convert.ToInt32(data["port"])     : 102;
                 ConsoleLogger.Info($"[SiemensProxy] ReadBytes: host={host}:{port} rack={rack} slot={slot} cpu={cpu} reads={reads.Count}");
 
-                var plc = new S7.Net.Plc(cpuType, host, (short)rack, (short)slot);
+                var plc = new S7.Net.Plc(cpuType, host, port, (short)rack, (short)slot);
                 plc.ReadTimeout  = 3000;
                 plc.WriteTimeout = 3000;
 

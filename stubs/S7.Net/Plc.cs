@@ -1,6 +1,6 @@
 // Stand-in for the outside library S7.Net (Siemens S7 client), which no package registry here
 // serves. Own code, written from DormeLor's callers and the S7 protocol, with only the members
-// DormeLor calls: ISO-on-TCP (RFC 1006, TCP port 102), COTP connection request with the TSAPs of
+// DormeLor calls: ISO-on-TCP (RFC 1006, TCP port 102 unless given), COTP connection request with the TSAPs of
 // the CPU type, S7 setup communication (PDU size), read var / write var split to the PDU size,
 // SZL read of the CPU state, big-endian decoding and S7 STRING / WSTRING.
 using System.Buffers.Binary;
@@ -18,7 +18,7 @@ namespace S7.Net
     /// <summary>How <see cref="Plc.Read"/> decodes the bytes it reads.</summary>
     public enum VarType { Byte, Word, Int, DInt, Real, S7String, S7WString }
 
-    /// <summary>One S7 connection to a PLC on TCP port 102. Errors throw an Exception with a readable message.</summary>
+    /// <summary>One S7 connection to a PLC on TCP port 102 or the port given. Errors throw an Exception with a readable message.</summary>
     public class Plc : IDisposable
     {
         private const int IsoTcpPort = 102;
@@ -27,15 +27,19 @@ namespace S7.Net
 
         private readonly CpuType _cpu;
         private readonly string _ip;
+        private readonly int _port;
         private readonly short _rack, _slot;
         private TcpClient _client;
         private NetworkStream _stream;
         private ushort _pduRef;
 
-        public Plc(CpuType cpu, string ip, short rack, short slot)
+        public Plc(CpuType cpu, string ip, short rack, short slot) : this(cpu, ip, IsoTcpPort, rack, slot) { }
+
+        public Plc(CpuType cpu, string ip, int port, short rack, short slot)
         {
             _cpu = cpu;
             _ip = ip;
+            _port = port;
             _rack = rack;
             _slot = slot;
         }
@@ -60,7 +64,7 @@ namespace S7.Net
             _client = client;
             try
             {
-                var connect = client.ConnectAsync(_ip, IsoTcpPort);
+                var connect = client.ConnectAsync(_ip, _port);
                 if (!connect.Wait(ReadTimeout > 0 ? ReadTimeout : Timeout.Infinite))
                     throw new TimeoutException("TCP connect timed out");
                 client.ReceiveTimeout = ReadTimeout;
@@ -86,7 +90,7 @@ namespace S7.Net
             catch (Exception ex)
             {
                 Close();
-                throw new Exception($"Cannot connect to PLC {_ip}:{IsoTcpPort}: {ex.GetBaseException().Message}", ex);
+                throw new Exception($"Cannot connect to PLC {_ip}:{_port}: {ex.GetBaseException().Message}", ex);
             }
         }
 

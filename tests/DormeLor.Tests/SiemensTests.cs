@@ -18,10 +18,10 @@ public class SiemensTests
 
     public SiemensTests(ServerFixture s) => _s = s;
 
-    private int Connection(string name, string host)
+    private int Connection(string name, string host, int port = 102)
     {
         var r = _s.Call("POST", "/api/drivers/siemens/connections",
-            new { instanceName = name, host, port = 102, rack = 0, slot = 1, plcType = "S7-1500", pollInterval = 200 });
+            new { instanceName = name, host, port, rack = 0, slot = 1, plcType = "S7-1500", pollInterval = 200 });
         Assert.Equal(200, r.Status);
         var list = _s.Call("GET", "/api/drivers/siemens/connections").Json;
         return list.EnumerateArray().First(c => c.GetProperty("instanceName").GetString() == name).GetProperty("id").GetInt32();
@@ -155,20 +155,49 @@ public class SiemensTests
         Assert.Equal("RUN", found.GetProperty("status").GetString());
     }
 
+    /// <summary>Starts a PLC stand-in of a test's own (stubs/s7-plc/plc.js) on host:port.</summary>
+    private static Process StartPlc(string host, int port)
+    {
+        string dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "stubs", "s7-plc", "plc.js"))) dir = Path.GetDirectoryName(dir)!;
+        var psi = new ProcessStartInfo("node", Path.Combine(dir, "stubs", "s7-plc", "plc.js")) { RedirectStandardOutput = true };
+        psi.Environment["S7_PLC_HOST"] = host;
+        psi.Environment["S7_PLC_PORT"] = port.ToString();
+        var p = Process.Start(psi)!;
+        Assert.Contains("listening", p.StandardOutput.ReadLine());
+        return p;
+    }
+
+    [Fact]
+    public void Tools_and_driver_reach_a_plc_on_another_port()
+    {
+        int port = ServerFixture.FreePort();
+        using var plc = StartPlc("127.0.0.3", port);
+        try
+        {
+            var test = _s.Call("POST", "/api/drivers/siemens/proxy/test", new { host = "127.0.0.3", port, rack = 0, slot = 1, cpuType = "S71500" }).Json;
+            Assert.True(test.GetProperty("connected").GetBoolean(), test.ToString());
+            var read = _s.Call("POST", "/api/drivers/siemens/proxy/read-bytes", new
+            {
+                host = "127.0.0.3", port, rack = 0, slot = 1, cpuType = "S71500", reads = new object[] { new { area = "DB", db = 1, offset = 1, count = 1 } }
+            }).Json;
+            Assert.Equal("2A", read.GetProperty("results")[0].GetProperty("bytes").GetString());
+
+            int c = Connection("s7port", "127.0.0.3", port);
+            Tag(c, "pw", "DB1.DBW2", 2, "Word");
+            ServerFixture.WaitFor(() => Good("Siemens.s7port.pw") && Value("Siemens.s7port.pw").GetProperty("value").GetInt32() == 1234,
+                20000, "polled through the connection's port");
+            Assert.Equal(200, _s.Call("POST", "/api/drivers/write/Siemens.s7port.pw", "{\"value\":\"4321\"}").Status);
+            _s.Call("DELETE", "/api/drivers/siemens/connections", new { id = c });
+        }
+        finally { plc.Kill(); }
+    }
+
     [Fact]
     public void Lost_plc_gives_bad_quality_and_reconnects()
     {
         // A PLC of this test's own on 127.0.0.2:102, so the shared one keeps running.
-        string dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "stubs", "s7-plc", "plc.js"))) dir = Path.GetDirectoryName(dir)!;
-        Process Start()
-        {
-            var psi = new ProcessStartInfo("node", Path.Combine(dir, "stubs", "s7-plc", "plc.js")) { RedirectStandardOutput = true };
-            psi.Environment["S7_PLC_HOST"] = "127.0.0.2";
-            var p = Process.Start(psi)!;
-            Assert.Contains("listening", p.StandardOutput.ReadLine());
-            return p;
-        }
+        Process Start() => StartPlc("127.0.0.2", 102);
         var plc = Start();
         try
         {

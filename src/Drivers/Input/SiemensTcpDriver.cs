@@ -352,7 +352,7 @@ namespace DormeLor.Drivers.Input
                 S7.Net.Plc plc = null;
                 try
                 {
-                    plc = new S7.Net.Plc(conn.CpuType, conn.Host, (short)conn.Rack, (short)conn.Slot);
+                    plc = new S7.Net.Plc(conn.CpuType, conn.Host, conn.Port, (short)conn.Rack, (short)conn.Slot);
                     plc.Open();
                     conn.IsConnectedRuntime = true;
                     _lastCycleConnectedCount++;
@@ -776,7 +776,7 @@ namespace DormeLor.Drivers.Input
             try
             {
                 // Write via S7.Net
-                var plc = new S7.Net.Plc(targetConn.CpuType, targetConn.Host, (short)targetConn.Rack, (short)targetConn.Slot);
+                var plc = new S7.Net.Plc(targetConn.CpuType, targetConn.Host, targetConn.Port, (short)targetConn.Rack, (short)targetConn.Slot);
                 // Each write opens its own connection, separate from the polling thread's
                 // connection to the same PLC, and closes it afterwards.
                 plc.Open();
