@@ -278,7 +278,7 @@ namespace DormeLor.Data
             // A count of 0 or below counts as one register. One register stores the byte order
             // (default "AB"); several registers store the word order (default "ABCD") in the same
             // byte_order column, upper-cased. For example, count 2 with WordOrder "cdab" stores
-            // "CDAB". word_order itself is not written here.
+            // "CDAB". word_order receives the same word order, or NULL for one register.
             int registerCount = config.RegisterCount > 0 ? config.RegisterCount : 1;
             string endian = registerCount == 1
                 ? (!string.IsNullOrEmpty(config.ByteOrder) ? config.ByteOrder.ToUpperInvariant() : "AB")
@@ -301,6 +301,7 @@ namespace DormeLor.Data
                 ["initial_value"] = (object)config.InitialValue ?? DBNull.Value,
                 ["type_specific"] = (object)typeSpecific ?? DBNull.Value,
                 ["byte_order"] = endian,
+                ["word_order"] = registerCount > 1 ? endian : DBNull.Value,
                 ["register_count"] = registerCount,
                 ["string_length"] = config.StringLength > 0 ? config.StringLength : 0
             };
@@ -769,12 +770,12 @@ namespace DormeLor.Data
                             (!string.IsNullOrEmpty(config.ByteOrder) ? config.ByteOrder.ToUpperInvariant() : "AB") :
                             (!string.IsNullOrEmpty(config.WordOrder) ? config.WordOrder.ToUpperInvariant() : "ABCD");
 
-                        // The chosen order goes into byte_order, and word_order is always NULL.
-                        // GetModbusTags reads that NULL as "CDAB".
+                        // The chosen order goes into byte_order; word_order receives the same word
+                        // order for several registers, else NULL (GetModbusTags reads it as "CDAB").
                         if (columns.Contains("byte_order"))
                             insertCmd.Parameters.AddWithValue("@ByteOrder", (object)byteOrder ?? DBNull.Value);
                         if (columns.Contains("word_order"))
-                            insertCmd.Parameters.AddWithValue("@WordOrder", DBNull.Value);
+                            insertCmd.Parameters.AddWithValue("@WordOrder", registerCount > 1 ? byteOrder : DBNull.Value);
                         if (columns.Contains("register_count"))
                             insertCmd.Parameters.AddWithValue("@RegisterCount", config.RegisterCount > 0 ? config.RegisterCount : 1);
                         if (columns.Contains("string_length"))

@@ -202,6 +202,19 @@ public class ModbusTests : IDisposable
         Assert.Equal(200, _f.Call("DELETE", "/api/tags/" + Uri.EscapeDataString(Id("mbR_reg"))).Status);
         AddTag("mbR_reg", "InputRegister", 0, "Int16");
         WaitValue("mbR_reg", "-5");
+
+        // A multi-register tag's word order reads back as chosen, after create and after update.
+        AddTag("mbR_f", "HoldingRegister", 0, "Float32", new { RegisterCount = 2, WordOrder = "ABCD" });
+        JsonElement Listed() => _f.Call("GET", "/api/drivers/modbus/tags").Json.EnumerateArray()
+            .Single(t => t.GetProperty("OpcItemId").GetString().EndsWith(".mbR_f"));
+        Assert.Equal("ABCD", Listed().GetProperty("WordOrder").GetString());
+        put = _f.Call("PUT", "/api/drivers/modbus/tags", new
+        {
+            OpcItemId = Listed().GetProperty("OpcItemId").GetString(), RegisterType = "HoldingRegister", DataType = "Float32",
+            RegisterCount = 2, WordOrder = "BADC",
+        });
+        Assert.True(put.Status == 200, put.Body);
+        Assert.Equal("BADC", Listed().GetProperty("WordOrder").GetString());
     }
 
     [Fact]
