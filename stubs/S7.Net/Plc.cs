@@ -1,8 +1,8 @@
 // Stand-in for the outside library S7.Net (Siemens S7 client), which no package registry here
 // serves. Own code, written from DormeLor's callers and the S7 protocol, with only the members
-// DormeLor calls: ISO-on-TCP (RFC 1006, TCP port 102 unless given), COTP connection request with the TSAPs of
-// the CPU type, S7 setup communication (PDU size), read var / write var split to the PDU size,
-// SZL read of the CPU state, big-endian decoding and S7 STRING / WSTRING.
+// DormeLor calls: ISO-on-TCP (RFC 1006, TCP port 102 unless given), COTP connection request with
+// the TSAPs of the CPU type, S7 setup communication (PDU size), read var / write var split to the
+// PDU size, SZL read of the CPU state, big-endian decoding and S7 STRING / WSTRING.
 using System.Buffers.Binary;
 using System.Net.Sockets;
 using System.Text;
